@@ -1,0 +1,11 @@
+namespace LorreDor.Model.Enums
+{
+    /// <summary>
+    /// Distinguishes a normal vibration from an error vibration.
+    /// </summary>
+    public enum VibrateType
+    {
+        Notification,
+        Error
+    }
+}
