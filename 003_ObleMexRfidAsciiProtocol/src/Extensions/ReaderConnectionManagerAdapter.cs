@@ -81,6 +81,15 @@ namespace ObleMex.Rfid.AsciiProtocol.Extensions
         }
 
         /// <summary>
+        /// Disconnect the transport too, so that connecting it again opens a new connection
+        /// </summary>
+        protected override void PerformDisconnect()
+        {
+            (ConnectedReader as IAsciiTransport)?.Disconnect();
+            base.PerformDisconnect();
+        }
+
+        /// <summary>
         /// Display the default settings dialog for this manager - not supported in this implementation
         /// </summary>
         public override void ShowSettings()

@@ -16,7 +16,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         private WeakReference<Func<UsbDevice, System.Threading.Tasks.Task<IAsciiConnection>>> weakConnectAsync;
 
         public AsciiTransportAndroidUsb(UsbDevice device, string usbSerialNumber, Func<UsbDevice, Task<IAsciiConnection>> connectAsync)
-            : base(PhysicalTransport.UsbSerialPort, usbSerialNumber)
+            : base(PhysicalTransport.Usb, usbSerialNumber)
         {
             Device = device;
 

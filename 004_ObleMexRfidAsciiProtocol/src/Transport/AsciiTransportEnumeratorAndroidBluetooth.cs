@@ -136,7 +136,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                     foreach (var id in removed)
                     {
                         Removed(id);
-                        if (State == EnumerationState.Terminated)
+                        if (State == EnumerationState.Aborted)
                         {
                             break;
                         }
@@ -146,7 +146,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                     {
                         Added(new AsciiTransportAndroidBluetooth(device));
 
-                        if (State == EnumerationState.Terminated)
+                        if (State == EnumerationState.Aborted)
                         {
                             return;
                         }

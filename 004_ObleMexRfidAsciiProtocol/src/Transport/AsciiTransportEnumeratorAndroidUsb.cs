@@ -60,7 +60,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         private Func<UsbDevice, Task<IAsciiConnection>> asyncDeviceConnector;
 
         public AsciiTransportEnumeratorAndroidUsb()
-            : base(PhysicalTransport.UsbSerialPort)
+            : base(PhysicalTransport.Usb)
         {
             asyncDeviceConnector = ConnectAsync;
 
@@ -156,7 +156,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                         }
                     }
 
-                    if (State == EnumerationState.Terminated)
+                    if (State == EnumerationState.Aborted)
                     {
                         break;
                     }
@@ -164,7 +164,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
 
                 // The reconciliation step is skipped entirely if enumeration was terminated during
                 // the scan.
-                if (State == EnumerationState.Terminated)
+                if (State == EnumerationState.Aborted)
                 {
                     return;
                 }
@@ -178,7 +178,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                 foreach (var id in removed)
                 {
                     Removed(id);
-                    if (State == EnumerationState.Terminated)
+                    if (State == EnumerationState.Aborted)
                     {
                         break;
                     }
@@ -187,7 +187,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                 foreach (var pair in usbSerialNumberToDeviceMap.Where(x => added.Contains(x.Key)))
                 {
                     AddDevice(pair.Value, pair.Key);
-                    if (State == EnumerationState.Terminated)
+                    if (State == EnumerationState.Aborted)
                     {
                         break;
                     }

@@ -1,0 +1,61 @@
+// Stand-in for Android.Bluetooth of Mono.Android: the adapter's bonded devices hold the simulated RFID reader,
+// and a socket to it carries its bytes (Simulated.RfidReader).
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Android.OS;
+using Simulated;
+
+namespace Android.Bluetooth
+{
+    public enum Bond
+    {
+        None = 10,
+        Bonding = 11,
+        Bonded = 12,
+    }
+
+    public sealed class BluetoothAdapter : Java.Lang.Object
+    {
+        public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
+
+        /// <summary>The paired devices: the simulated reader.</summary>
+        public ICollection<BluetoothDevice> BondedDevices { get; } = new[] { new BluetoothDevice("RFID Reader 1001", "00:1A:7D:10:10:01") };
+    }
+
+    public sealed class BluetoothDevice : Java.Lang.Object, IParcelable
+    {
+        public const string ActionBondStateChanged = "android.bluetooth.device.action.BOND_STATE_CHANGED";
+        public const string ExtraDevice = "android.bluetooth.device.extra.DEVICE";
+        public const string ExtraBondState = "android.bluetooth.device.extra.BOND_STATE";
+        public const string ExtraPreviousBondState = "android.bluetooth.device.extra.PREVIOUS_BOND_STATE";
+
+        internal BluetoothDevice(string name, string address)
+        {
+            Name = name;
+            Address = address;
+        }
+
+        public string Name { get; }
+
+        public string Address { get; }
+
+        public BluetoothSocket CreateInsecureRfcommSocketToServiceRecord(Java.Util.UUID uuid) => new BluetoothSocket();
+    }
+
+    public sealed class BluetoothSocket : Java.Lang.Object
+    {
+        private RfidReader.Connection connection;
+
+        /// <summary>Opens the serial link to the reader.</summary>
+        public Task ConnectAsync() => Task.Run(() => connection = RfidReader.Instance.Connect());
+
+        public Stream InputStream => connection.Input;
+
+        public Stream OutputStream => connection.Output;
+
+        public void Close() => connection?.Dispose();
+
+        protected override void Dispose(bool disposing) => Close();
+    }
+}

@@ -1,0 +1,109 @@
+// Stand-in for Android.Media and Android.Graphics of Mono.Android: tones and media playback written to the log,
+// bitmaps decoded, scaled and compressed with SkiaSharp.
+using System.IO;
+using SkiaSharp;
+using Simulated;
+
+namespace Android.Media
+{
+    public enum Stream
+    {
+        Notification = 5,
+    }
+
+    public enum Tone
+    {
+        PropBeep = 24,
+        PropAck = 25,
+        PropNack = 26,
+        PropPrompt = 27,
+        PropBeep2 = 28,
+    }
+
+    public class ToneGenerator : Java.Lang.Object
+    {
+        private readonly Stream streamType;
+        private readonly int volume;
+
+        public ToneGenerator(Stream streamType, int volume)
+        {
+            this.streamType = streamType;
+            this.volume = volume;
+        }
+
+        public bool StartTone(Tone toneType)
+        {
+            Phone.WriteLog('I', "ToneGenerator", $"tone {toneType} on {streamType} at volume {volume}");
+            return true;
+        }
+    }
+
+    public class MediaPlayer : Java.Lang.Object
+    {
+        private string source;
+
+        public void SetDataSource(string path) => source = path;
+
+        public void PrepareAsync() => Phone.WriteLog('I', "MediaPlayer", "prepare " + source);
+
+        public void Start() => Phone.WriteLog('I', "MediaPlayer", "play " + source);
+    }
+}
+
+namespace Android.Graphics
+{
+    public sealed class Bitmap : Java.Lang.Object
+    {
+        internal Bitmap(SKBitmap image)
+        {
+            Image = image;
+        }
+
+        internal SKBitmap Image { get; }
+
+        public int Width => Image.Width;
+
+        public int Height => Image.Height;
+
+        public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) =>
+            new Bitmap(src.Image.Resize(new SKImageInfo(dstWidth, dstHeight), filter ? SKFilterQuality.Medium : SKFilterQuality.None));
+
+        public bool Compress(CompressFormat format, int quality, System.IO.Stream stream)
+        {
+            using (var image = SKImage.FromBitmap(Image))
+            using (var data = image.Encode(format.Format, quality))
+            {
+                if (data == null)
+                {
+                    return false;
+                }
+                data.SaveTo(stream);
+                return true;
+            }
+        }
+
+        protected override void Dispose(bool disposing) => Image.Dispose();
+
+        public sealed class CompressFormat
+        {
+            private CompressFormat(SKEncodedImageFormat format)
+            {
+                Format = format;
+            }
+
+            internal SKEncodedImageFormat Format { get; }
+
+            public static CompressFormat Jpeg { get; } = new CompressFormat(SKEncodedImageFormat.Jpeg);
+        }
+    }
+
+    public static class BitmapFactory
+    {
+        /// <summary>Null when the bytes are no image, as on Android.</summary>
+        public static Bitmap DecodeByteArray(byte[] data, int offset, int length)
+        {
+            var image = SKBitmap.Decode(new MemoryStream(data, offset, length));
+            return image == null ? null : new Bitmap(image);
+        }
+    }
+}
