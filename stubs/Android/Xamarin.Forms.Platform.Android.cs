@@ -21,6 +21,7 @@ namespace Xamarin.Forms
         {
             Device.PlatformServices = new Platform.Android.PlatformServices();
             Device.SetIdiom(TargetIdiom.Phone);
+            Device.Info = new Platform.Android.ScreenInfo();
             DependencyService.Register<ISystemResourcesProvider, Platform.Android.SystemResourcesProvider>();
         }
     }
@@ -67,6 +68,18 @@ namespace Xamarin.Forms.Platform.Android
                 base.OnBackPressed();
             }
         }
+    }
+
+    /// <summary>The screen of Android.Content.Res.Resources.System, for list and layout measures.</summary>
+    internal sealed class ScreenInfo : DeviceInfo
+    {
+        private static global::Android.Util.DisplayMetrics Metrics => global::Android.Content.Res.Resources.System.DisplayMetrics;
+
+        public override Size PixelScreenSize => new Size(Metrics.WidthPixels, Metrics.HeightPixels);
+
+        public override Size ScaledScreenSize => new Size(Metrics.WidthPixels / ScalingFactor, Metrics.HeightPixels / ScalingFactor);
+
+        public override double ScalingFactor => Metrics.Density;
     }
 
     internal sealed class SystemResourcesProvider : ISystemResourcesProvider
