@@ -324,7 +324,7 @@ namespace LorreDor.Screens
                     Type = ImageType.Info,
                     CapturedDate = DateTime.UtcNow,
                     InventoryId = CurrentAsset.Inventory,
-                    InventoryAssetId = (int)CurrentAsset.Id
+                    InventoryAssetId = CurrentAsset.Id.Value
                 };
 
                 // Set organization if one is given

@@ -106,7 +106,7 @@ namespace LorreDor.Screens
                 DescriptionValue.Text = (currentAsset.Description ?? "");
                 SerialNumberValue.Text = (currentAsset.SerialNumber ?? "");
                 AssetCountValue.Text = (currentAsset.AssetCount.HasValue ? currentAsset.AssetCount.ToString() : "");
-                InventoryValue.Text = currentAsset.Inventory != default(long?) ? App.DataService.GetInventoryName(currentAsset.Inventory) : "";
+                InventoryValue.Text = currentAsset.Inventory != default(Guid) ? App.DataService.GetInventoryName(currentAsset.Inventory) : "";
     
                 var ownerText = App.DataService.GetCurrentAssetOwnerName(currentAsset);
                 if (ownerText == null)
@@ -136,7 +136,7 @@ namespace LorreDor.Screens
                 {
                     AuditTimeValue.Text = "";
                 }
-                AuditUserValue.Text = (currentAsset.AuditUser != default(long?) ? App.DataService.GetAccountUserName(currentAsset.AuditUser.Value) : "");
+                AuditUserValue.Text = (currentAsset.AuditUser != default(Guid?) ? App.DataService.GetAccountUserName(currentAsset.AuditUser.Value) : "");
                 ActualLocationValue.Text = (currentAsset.ActualLocation ?? "");
                 ActualCostCenterValue.Text = (currentAsset.ActualCostCenter ?? "");
                 AuditTypeValue.Text = (currentAsset.AuditType != default(int?) ? UserFriendlyAuditType((Model.Enums.AuditType)currentAsset.AuditType.Value) : "");

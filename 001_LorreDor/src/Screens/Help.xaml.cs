@@ -324,7 +324,7 @@ namespace LorreDor.Screens
 						await Launcher.OpenAsync(uri);
 				};
 			}
-			else if (btnElement.Action == HelpButtonActionType.OpenSync)
+			else if (btnElement.Action == HelpButtonActionType.NavigateToPage)
 			{
 				btn.Clicked += async (s, e) =>
 				{

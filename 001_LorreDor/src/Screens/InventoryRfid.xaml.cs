@@ -34,7 +34,7 @@ namespace LorreDor.Screens
         public List<RfidAssetListItem> TagCache = new List<RfidAssetListItem>();
         public ObservableCollection<InventoryAsset> RemainingAssets = new ObservableCollection<InventoryAsset>();
         public ObservableCollection<InventoryAsset> AuditedAssets = new ObservableCollection<InventoryAsset>();
-        private Inventory CurrentInventory;
+        private Model.DB.Inventory CurrentInventory;
         public AccountUser CurrentUser = null;
         public InventoryLocation CurrentLocation = null;
         public InventoryCostCenter CurrentCostCenter = null;
@@ -68,7 +68,7 @@ namespace LorreDor.Screens
         /// </summary>
         private bool AuditAssetWithoutLocChange;
 
-        public InventoryRfid(Inventory inventory)
+        public InventoryRfid(Model.DB.Inventory inventory)
         {
             InitializeComponent();
             CreateGestures();
@@ -699,7 +699,7 @@ namespace LorreDor.Screens
             var auditResult = App.DataService.AuditAsset(CurrentUser, auditOnExpectedLoc_oldFIND && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(asset.ExpectedLocation) : CurrentLocation, CurrentCostCenter, asset, auditType);
             // AlreadyAudited counts as success, so scanning the same asset again still selects it
             // and notifies the user.
-            if (auditResult == AuditStatus.OK || auditResult == AuditStatus.AlreadyAudited)
+            if (auditResult == AuditStatus.Ok || auditResult == AuditStatus.AlreadyAudited)
             {
                 CurrentAsset = asset;
                 if (NotificationSettings.VibrateOnSuccess)
@@ -1156,7 +1156,7 @@ namespace LorreDor.Screens
                 var asset = App.DataService.GetInventoryAssetForCode(item.AssetCode, item.OrganizationCode);
                 if (asset != null)
                 {
-                    AssetDetailsMode mode = action == AppResources.optionAssetEdit ? AssetDetailsMode.EditOnly : AssetDetailsMode.DetailsOnly;
+                    AssetDetailsMode mode = action == AppResources.optionAssetEdit ? AssetDetailsMode.Full : AssetDetailsMode.DetailsOnly;
                     var org = GetOrganizationFromCache(asset.Organization);
                     AssetDetailsTabbed assetDetails = new AssetDetailsTabbed(asset, org, mode, CurrentMode);
                     await Navigation.PushAsync(assetDetails);

@@ -11,7 +11,7 @@ namespace LorreDor.Screens
     {
         private SyncV2ViewModel ViewModel;
 
-        public SyncV2(Inventory Inventory, bool autoStart = false, bool initialSnyc = false, bool demoMode = false)
+        public SyncV2(Model.DB.Inventory Inventory, bool autoStart = false, bool initialSnyc = false, bool demoMode = false)
         {
             // The view model must exist and be the BindingContext before InitializeComponent, so
             // the XAML bindings resolve against it on first load.

@@ -905,7 +905,7 @@ namespace LorreDor.Model.ViewModels
             {
                 result.Description = AppResources.msgMultipleAccountsFound;
             }
-            else if (checkUserAccount.LoginStatus == LoginStatus.Undefined)
+            else if (checkUserAccount.LoginStatus == LoginStatus.AccountNotFound)
             {
                 result.Description = AppResources.msgAccountNotFound;
             }
