@@ -28,7 +28,7 @@ namespace LorreDor.Model.Comm.DTO
         public Guid AccountId { get; set; }
         public AccountLicenseStatus LicenseStatus { get; set; }
         public string LicenseModules { get; set; }
-        public UserResponseDTO User { get; set; }
+        public AccountUser User { get; set; }
         public Guid ProfileId { get; set; }
         public List<SettingDTO> AccountSettings { get; set; }
         public List<SettingDTO> ProfileSettings { get; set; }
