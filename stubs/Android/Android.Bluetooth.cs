@@ -1,7 +1,9 @@
 // Stand-in for Android.Bluetooth of Mono.Android: the adapter's bonded devices hold the simulated RFID reader,
 // and a socket to it carries its bytes (Simulated.RfidReader).
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.OS;
 using Simulated;
@@ -52,10 +54,49 @@ namespace Android.Bluetooth
 
         public Stream InputStream => connection.Input;
 
-        public Stream OutputStream => connection.Output;
+        public Stream OutputStream => new Output(connection.Output);
 
         public void Close() => connection?.Dispose();
 
         protected override void Dispose(bool disposing) => Close();
+
+        /// <summary>Writing to the link never waits, so its async forms finish at once instead of queueing on the thread pool.</summary>
+        private sealed class Output : Stream
+        {
+            private readonly Stream link;
+
+            public Output(Stream link)
+            {
+                this.link = link;
+            }
+
+            public override bool CanRead => false;
+
+            public override bool CanSeek => false;
+
+            public override bool CanWrite => true;
+
+            public override long Length => throw new NotSupportedException();
+
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+            public override void Write(byte[] buffer, int offset, int count) => link.Write(buffer, offset, count);
+
+            public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                Write(buffer, offset, count);
+                return Task.CompletedTask;
+            }
+
+            public override void Flush() => link.Flush();
+
+            public override Task FlushAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+            public override void SetLength(long value) => throw new NotSupportedException();
+        }
     }
 }
