@@ -54,16 +54,15 @@ namespace Simulated
         /// <summary>Closes the app and forgets what the user granted and which receivers were registered.</summary>
         public static void Reset()
         {
-            lock (Activities)
+            MainThread.Send(_ =>
             {
-                foreach (var activity in Activities)
+                while (CurrentActivity != null)
                 {
-                    var closing = activity;
-                    Post(() => Finish(closing));
+                    Finish(CurrentActivity);
                 }
-            }
+            }, null);
             lock (granted) { granted.Clear(); denials.Clear(); }
-            Android.Content.Context.Receivers.Clear();
+            lock (Android.Content.Context.Receivers) { Android.Content.Context.Receivers.Clear(); }
         }
 
         /// <summary>Starts the app as the launcher does: its MainLauncher activity, on the UI thread.</summary>
