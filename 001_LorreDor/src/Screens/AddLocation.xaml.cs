@@ -10,7 +10,6 @@ using Xamarin.Forms.Xaml;
 
 namespace LorreDor.Screens
 {
-    [XamlFilePath("Screens\\AddLocation.xaml")]
     public partial class AddLocation : ContentPage
     {
         InventoryLocation currentLocation;

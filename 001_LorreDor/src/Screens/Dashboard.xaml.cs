@@ -10,7 +10,6 @@ using LorreDor.Helpers;
 
 namespace LorreDor.Screens
 {
-    [XamlFilePath("Screens\\Dashboard.xaml")]
     public partial class Dashboard
     {
         private string currentUsername;
