@@ -83,7 +83,7 @@ namespace LorreDor.Data
         /// already set are never overwritten. Returns how many rows were inserted; on a device that
         /// already has every key this is 0.
         /// </summary>
-        private int CheckDefaultSettings()
+        public int CheckDefaultSettings()
         {
             int savedDefaults = 0;
             foreach (DefaultSetting defaultSetting in DefaultSettings.DeviceSettings)

@@ -699,7 +699,7 @@ namespace LorreDor.Screens
             var auditResult = App.DataService.AuditAsset(CurrentUser, auditOnExpectedLoc_oldFIND && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(asset.ExpectedLocation) : CurrentLocation, CurrentCostCenter, asset, auditType);
             // AlreadyAudited counts as success, so scanning the same asset again still selects it
             // and notifies the user.
-            if (auditResult == AuditStatus.OK || auditResult == AuditStatus.AlreadyAudited)
+            if (auditResult == AuditStatus.Ok || auditResult == AuditStatus.AlreadyAudited)
             {
                 CurrentAsset = asset;
                 if (NotificationSettings.VibrateOnSuccess)

@@ -175,7 +175,7 @@ namespace LorreDor.Screens
                     {
                         loginMessage = AppResources.msgInvalidCredentials;
                     }
-                    else if (loginResult.LoginStatus == LoginStatus.NoAccountFound)
+                    else if (loginResult.LoginStatus == LoginStatus.AccountNotFound)
                     {
                         loginMessage = AppResources.msgAccountNotFound;
                     }

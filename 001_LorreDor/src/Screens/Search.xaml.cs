@@ -250,7 +250,7 @@ namespace LorreDor.Screens
                     {
                         if (AssetSearchCB.IsChecked)
                         {
-                            List<InventoryEntity> assets = await App.DataService.GetAssetsForFilter(Barcode.Text);
+                            IEnumerable<InventoryEntity> assets = await App.DataService.GetAssetsForFilter(Barcode.Text);
 
                             foreach (var asset in assets)
                             {
@@ -271,7 +271,7 @@ namespace LorreDor.Screens
 
                         if (LocationSearchCB.IsChecked)
                         {
-                            List<InventoryEntity> locations = await App.DataService.GetLocationsForFilter(Barcode.Text);
+                            IEnumerable<InventoryEntity> locations = await App.DataService.GetLocationsForFilter(Barcode.Text);
 
                             foreach (var location in locations)
                             {
@@ -288,7 +288,7 @@ namespace LorreDor.Screens
 
                         if (CostCenterSearchCB.IsChecked)
                         {
-                            List<InventoryEntity> costCenters = await App.DataService.GetCostCentersForFilter(Barcode.Text);
+                            IEnumerable<InventoryEntity> costCenters = await App.DataService.GetCostCentersForFilter(Barcode.Text);
 
                             foreach (var costCenter in costCenters)
                             {
@@ -306,7 +306,7 @@ namespace LorreDor.Screens
 
                         if (AssetOwnerSearchCB.IsChecked)
                         {
-                            List<InventoryEntity> assetOwners = await App.DataService.GetAssetOwnersForFilter(Barcode.Text);
+                            IEnumerable<InventoryEntity> assetOwners = await App.DataService.GetAssetOwnersForFilter(Barcode.Text);
 
                             foreach (var assetOwner in assetOwners)
                             {

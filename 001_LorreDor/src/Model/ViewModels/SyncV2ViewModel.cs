@@ -619,7 +619,7 @@ namespace LorreDor.Model.ViewModels
 
                 // The new inventory is saved before the pulls, which read Inventory.Id and write
                 // into the cleared database.
-                if (App.DataService.SaveInventory(activeServerInventory.Data) != SaveResult.Success)
+                if (App.DataService.SaveInventory(activeServerInventory.Data, false) != SaveStatus.Success)
                 {
                     SetSyncProcessingFinished();
 
@@ -897,7 +897,7 @@ namespace LorreDor.Model.ViewModels
                 await App.Logger.Debug(TAG, "User account for given username and password was found.");
 
                 var supportedLanguage = App.DataService.GetLanguage(checkUserAccount.User.SupportedLanguage);
-                await App.DataService.CreateUserSession(checkUserAccount.User.Username, supportedLanguage?.LanguageCulture);
+                await App.DataService.CreateUserSession(checkUserAccount.User.Username, supportedLanguage?.LanguageCulture, null);
 
                 result.Status = true;
             }
@@ -905,7 +905,7 @@ namespace LorreDor.Model.ViewModels
             {
                 result.Description = AppResources.msgMultipleAccountsFound;
             }
-            else if (checkUserAccount.LoginStatus == LoginStatus.Undefined)
+            else if (checkUserAccount.LoginStatus == LoginStatus.AccountNotFound)
             {
                 result.Description = AppResources.msgAccountNotFound;
             }
