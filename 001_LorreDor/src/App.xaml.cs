@@ -45,7 +45,10 @@ namespace LorreDor
                 ScriptEngine = new FindScriptEngine();
                 Database = new FinrendaLinDatabase();
                 ResetActiveService();
-                DataService.CheckSerialNumber();
+                if (Database.IsDatabaseActive())
+                {
+                    DataService.CheckSerialNumber();
+                }
                 _ = Analytics.UpdateAnalyticsEnabled(DeviceValue(SettingKeys.AnalyticsCrashEnable) == "1", DeviceValue(SettingKeys.AnalyticsUsageEnable) == "1");
                 InitRFID();
 
@@ -53,13 +56,20 @@ namespace LorreDor
             }
             catch (Exception e)
             {
-                Logger?.Error(TAG, "The app could not start", e);
-                MainPage = new ErrorPage(AppResources.titleError, e.Message);
+                _ = Logger?.Error(TAG, "The app could not start", e);
+                MainPage = new NavigationPage(new ErrorPage(AppResources.titleError, e.Message));
             }
         }
 
+        /// <summary>
+        /// Without a database the login page shows, as it offers the storage permission.
+        /// </summary>
         private static Page FirstPage()
         {
+            if (!Database.IsDatabaseActive())
+            {
+                return new Login();
+            }
             if (DataService.IsInitialSyncRequired())
             {
                 return new Help();
@@ -101,11 +111,11 @@ namespace LorreDor
             }
             catch (Exception e)
             {
-                Logger.Error(TAG, "Error initializing the RFID reader", e);
+                _ = Logger.Error(TAG, "Error initializing the RFID reader", e);
             }
         }
 
-        private static string DeviceValue(SettingKeys key) => Database.GetDeviceSetting(key.Key)?.SettingValue;
+        private static string DeviceValue(SettingKeys key) => Database.IsDatabaseActive() ? Database.GetDeviceSetting(key.Key)?.SettingValue : null;
 
         public void NavigateToLogin()
         {

@@ -3,6 +3,7 @@ using LorreDor.Communication.Interfaces;
 using LorreDor.Data.Enums;
 using LorreDor.Lang.Resx;
 using LorreDor.Lang.Resx.Help;
+using LorreDor.Model.Comm.DTO;
 using LorreDor.Model.Comm.Request;
 using LorreDor.Model.Comm.Response;
 using LorreDor.Model.Comm.Result;
