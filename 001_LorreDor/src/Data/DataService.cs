@@ -1,4 +1,3 @@
-using LorreDor.Authentication;
 using LorreDor.Communication.Interfaces;
 using LorreDor.Data.Enums;
 using LorreDor.Lang.Resx;
