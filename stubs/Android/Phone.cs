@@ -105,6 +105,13 @@ namespace Simulated
         internal static void Finish(Activity activity)
         {
             bool wasFront = activity == CurrentActivity;
+            lock (Activities)
+            {
+                if (!Activities.Contains(activity))
+                {
+                    return;
+                }
+            }
             if (wasFront)
             {
                 activity.OnPause();
