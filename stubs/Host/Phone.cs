@@ -75,6 +75,9 @@ namespace Host
                 Settle();
             }
             looper.Invoke(Detach);
+            // What the ended process held (its open files among them) is let go.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             return Start();
         }
 
