@@ -41,7 +41,6 @@ namespace LorreDor
         /// </summary>
         public const string DefaultPath = "";
         public const string LogPath = "Log/";
-        public const string LogExtension = ".log";
 
         public class DefaultSetting
         {

@@ -371,9 +371,10 @@ class Store
         return s;
     }
 
+    /// <summary>A user as the app stores it: active is its UserLicenseStatus Activated (0), inactive Deactivated (1).</summary>
     public object Public(User u) => new
     {
-        u.Id, u.Username, u.FirstName, u.LastName, u.Mobile, u.Active, u.SupportedLanguage, u.Profile, Account = Account.Id
+        u.Id, u.Username, u.FirstName, u.LastName, u.Mobile, LicenseStatus = u.Active ? 0 : 1, u.SupportedLanguage, u.Profile, Account = Account.Id
     };
 
     /// <summary>

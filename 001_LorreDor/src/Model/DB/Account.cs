@@ -15,15 +15,13 @@ namespace LorreDor.Model.DB
     public class AccountProfile : EntityWithId { }
 
     /// <summary>
-    /// SupportedLanguage, Account and Profile are ids of those rows.
+    /// SupportedLanguage is the id of that row.
     /// </summary>
     public class AccountUser : EntityWithId
     {
         public string Username { get; set; }
         public bool Mobile { get; set; }
         public Guid SupportedLanguage { get; set; }
-        public Guid Account { get; set; }
-        public Guid Profile { get; set; }
         public UserLicenseStatus LicenseStatus { get; set; }
     }
 

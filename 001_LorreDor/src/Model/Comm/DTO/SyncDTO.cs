@@ -12,6 +12,5 @@ namespace LorreDor.Model.Comm.DTO
     public class SyncStatusDTO
     {
         public SyncStatus Status { get; set; }
-        public string Description { get; set; }
     }
 }

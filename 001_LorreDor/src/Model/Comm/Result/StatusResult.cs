@@ -17,14 +17,9 @@ namespace LorreDor.Model.Comm.Result
             Additional = additional;
         }
 
-        public static StatusResult Success(string description = "")
+        public static StatusResult Success()
         {
-            return new StatusResult(true, description);
-        }
-
-        public static StatusResult Error(string description = "")
-        {
-            return new StatusResult(false, description);
+            return new StatusResult(true);
         }
     }
 }
