@@ -109,7 +109,7 @@ namespace LorreDor.Droid
         {
             if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
-                MainActivity.CurrentActivity.RequestPermissions(MainActivity.PermissionGroupBluetoothConnect,
+                MainActivity.CurrentActivity.RequestPermissions(MainActivity.PermissionsGroupBluetoothConnect,
                                                                 MainActivity.RequestBluetoothConnectId);
             }
         }
@@ -148,7 +148,7 @@ namespace LorreDor.Droid
         {
             if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
-                return MainActivity.GetNeverAskStatus(Manifest.Permission.BluetoothConnect);
+                return MainActivity.IsNeverAskedSelected(Manifest.Permission.BluetoothConnect);
             }
 
             return false;

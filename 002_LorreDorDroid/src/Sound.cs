@@ -25,13 +25,13 @@ namespace LorreDor.Droid {
                 // also default DefaultBeep
                 Tone tone = Tone.PropBeep2;
 
-                if (type == SoundType.BeepPlacedWIP) {
+                if (type == SoundType.Beep) {
                     tone = Tone.PropBeep;
                 }
-                else if (type == SoundType.ChirpComplete) {
+                else if (type == SoundType.Notification) {
                     tone = Tone.PropAck;
                 }
-                else if (type == SoundType.ChimeAlert) {
+                else if (type == SoundType.Error) {
                     tone = Tone.PropNack;
                 }
 

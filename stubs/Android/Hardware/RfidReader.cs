@@ -51,6 +51,11 @@ namespace Simulated
         }
 
         /// <summary>
+        /// Raised on each trigger pull, for readers of other makes that read the same field.
+        /// </summary>
+        public static event Action Triggered;
+
+        /// <summary>
         /// Report one pass over the tags in the field to the open link, ended by the end-of-pass line.
         /// </summary>
         public void Trigger()
@@ -60,6 +65,7 @@ namespace Simulated
                 if (current != null)
                 { ReportPass(current, LineSyntax.EndOfPass); }
             }
+            Triggered?.Invoke();
         }
 
         private void Serve(Connection connection)
