@@ -15,9 +15,6 @@ namespace Simulated
 {
     public class ZebraRfid : IRFID
     {
-        /// <summary>Tags whose RSSI at the set power falls below this are not read.</summary>
-        private const int Sensitivity = -80;
-
         private static readonly FindRfidReader Reader = new FindRfidReader { Id = "ZEBRA-SIM-01", Name = "ZEBRA", Description = "ZEBRA-SIM-01" };
 
         private FindRfidReader connected;
@@ -75,18 +72,14 @@ namespace Simulated
             return new StatusResult(true);
         }
 
-        /// <summary>One pass, sent as one list; each dB of power below the highest lowers a tag's RSSI by one dB.</summary>
+        /// <summary>One pass over the field, sent as one list.</summary>
         private void Read()
         {
             if (!enabled)
             {
                 return;
             }
-            var tags = TagField.Tags
-                .Select(t => (t.Epc, Rssi: t.Rssi - (RfidReader.MaxPower - power)))
-                .Where(t => t.Rssi >= Sensitivity)
-                .Select(t => new FindRfidTag { Id = t.Epc, ScannedDate = DateTime.UtcNow, Strength = t.Rssi })
-                .ToList();
+            var tags = RfidReader.TagsReadAt(power).Select(t => new FindRfidTag { Id = t.Epc, ScannedDate = DateTime.UtcNow, Strength = t.Rssi }).ToList();
             if (tags.Count > 0)
             {
                 MessagingCenter.Send(App.Instance, TopicEnum.SCAN_RFID.ToString(), tags);

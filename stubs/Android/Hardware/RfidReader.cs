@@ -137,16 +137,18 @@ namespace Simulated
         }
 
         /// <summary>
-        /// Each dB of power below the highest lowers a tag's RSSI by one dB.
+        /// The tags in the field a reader reads at the given power (dBm), with their RSSI there: each
+        /// dB of power below the highest lowers a tag's RSSI by one dB.
         /// </summary>
+        public static IEnumerable<(string Epc, int Rssi)> TagsReadAt(int power)
+        {
+            return TagField.Tags.Select(tag => (tag.Epc, Rssi: tag.Rssi - (MaxPower - power))).Where(tag => tag.Rssi >= Sensitivity);
+        }
+
         private void ReportPass(Connection connection, string endLine)
         {
-            foreach (var tag in TagField.Tags)
-            {
-                var rssi = tag.Rssi - (MaxPower - outputPower);
-                if (rssi >= Sensitivity)
-                { connection.Send(LineSyntax.TransponderLine(tag.Epc, includeRssi ? rssi : (int?)null)); }
-            }
+            foreach (var tag in TagsReadAt(outputPower))
+            { connection.Send(LineSyntax.TransponderLine(tag.Epc, includeRssi ? tag.Rssi : (int?)null)); }
             connection.Send(endLine);
         }
 
