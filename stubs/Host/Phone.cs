@@ -102,7 +102,8 @@ namespace Host
             {
                 error = "! " + e.Message + "\n";
             }
-            return error + Settle();
+            // The reader's and the camera's work runs on threads of their own, unseen by the UI thread: it gets longer.
+            return error + Settle("trigger tags camera".Split(' ').Contains(words[0]) ? 1000 : 150);
         }
 
         public void Dispose()
@@ -119,14 +120,14 @@ namespace Host
 
         /// <summary>Waits until the app is quiet (nothing posted or due soon; no async handler still running, unless
         /// it waits for the user) and returns the screen.</summary>
-        private string Settle()
+        private string Settle(int quiet = 150)
         {
             var deadline = Environment.TickCount64 + 120000;
             while (Environment.TickCount64 < deadline)
             {
                 Thread.Sleep(10);
                 var waiting = looper.Operations > 0 && looper.Invoke(() => dialogs.Count == 0);
-                if (looper.IsQuiet(waiting ? 2000 : 150, 1000) && !looper.Invoke(Pass))
+                if (looper.IsQuiet(waiting ? 2000 : quiet, 1000) && !looper.Invoke(Pass))
                 {
                     break;
                 }
@@ -284,6 +285,10 @@ namespace Host
         /// <summary>One command, on the UI thread.</summary>
         private void Do(string verb, string rest)
         {
+            if (dialogs.Count > 0 && "tap type enter pick check select tab slide up".Split(' ').Contains(verb))
+            {
+                throw new HostException("a dialog is open: answer it (or back)");
+            }
             var screen = new Screen(Chain(), false);
             var (name, value) = (rest.Split(' ', 2)[0], rest.Contains(' ') ? rest.Substring(rest.IndexOf(' ') + 1) : "");
             switch (verb)

@@ -41,7 +41,8 @@ namespace Host
             var toolbar = pages.SelectMany(p => p.ToolbarItems).ToList();
             foreach (var tool in toolbar)
             {
-                Add(tool, "ToolbarItem", tool.Text ?? Source(tool.IconImageSource), Quote(tool.Text) + (tool.Text == null ? Source(tool.IconImageSource) : "") + (tool.IsEnabled ? "" : " disabled"));
+                var text = string.IsNullOrEmpty(tool.Text) ? Source(tool.IconImageSource) : tool.Text;
+                Add(tool, "ToolbarItem", text, (text == tool.Text ? Quote(text) : text) + (tool.IsEnabled ? "" : " disabled"));
             }
             foreach (var carousel in pages.OfType<CarouselPage>())
             {

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
+using LorreDor.Model.Comm;
 using LorreDor.Model.Comm.Result;
 using LorreDor.Model.DB;
 using LorreDor.Model.Enums;
@@ -66,6 +67,7 @@ namespace LorreDor.Tests.Host
                 {
                     Assert.True((await pulled).Status);
                 }
+                await data.SaveSyncHistory(new SyncHistory { Inventory = id, Status = SyncStatusCode.Ok, Details = "Sync was succesfull." });
                 return !session || await data.CreateUserSession(user, null, null);
             });
             return Restart();
