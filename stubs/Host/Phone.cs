@@ -22,6 +22,7 @@ namespace Host
         private readonly List<Exception> crashes = new List<Exception>();
         private readonly HashSet<Page> watched = new HashSet<Page>();
         private readonly StreamWriter log;
+        private readonly string home = Environment.GetEnvironmentVariable("HOME");
         private List<Page> shown = new List<Page>();
         private List<Page> enabled = new List<Page>();
         private Application app;
@@ -116,6 +117,7 @@ namespace Host
             MessagingCenter.Unsubscribe<Page, PromptArguments>(this, Page.PromptSignalName);
             Simulated.Phone.Log = TextWriter.Null;
             log.Dispose();
+            Environment.SetEnvironmentVariable("HOME", home);
         }
 
         /// <summary>Waits until the app is quiet (nothing posted or due soon; no async handler still running, unless
