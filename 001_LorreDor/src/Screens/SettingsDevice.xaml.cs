@@ -273,6 +273,7 @@ namespace LorreDor.Screens
 					setServerUrl.SettingValue = ServerUrlValue.Text != null ? ServerUrlValue.Text : "";
 				}
 				App.DataService.SaveDeviceSetting(setServerUrl);
+				App.ResetActiveService();
 
 				// Save beep intensity
 				if (setBeepIntensity == null)
