@@ -12,7 +12,7 @@ namespace LorreDor.Droid {
             try {
                 // If the file cannot be opened or created, null is returned instead of a
                 // connection, so callers must handle null.
-                File.Open(documentsPath, FileMode.OpenOrCreate);
+                File.Open(documentsPath, FileMode.OpenOrCreate).Dispose();
             } catch (Exception e) {
                 return null;
             }
