@@ -49,6 +49,7 @@ namespace LorreDor
                 {
                     DataService.CheckSerialNumber();
                 }
+                Microsoft.AppCenter.AppCenter.Start("android=<app-secret>", typeof(Microsoft.AppCenter.Analytics.Analytics), typeof(Microsoft.AppCenter.Crashes.Crashes));
                 _ = Analytics.UpdateAnalyticsEnabled(DeviceValue(SettingKeys.AnalyticsCrashEnable) == "1", DeviceValue(SettingKeys.AnalyticsUsageEnable) == "1");
                 InitRFID();
 

@@ -1,5 +1,5 @@
 // Stands in for Microsoft.AppCenter (AppCenter, Analytics, Crashes): keeps the started services and their enabled
-// flags, and writes each event and error to the log (the console) instead of sending it.
+// flags, and writes each event and error to the log (logcat) instead of sending it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +20,7 @@ namespace Microsoft.AppCenter
 
         internal static bool IsStarted(Type service) => started.Contains(service);
 
-        internal static void Log(string line) => Console.Error.WriteLine("AppCenter: " + line);
+        internal static void Log(string line) => Android.Util.Log.Info("AppCenter", line);
     }
 }
 
