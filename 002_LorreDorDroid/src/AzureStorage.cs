@@ -12,7 +12,7 @@ namespace LorreDor.Droid
     class AzureStorage : IAzureStorage
     {
         private static string TAG = "AzureStorage";
-        private const string _storageBlobConnectionString = "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
+        private static string _storageBlobConnectionString => System.Environment.GetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING") ?? "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
         private const string _blobContainerName = "find-mobile-tech-dump";
 
         public async Task<bool> CreateBackupZip(string zipName, bool external)
