@@ -2,6 +2,7 @@
 // stand-in on a free loopback port, and the state a licensed login and sync would have left (design §4).
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -73,15 +74,16 @@ namespace LorreDor.Tests.Host
             return Restart();
         }
 
-        /// <summary>Starts the server stand-in in this process on a free loopback port; returns its address.</summary>
-        public static string StartServer()
+        /// <summary>Starts the server stand-in in this process on a free loopback port, with its options (such as
+        /// "--data", FILE); returns its address.</summary>
+        public static string StartServer(params string[] options)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var main = Assembly.Load("Server").EntryPoint;
-            new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", url, "--Logging:LogLevel:Default=Warning" } })) { IsBackground = true }.Start();
+            new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", url, "--Logging:LogLevel:Default=Warning" }.Concat(options).ToArray() })) { IsBackground = true }.Start();
             using (var http = new HttpClient())
             {
                 for (int i = 0; ; i++)
