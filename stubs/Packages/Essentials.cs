@@ -42,7 +42,7 @@ namespace Xamarin.Essentials
 
     public static class Vibration
     {
-        public static void Vibrate(double duration) => Console.Error.WriteLine("Vibration: " + duration + " ms");
+        public static void Vibrate(double duration) => Android.Util.Log.Info("Vibrator", "vibrate " + duration + " ms");
     }
 
     public class FeatureNotSupportedException : NotSupportedException

@@ -1081,6 +1081,8 @@ namespace LorreDor.Screens
                     asset.Organization = DefaultOrganization.Id;
                 }
 
+                detailsLocked = true;
+
                 // Open asset screen
                 await Navigation.PushAsync(new AssetDetailsTabbed(asset, null, AssetDetailsMode.New, this.CurrentMode));
 
@@ -1656,9 +1658,9 @@ namespace LorreDor.Screens
 
         public void DisableButtons()
         {
-            ManualLocationButton.IsEnabled = true;
-            ManualCostCenterButton.IsEnabled = true;
-            ManualAssetButton.IsEnabled = true;
+            ManualLocationButton.IsEnabled = false;
+            ManualCostCenterButton.IsEnabled = false;
+            ManualAssetButton.IsEnabled = false;
         }
         #endregion
 

@@ -176,9 +176,8 @@ namespace LorreDor.Screens
                 {
                     if (Mode == AuditMode.DynamicLength || item.Code.Length == App.DataService.GetCostCenterCodeLength())
                     {
-                        // Cost centers are sent as a bare code without an organization, unlike
-                        // assets and locations.
-                        MessagingCenter.Send(item.Code, "ManualCostCenter");
+                        ManualInputMessage msg = new ManualInputMessage(item.Code, item.OrganizationCode);
+                        MessagingCenter.Send(App.Instance, "ManualCostCenter", msg);
                         await Navigation.PopModalAsync();
                     }
                     else
@@ -260,7 +259,7 @@ namespace LorreDor.Screens
                                 // placeholder only shows the no-action message.
                                 try
                                 {
-                                    items.Add(new SearchListItem(asset.Name, asset.Code, "iconAssetB", SearchItemType.Asset));
+                                    items.Add(new SearchListItem(asset.Name, asset.Code, "iconAssetB", SearchItemType.Asset) { OrganizationCode = (await App.DataService.GetOrganization(((InventoryAsset)asset).Organization))?.Code });
                                 }
                                 catch (Exception)
                                 {
