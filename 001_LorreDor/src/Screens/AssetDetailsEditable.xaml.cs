@@ -385,13 +385,13 @@ namespace LorreDor.Screens
                 // the code must have exactly the configured length.
                 if (!(Mode == AuditMode.DynamicLength && !string.IsNullOrEmpty(CodeValue.Text?.Trim())))
                 {
-                    notification = AppResources.msgAssetCodeLengthInvalid;
                     int codeLength = App.DataService.GetAssetCodeLength();
                     int? currentCodeLength = CodeValue.Text?.Count();
 
-                    if (codeLength == currentCodeLength)
+                    if (codeLength != currentCodeLength)
                     {
-                        valid = true;
+                        notification = AppResources.msgAssetCodeLengthInvalid;
+                        valid = false;
                     }
                 }
 
