@@ -86,8 +86,8 @@ namespace LorreDor.Screens
                 TakePhotoButton.IsEnabled = false;
             }
 
-            // ReloadRequired is only cleared here, so later appearances reuse the loaded list.
-            // After a capture, OnCapturePhoto reloads the list itself.
+            // ReloadRequired is cleared here and set again when an image is opened, so the list
+            // shows its edit or deletion on return. After a capture, OnCapturePhoto reloads it.
             if (ReloadRequired)
             {
                 ReloadImageList();
@@ -362,6 +362,7 @@ namespace LorreDor.Screens
         {
             // Open image edit page on tap
             AssetImageListItem selectedAsset = (AssetImageListItem)e.SelectedItem;
+            ReloadRequired = true;
             await Navigation.PushAsync(new AssetDetailsImageEdit(selectedAsset));
         }
     }
