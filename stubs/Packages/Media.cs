@@ -29,8 +29,13 @@ namespace Plugin.Media
                 return Task.FromResult<MediaFile>(null);
 
             using (var bitmap = SKBitmap.Decode(seen))
-            using (var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, options.CompressionQuality))
-                return Task.FromResult(new MediaFile(data.ToArray()));
+            {
+                // What is no image is stored as it came, for the app to fail on when it reads it.
+                if (bitmap == null)
+                    return Task.FromResult(new MediaFile(seen));
+                using (var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, options.CompressionQuality))
+                    return Task.FromResult(new MediaFile(data.ToArray()));
+            }
         }
     }
 }
