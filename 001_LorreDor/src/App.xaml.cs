@@ -133,7 +133,8 @@ namespace LorreDor
         }
 
         /// <summary>
-        /// Test hooks (the debug broadcast and tests). Login takes a username as arg and logs in
+        /// Test hooks (the debug broadcast and tests). InsertDemoData starts the initial sync in
+        /// demo mode, which downloads the demo server's data. Login takes a username as arg and logs in
         /// the synced user only through CheckLoggedinAccount; SettingYes/No/Ask take a profile
         /// setting key; ConnectReader takes a FindRfidReader or connects the first one found.
         /// </summary>
@@ -147,7 +148,7 @@ namespace LorreDor
                     DataService.DropDatabase();
                     break;
                 case nameof(TestCommand.InsertDemoData):
-                    NavigateToInitialSync(true);
+                    MainPage = new NavigationPage(new SyncV2(null, true, true, true));
                     break;
                 case nameof(TestCommand.Login):
                     var login = DataService.CheckLoggedinAccount(arg as string);

@@ -80,7 +80,7 @@ namespace Simulated
 
         internal static void Post(Action action) => MainThread.Post(_ => action(), null);
 
-        internal static void WriteLog(char level, string tag, string message)
+        public static void WriteLog(char level, string tag, string message)
         {
             lock (Log)
             {

@@ -23,9 +23,12 @@ namespace Xamarin.Essentials
         /// </summary>
         public static Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
+        /// <summary>
+        /// The browser's activity starts; Android logs it.
+        /// </summary>
         public static Task OpenAsync(Uri uri)
         {
-            Console.Error.WriteLine("Launcher: open " + uri);
+            Simulated.Phone.WriteLog('I', "ActivityManager", "START android.intent.action.VIEW " + uri);
             return Task.CompletedTask;
         }
     }

@@ -552,7 +552,8 @@ namespace LorreDor.Data
         #region Help
         /// <summary>
         /// One page per helpTitleN/helpTextN pair of HelpResources, from N = 1 until a title is
-        /// missing. Every page offers skip and next, the last one demo and finish.
+        /// missing; a helpLinkN text adds a button opening the Cloud server's site. The first page
+        /// offers skip and next, the last one demo and finish, the others back and next.
         /// </summary>
         public HelpModel GetInitialHelp()
         {
@@ -560,18 +561,19 @@ namespace LorreDor.Data
             string title;
             for (int i = 1; (title = HelpResources.ResourceManager.GetString("helpTitle" + i, HelpResources.Culture)) != null; i++)
             {
-                pages.Add(new HelpPage
+                var elements = new List<HelpElement> { new HelpTextElement { Value = HelpResources.ResourceManager.GetString("helpText" + i, HelpResources.Culture), Size = HelpTextSize.Normal } };
+                var link = HelpResources.ResourceManager.GetString("helpLink" + i, HelpResources.Culture);
+                if (link != null)
                 {
-                    PageNumber = i,
-                    Title = title,
-                    Elements = new List<HelpElement> { new HelpTextElement { Value = HelpResources.ResourceManager.GetString("helpText" + i, HelpResources.Culture), Size = HelpTextSize.Normal } }
-                });
+                    elements.Add(new HelpButtonElement { Action = HelpButtonActionType.OpenUrl, Value = link, ActionValue = LorreDor.Constants.CloudServerUrl });
+                }
+                pages.Add(new HelpPage { PageNumber = i, Title = title, Elements = elements });
             }
 
             foreach (var page in pages)
             {
                 bool last = page.PageNumber == pages.Count;
-                page.ActionLeft = HelpButton(last ? HelpButtonStaticAction.DEMO : HelpButtonStaticAction.SKIP);
+                page.ActionLeft = HelpButton(last ? HelpButtonStaticAction.DEMO : page.PageNumber == 1 ? HelpButtonStaticAction.SKIP : HelpButtonStaticAction.BACK);
                 page.ActionRight = HelpButton(last ? HelpButtonStaticAction.FINISH : HelpButtonStaticAction.NEXT);
             }
 

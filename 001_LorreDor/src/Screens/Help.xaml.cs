@@ -55,6 +55,10 @@ namespace LorreDor.Screens
 					else
 						CurrentPage = Children[0];
 				}
+				else if (item == HelpButtonStaticAction.BACK)
+				{
+					CurrentPage = Children[System.Math.Max(Children.IndexOf(CurrentPage) - 1, 0)];
+				}
 				else if (item == HelpButtonStaticAction.SKIP)
 				{
 					// The skip is tracked only once per page instance, however many times SKIP is

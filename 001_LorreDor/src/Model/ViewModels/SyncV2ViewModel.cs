@@ -386,8 +386,8 @@ namespace LorreDor.Model.ViewModels
                 AppResources.lblSyncMethodCloud
             };
             // Assigning through the property runs SyncMethodChanged, so URL and credential
-            // visibility match the default method.
-            SelectedSyncMethod = AppResources.lblSyncMethodCloud;
+            // visibility match the method shown first: Demo in demo mode, else Cloud.
+            SelectedSyncMethod = demoMode ? AppResources.lblSyncMethodDemo : AppResources.lblSyncMethodCloud;
 
             Inventory = inventory;
             IsAutoStart = autoStart;
