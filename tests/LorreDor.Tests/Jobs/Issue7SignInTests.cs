@@ -35,8 +35,8 @@ namespace LorreDor.Tests.Jobs
             Assert.StartsWith("[Login]", phone.Run("tap SKIP"));
         }
 
+        /// <summary>Good credentials end with the licence message: Issue12SyncTests.AnInitialSyncEndsWithTheLicenceMessage.</summary>
         [Theory]
-        [InlineData("admin", "demo", true, nameof(AppResources.msgInvalidLicense))]
         [InlineData("admin", "wrong", true, nameof(AppResources.msgInvalidCredentials))]
         [InlineData("office", "office1", true, nameof(AppResources.msgUserNotFound))]
         [InlineData("admin", "demo", false, nameof(AppResources.msgNoConnection))]
