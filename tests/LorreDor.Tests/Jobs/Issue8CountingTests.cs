@@ -18,7 +18,7 @@ namespace LorreDor.Tests.Jobs
     [Collection("Simulated hardware")]
     public class Issue8CountingTests : IDisposable
     {
-        static readonly Lazy<string> Server = new Lazy<string>(TestPhone.StartServer);
+        static readonly Lazy<string> Server = new Lazy<string>(() => TestPhone.StartServer());
         readonly TestPhone phone = new TestPhone();
 
         public void Dispose() => phone.Dispose();
