@@ -48,17 +48,59 @@ namespace Android.Bluetooth
     public sealed class BluetoothSocket : Java.Lang.Object
     {
         private RfidReader.Connection connection;
+        private bool closed;
 
         /// <summary>Opens the serial link to the reader.</summary>
         public Task ConnectAsync() => Task.Run(() => connection = RfidReader.Instance.Connect());
 
-        public Stream InputStream => connection.Input;
+        public Stream InputStream => new Input(connection.Input, this);
 
         public Stream OutputStream => new Output(connection.Output);
 
-        public void Close() => connection?.Dispose();
+        public void Close()
+        {
+            closed = true;
+            connection?.Dispose();
+        }
 
         protected override void Dispose(bool disposing) => Close();
+
+        /// <summary>A link the reader ended while the socket is open fails the read, as Android's socket stream does.</summary>
+        private sealed class Input : Stream
+        {
+            private readonly Stream link;
+            private readonly BluetoothSocket socket;
+
+            public Input(Stream link, BluetoothSocket socket)
+            {
+                this.link = link;
+                this.socket = socket;
+            }
+
+            public override bool CanRead => true;
+
+            public override bool CanSeek => false;
+
+            public override bool CanWrite => false;
+
+            public override long Length => throw new NotSupportedException();
+
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                int read = link.Read(buffer, offset, count);
+                return read > 0 || count == 0 || socket.closed ? read : throw new IOException("bt socket closed, read return: -1");
+            }
+
+            public override void Flush() { }
+
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+            public override void SetLength(long value) => throw new NotSupportedException();
+
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        }
 
         /// <summary>Writing to the link never waits, so its async forms finish at once instead of queueing on the thread pool.</summary>
         private sealed class Output : Stream

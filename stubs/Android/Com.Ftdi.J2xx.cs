@@ -69,10 +69,15 @@ namespace Com.Ftdi.J2xx
 
         public void ClrRts() { }
 
-        /// <summary>Reads what has arrived, up to length bytes, without waiting.</summary>
+        /// <summary>Reads what has arrived, up to length bytes, without waiting; fails once the reader has ended the link and
+        /// nothing is left, as a device that is gone does.</summary>
         public int Read(byte[] data, int length)
         {
             int count = Math.Min(length, QueueStatus);
+            if (count == 0 && !connection.IsOpen)
+            {
+                throw new System.IO.IOException("the device is gone");
+            }
             return count > 0 ? connection.Input.Read(data, 0, count) : 0;
         }
 

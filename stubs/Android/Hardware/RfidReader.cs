@@ -177,6 +177,11 @@ namespace Simulated
             /// </summary>
             public int Available { get { return fromReader.Available; } }
 
+            /// <summary>
+            /// False once the link is closed, by either end.
+            /// </summary>
+            public bool IsOpen { get { return !fromReader.Closed; } }
+
             internal Pipe ToReader { get; } = new Pipe();
 
             public void Dispose()
@@ -202,6 +207,8 @@ namespace Simulated
             private bool closed;
 
             public int Available { get { lock (bytes) { return bytes.Count; } } }
+
+            public bool Closed { get { lock (bytes) { return closed; } } }
 
             public override bool CanRead { get { return true; } }
 
