@@ -32,6 +32,9 @@ namespace Host
         public Phone(string dataDir)
         {
             DataDir = Path.GetFullPath(dataDir);
+            // The reader transports wait on pool threads (blocking reads, send signals); a pool that starts with one
+            // thread a core would hold their reads back for seconds on a small machine.
+            ThreadPool.SetMinThreads(Math.Max(16, Environment.ProcessorCount), Math.Max(16, Environment.ProcessorCount));
             Directory.CreateDirectory(Path.Combine(DataDir, "Documents"));
             // The user's Documents folder (Environment.SpecialFolder.Personal) is $HOME/Documents.
             Environment.SetEnvironmentVariable("HOME", DataDir);
