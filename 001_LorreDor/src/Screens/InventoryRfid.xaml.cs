@@ -303,6 +303,7 @@ namespace LorreDor.Screens
 
             InventoryAsset asset = App.DataService.GetInventoryAssetForRFID(tag.Id);
             await AuditAsset(asset, AuditType.RFID, false);
+            await SetRemainingAssets();
         }
 
         /// <summary>
@@ -1269,6 +1270,7 @@ namespace LorreDor.Screens
                 IsReaderConnected = true;
             } else
             {
+                IsReaderConnected = false;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await DisplayAlert(AppResources.titleError, AppResources.msgRFIDReaderNotConnected, AppResources.btnOk);
