@@ -70,6 +70,7 @@ namespace Host
         /// <summary>Closes the app's activities (the process ends) and starts it again.</summary>
         public string Restart()
         {
+            CancelDialogs();
             for (var activity = Simulated.Phone.CurrentActivity; activity != null; activity = Simulated.Phone.CurrentActivity)
             {
                 activity.Finish();
@@ -109,6 +110,7 @@ namespace Host
 
         public void Dispose()
         {
+            CancelDialogs();
             Simulated.Phone.Reset();
             looper.Invoke(Detach);
             looper.Crashed -= OnCrash;
@@ -118,6 +120,16 @@ namespace Host
             Simulated.Phone.Log = TextWriter.Null;
             log.Dispose();
             Environment.SetEnvironmentVariable("HOME", home);
+        }
+
+        /// <summary>Before the app is let go, its open dialogs are cancelled, as the back key would, so that no handler is
+        /// left waiting for an answer (the idle wait would count it in every later command of the process).</summary>
+        private void CancelDialogs()
+        {
+            while (looper.Invoke(() => dialogs.Count > 0))
+            {
+                Run("back");
+            }
         }
 
         /// <summary>Waits until the app is quiet (nothing posted or due soon; no async handler still running, unless

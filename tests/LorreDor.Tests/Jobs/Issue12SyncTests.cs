@@ -218,7 +218,7 @@ namespace LorreDor.Tests.Jobs
         private static InventoryAsset Audit(string code, string location)
         {
             var data = App.DataService;
-            var asset = data.GetInventoryAssetForCode(code, "ORG1");
+            var asset = data.GetInventoryAssetForCode(code, null);
             Assert.Equal(AuditStatus.Ok, data.AuditAsset(data.CheckUserSession(), data.GetInventoryLocationForCode(location), null, asset, Model.Enums.AuditType.Manual));
             return data.GetInventoryAsset(asset.Id);
         }

@@ -61,7 +61,7 @@ namespace LorreDor.Tests.Jobs
             }
             phone.Run("check WriteOffValue");
             Assert.Contains("AssetNumber Label \"A0033\"", phone.Run("tap Save"));
-            var asset = Asset(phone, "A0003", "ORG1");
+            var asset = Asset(phone, "A0003", null);
             Assert.Equal(("A0033", "Laptop Pro", "13 inch", "SN-9", "ok", true, (int?)2), (asset.NewCode, asset.NewName, asset.Description, asset.SerialNumber, asset.AuditComment, asset.WriteOff, asset.AssetCount));
         }
 
@@ -73,7 +73,7 @@ namespace LorreDor.Tests.Jobs
             phone.Run("type DescriptionValue 13 inch");
             Assert.Contains("alert \"Notice\": You have unsaved changes. [Discard changes][Cancel]", phone.Run("back"));
             Assert.StartsWith("[Inventory]", phone.Run("answer Discard changes"));
-            Assert.Null(Asset(phone, "A0003", "ORG1").Description);
+            Assert.Null(Asset(phone, "A0003", null).Description);
         }
 
         [Fact]
@@ -104,9 +104,9 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("*Images(2)", screen);
             Assert.Contains("[0] (StreamImageSource) | \"Info\" | \"", screen);
             Assert.Contains("[1] (StreamImageSource) | \"Write-off\" | \"Scratch on lid\"", screen);
-            var image = Images(phone, "A0003", "ORG1").Single();
+            var image = Images(phone, "A0003", null).Single();
             Assert.Equal(("1600x1200", "128x96"), (Size(image.Image), Size(image.Thumbnail)));
-            Assert.True(Asset(phone, "A0003", "ORG1").HasChanged);
+            Assert.True(Asset(phone, "A0003", null).HasChanged);
         }
 
         [Fact]
@@ -130,19 +130,19 @@ namespace LorreDor.Tests.Jobs
             phone.Run("type CommentValue Lid closed");
             phone.Run("pick ImageTypePicker Other");
             Assert.Contains("[0] (StreamImageSource) | \"Other\" | \"Lid closed\"", phone.Run("tap checkIcon"));
-            Assert.Equal(("Lid closed", ImageType.Other), Images(phone, "A0003", "ORG1").Select(x => (x.Description, x.Type)).Single());
+            Assert.Equal(("Lid closed", ImageType.Other), Images(phone, "A0003", null).Select(x => (x.Description, x.Type)).Single());
             phone.Run("select ImagesListView 0");
             phone.Run("tap deleteIcon");
             Assert.Contains("The image was deleted.", phone.Run("answer Yes"));
             Assert.Contains("ImagesListView ListView 1 rows", phone.Run("answer OK"));
-            Assert.Empty(Images(phone, "A0003", "ORG1"));
+            Assert.Empty(Images(phone, "A0003", null));
         }
 
         [Fact]
         public void ANewAssetsCodeMustBeUniqueInItsOrganization()
         {
             using var phone = Counting("L001");
-            phone.Run("scan A0001");
+            phone.Run("scan A0005");
             phone.Run("type NewNameValue Second desk");
             phone.Run("type NewOrganizationValue ORG1");
             Assert.Contains("alert \"Notice\": The new asset code is already in use.", phone.Run("tap Save"));
@@ -153,7 +153,7 @@ namespace LorreDor.Tests.Jobs
         {
             using var phone = Counting("L001");
             // As the RFID page adds an unknown tag: the asset comes without a code, which the user types.
-            var asset = new InventoryAsset { IsNew = true, HasChanged = true, Inventory = Asset(phone, "A0001", "ORG1").Inventory };
+            var asset = new InventoryAsset { IsNew = true, HasChanged = true, Inventory = Asset(phone, "A0001", null).Inventory };
             phone.OnUiThread(async () =>
             {
                 await phone.Phone.Page.Navigation.PushAsync(new AssetDetailsTabbed(asset, null, AssetDetailsMode.New, AuditMode.FixedLength));
@@ -189,7 +189,7 @@ namespace LorreDor.Tests.Jobs
             phone.Run("camera " + file);
             phone.Run("tap TakePhotoButton");
             Assert.Contains("*Images(1)", phone.Run("tap TakePhotoButton"));
-            Assert.Empty(Images(phone, "A0003", "ORG1"));
+            Assert.Empty(Images(phone, "A0003", null));
             Assert.Contains("An error occurred while trying to capture photo.", File.ReadAllText(Path.Combine(phone.Phone.DataDir, "logcat.txt")));
         }
 
@@ -220,11 +220,11 @@ namespace LorreDor.Tests.Jobs
         /// <summary>Stores photos of A0003 as a capture would.</summary>
         private static void Store(TestPhone phone, int count)
         {
-            var asset = Asset(phone, "A0003", "ORG1");
+            var asset = Asset(phone, "A0003", null);
             var jpeg = Convert.ToBase64String(File.ReadAllBytes(Picture(phone, 16, 12)));
             for (int i = 0; i < count; i++)
             {
-                Assert.True(phone.OnUiThread(() => Task.FromResult(App.DataService.SaveNewAssetImage(new InventoryAssetImage { AssetCode = "A0003", OrganizationCode = "ORG1",
+                Assert.True(phone.OnUiThread(() => Task.FromResult(App.DataService.SaveNewAssetImage(new InventoryAssetImage { AssetCode = "A0003",
                     Image = jpeg, Thumbnail = jpeg, CapturedDate = DateTime.UtcNow, InventoryId = asset.Inventory, InventoryAssetId = asset.Id.Value }))));
             }
         }
