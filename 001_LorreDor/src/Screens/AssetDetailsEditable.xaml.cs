@@ -210,6 +210,11 @@ namespace LorreDor.Screens
         /// </summary>
         public bool HasUnsavedChanges()
         {
+            // A tab never shown was never filled from the asset, so nothing in it was changed
+            if (FirstStart)
+            {
+                return false;
+            }
             // Compare each field against previous data to decide if they have unsaved changes
             if (!DoStringsMatch(NewCodeValue.Text, CurrentAsset.NewCode))
             {
