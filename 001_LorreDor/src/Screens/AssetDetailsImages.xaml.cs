@@ -223,7 +223,7 @@ namespace LorreDor.Screens
             Images.Clear();
 
             // Get time shift from UTC for display
-            var ts = DateTime.Now - DateTime.UtcNow;
+            var ts = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 
             // Online images are awaited before local ones. Both are merged into the same sorted
             // collection.

@@ -128,7 +128,7 @@ namespace LorreDor.Screens
                     // display time and added as whole hours, so AuditTime is assumed to be stored
                     // in UTC. For example, on a device at UTC+2, an audit stored at 08:00 shows as
                     // 10:00.
-                    var timediff = DateTime.Now - DateTime.UtcNow;
+                    var timediff = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
                     var temptime = currentAsset.AuditTime.Value.AddHours(timediff.TotalHours);
                     AuditTimeValue.Text = temptime.ToString();
                 }

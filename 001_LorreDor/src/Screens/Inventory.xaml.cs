@@ -533,7 +533,7 @@ namespace LorreDor.Screens
         {
             // The UTC sync time is converted to local time using the device's current offset, so
             // the message shows a time the user recognises.
-            var offset = DateTime.Now - DateTime.UtcNow;
+            var offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
             var currentDate = ((DateTime)LastSync.CreatedDate).AddHours(offset.TotalHours);
 
             await DisplayAlert(AppResources.titleError, string.Format(AppResources.msgCurrentDateInvalid, currentDate.ToString()), AppResources.btnOk);

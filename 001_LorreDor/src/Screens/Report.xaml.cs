@@ -108,7 +108,7 @@ namespace LorreDor.Screens
                     try
                     {
                         // Convert nullable DateTime to DateTime with local timezone
-                        var localOffset = (DateTime.Now - DateTime.UtcNow);
+                        var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 
                         // A null ChangedDate throws here, and the item is replaced by a
                         // placeholder row instead of ending the whole load.

@@ -256,9 +256,8 @@ namespace LorreDor.Model.Rules
                         // message shows an empty name.
                         InventoryLocation invLoc = DataService.GetInventoryLocationForCode(p.CurrentAsset.ActualLocation);
                         // Local offset from UTC, e.g. 2.0 hours at UTC+2 or 5.5 at UTC+5:30;
-                        // AuditTime 08:00 is then shown as 10:00 at UTC+2. The two clock reads are
-                        // separate, so the offset can be off by a few ticks.
-                        var diffDates = DateTime.Now - DateTime.UtcNow;
+                        // AuditTime 08:00 is then shown as 10:00 at UTC+2.
+                        var diffDates = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
                         var audit_dates = p.CurrentAsset.AuditTime.Value.AddHours(diffDates.TotalHours);
                         bool answer = await ctx.UI.DisplayAlert(AppResources.titleReaudit,
                                                          String.Format(AppResources.msgReaudit,
