@@ -77,6 +77,14 @@ namespace LorreDor.Tests.Jobs
         }
 
         [Fact]
+        public void DetailsLeftWithoutChangesAskNothing()
+        {
+            using var phone = Counting("L002");
+            Details(phone, "Asset details");
+            Assert.StartsWith("[Inventory]", phone.Run("up"));
+        }
+
+        [Fact]
         public void OwnerAndOrganizationArePickedFromFilteredLists()
         {
             using var phone = Counting("L002");
@@ -117,7 +125,7 @@ namespace LorreDor.Tests.Jobs
             var screen = phone.Run("answer Image history");
             Assert.Contains("tabs: *Images(2)", screen);
             Assert.Contains("[0] (StreamImageSource) | \"Other\" | \"Label\"", screen);
-            Assert.Contains("[1] (StreamImageSource) | \"Info\" | \"Front view\"", screen);
+            Assert.Contains("[1] (StreamImageSource) | \"Info\" | \"Front view\" | \"" + new DateTime(2025, 3, 1, 9, 0, 0, DateTimeKind.Utc).ToLocalTime() + "\"", screen);
         }
 
         [Fact]
