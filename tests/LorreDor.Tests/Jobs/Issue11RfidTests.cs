@@ -37,11 +37,6 @@ namespace LorreDor.Tests.Jobs
 
         public void Dispose()
         {
-            // A dialog left open would keep its page's work pending, and the host waiting on it, after the app is gone.
-            while (phone.Phone.Dialogs.Count > 0)
-            {
-                phone.Run("back");
-            }
             phone.Dispose();
             // The reader ends the app's link, as it would with the app's process.
             RfidReader.Instance.Connect().Dispose();
@@ -80,7 +75,7 @@ namespace LorreDor.Tests.Jobs
 
         string Select(string codeOrTag) => Run("select RfidListView " + Rows().FindIndex(r => r.AssetCode == codeOrTag || r.RfidTag == codeOrTag));
 
-        InventoryAsset Asset(string code, string organization = "ORG1") => Ui(() => App.DataService.GetInventoryAssetForCode(code, organization));
+        InventoryAsset Asset(string code) => Ui(() => App.DataService.GetInventoryAssetForCode(code, null));
 
         [Theory]
         [InlineData(Usb, "USB Serial Port")]
@@ -241,7 +236,7 @@ namespace LorreDor.Tests.Jobs
             screen = Run("answer Yes");
 
             Assert.Contains("AssetNumber Label \"A0009\"", screen);
-            var whiteboard = Asset("A0009", null);
+            var whiteboard = Asset("A0009");
             Assert.Equal((Stray, "L002"), (whiteboard.NewRfidTag, whiteboard.ActualLocation));
             Assert.Equal(new[] { "A0003: Missing", "A0004: Missing" }, Statuses());
         }
@@ -315,7 +310,7 @@ namespace LorreDor.Tests.Jobs
             Select(Stray);
             Assert.StartsWith("[AssetDetailsTabbed > AssetDetailsEditable]", Run("answer Add new asset"));
             Run("type CodeValue A0100", "type NewNameValue Lamp", "tap Save");
-            var lamp = Asset("A0100", null);
+            var lamp = Asset("A0100");
             Assert.Equal(("Lamp", Stray, "L002"), (lamp.Name, lamp.RfidTag, lamp.ActualLocation));
         }
 
