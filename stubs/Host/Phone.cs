@@ -1,19 +1,20 @@
 // Stands in for the phone's screen and its user: launches the app as Android does, plays the part of the Forms
-// renderers (pages appear and disappear, alerts, action sheets and prompts show), takes the user's commands and
-// shows the screen as text once the app has gone quiet.
+// renderers and platform (pages appear and disappear as pushes, pops and modal pages take their time, alerts, action
+// sheets and prompts show), takes the user's commands and shows the screen as text once the app has gone quiet.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
 namespace Host
 {
-    public sealed class Phone : IDisposable
+    public sealed class Phone : IDisposable, INavigation
     {
         /// <summary>DataWedge's extras in the intent it broadcasts for a scan.</summary>
         private const string DataWedge = "com.motorolasolutions.emdk.datawedge.";
@@ -21,12 +22,18 @@ namespace Host
         private readonly List<Dialog> dialogs = new List<Dialog>();
         private readonly List<Exception> crashes = new List<Exception>();
         private readonly HashSet<Page> watched = new HashSet<Page>();
+        /// <summary>The page each NavigationPage's renderer shows; null while its fragment transaction is pending.</summary>
+        private readonly Dictionary<NavigationPage, Page> fronts = new Dictionary<NavigationPage, Page>();
+        /// <summary>The modal pages the platform holds for the app (Forms' Android platform is the app's NavigationProxy.Inner).</summary>
+        private readonly List<Page> modals = new List<Page>();
         private readonly StreamWriter log;
         private readonly string home = Environment.GetEnvironmentVariable("HOME");
         private List<Page> shown = new List<Page>();
         private List<Page> enabled = new List<Page>();
         private Application app;
         private bool syncing, again;
+        /// <summary>Modal pages sliding in or out: nothing is in front until they stop.</summary>
+        private int moving;
 
         /// <summary>A phone whose app keeps its data (files, preferences, Documents) in the folder.</summary>
         public Phone(string dataDir)
@@ -170,8 +177,7 @@ namespace Host
             if (changed && app != null)
             {
                 app.PropertyChanged += OnChanged;
-                app.ModalPushed += OnModal;
-                app.ModalPopped += OnModal;
+                app.NavigationProxy.Inner = this;
             }
             return Sync() | changed;
         }
@@ -183,13 +189,20 @@ namespace Host
                 return;
             }
             app.PropertyChanged -= OnChanged;
-            app.ModalPushed -= OnModal;
-            app.ModalPopped -= OnModal;
             foreach (var page in watched)
             {
                 page.PropertyChanged -= OnChanged;
             }
+            foreach (var nav in fronts.Keys)
+            {
+                nav.PushRequested -= OnPushed;
+                nav.PopToRootRequested -= OnPushed;
+                nav.PopRequested -= OnPopped;
+            }
             watched.Clear();
+            fronts.Clear();
+            modals.Clear();
+            moving = 0;
             for (int i = shown.Count - 1; i >= 0; i--)
             {
                 shown[i].SendDisappearing();
@@ -201,15 +214,94 @@ namespace Host
             app = null;
         }
 
+        /// <summary>A new main page drops the modal pages (the platform starts a new navigation model); a NavigationPage's
+        /// renderer follows its navigation requests, not its CurrentPage.</summary>
         private void OnChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Application.MainPage) || e.PropertyName == nameof(NavigationPage.CurrentPage))
+            if (e.PropertyName == nameof(Application.MainPage))
+            {
+                modals.Clear();
+            }
+            if (e.PropertyName == nameof(Application.MainPage) || e.PropertyName == nameof(NavigationPage.CurrentPage) && !(sender is NavigationPage))
             {
                 Sync();
             }
         }
 
-        private void OnModal(object sender, EventArgs e) => Sync();
+        private void OnPushed(object sender, NavigationRequestedEventArgs e) => Navigate((NavigationPage)sender, e.Page, e);
+
+        private void OnPopped(object sender, NavigationRequestedEventArgs e) => Navigate((NavigationPage)sender, ((NavigationPage)sender).Peek(1), e);
+
+        /// <summary>As Forms' Android NavigationPageRenderer: the page leaving the front disappears at once, the page coming
+        /// appears when the fragment transaction runs (a later turn of the looper), and the push's or pop's task ends when
+        /// the transition's timer fires after that (a pop takes the page off the stack only then).</summary>
+        private void Navigate(NavigationPage nav, Page coming, NavigationRequestedEventArgs e)
+        {
+            var done = new TaskCompletionSource<bool>();
+            e.Task = done.Task;
+            fronts[nav] = null;
+            Sync();
+            looper.Post(_ => { fronts[nav] = coming; Sync(); }, null);
+            looper.PostDelayed(TimeSpan.FromMilliseconds(e.Animated ? 220 : 1), () => done.SetResult(true));
+        }
+
+        /// <summary>As Forms' Android platform: the page in front disappears at once; the modal appears when it has slid in,
+        /// before the push's task ends.</summary>
+        Task INavigation.PushModalAsync(Page modal, bool animated)
+        {
+            var done = new TaskCompletionSource<bool>();
+            modals.Add(modal);
+            moving++;
+            Sync();
+            looper.PostDelayed(TimeSpan.FromMilliseconds(animated ? 300 : 0), () =>
+            {
+                moving--;
+                Sync();
+                done.SetResult(true);
+            });
+            return done.Task;
+        }
+
+        /// <summary>The modal disappears at once; the pop's task ends when it has slid out (at once, unanimated), and the
+        /// page it uncovers appears after that (after what awaits the pop, when animated).</summary>
+        Task<Page> INavigation.PopModalAsync(bool animated)
+        {
+            var done = new TaskCompletionSource<Page>();
+            var modal = modals[modals.Count - 1];
+            modals.Remove(modal);
+            moving++;
+            Sync();
+            Action end = () =>
+            {
+                done.SetResult(modal);
+                moving--;
+                Sync();
+            };
+            if (animated)
+            {
+                looper.PostDelayed(TimeSpan.FromMilliseconds(300), end);
+            }
+            else
+            {
+                end();
+            }
+            return done.Task;
+        }
+
+        IReadOnlyList<Page> INavigation.ModalStack => modals;
+        IReadOnlyList<Page> INavigation.NavigationStack => new List<Page>();
+        Task INavigation.PushModalAsync(Page modal) => ((INavigation)this).PushModalAsync(modal, true);
+        Task<Page> INavigation.PopModalAsync() => ((INavigation)this).PopModalAsync(true);
+        Task INavigation.PushAsync(Page page) => throw Global();
+        Task INavigation.PushAsync(Page page, bool animated) => throw Global();
+        Task<Page> INavigation.PopAsync() => throw Global();
+        Task<Page> INavigation.PopAsync(bool animated) => throw Global();
+        Task INavigation.PopToRootAsync() => throw Global();
+        Task INavigation.PopToRootAsync(bool animated) => throw Global();
+        void INavigation.InsertPageBefore(Page page, Page before) => throw Global();
+        void INavigation.RemovePage(Page page) => throw Global();
+
+        private static Exception Global() => new InvalidOperationException("Not supported globally on Android, please use a NavigationPage.");
 
         /// <summary>As a renderer: pages that left the front disappear, pages that came appear; every page of the app
         /// is platform-enabled. Returns whether anything changed.</summary>
@@ -246,6 +338,13 @@ namespace Host
                     foreach (var page in chain.Where(p => p is IPageContainer<Page> && watched.Add(p)))
                     {
                         page.PropertyChanged += OnChanged;
+                        if (page is NavigationPage nav)
+                        {
+                            nav.PushRequested += OnPushed;
+                            nav.PopToRootRequested += OnPushed;
+                            nav.PopRequested += OnPopped;
+                            fronts[nav] = nav.CurrentPage;
+                        }
                     }
                     gone.ForEach(p => p.SendDisappearing());
                     chain.ForEach(p => p.SendAppearing());
@@ -262,12 +361,12 @@ namespace Host
         private List<Page> Chain()
         {
             var chain = new List<Page>();
-            if (app?.MainPage == null)
+            if (app?.MainPage == null || moving > 0)
             {
                 return chain;
             }
-            var modals = app.NavigationProxy.ModalStack;
-            for (var page = modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage; page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
+            for (var page = modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage; page != null;
+                page = page is NavigationPage nav && fronts.TryGetValue(nav, out var front) ? front : (page as IPageContainer<Page>)?.CurrentPage)
             {
                 chain.Add(page);
             }

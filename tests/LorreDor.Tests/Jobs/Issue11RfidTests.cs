@@ -299,7 +299,9 @@ namespace LorreDor.Tests.Jobs
         [Fact]
         public void J37_AnUnknownTagIsRemovedOrAddedAsANewAsset()
         {
-            Connect(Usb);
+            // Back from the editor, the page subscribes again once its reader is set up: at once over Bluetooth, over USB
+            // (whose transport polls) often only after the saved asset's message has gone out.
+            Connect(Bluetooth);
             CountAt("L002");
             Run("tags " + Stray + " " + Stray2, "trigger");
 
@@ -311,7 +313,7 @@ namespace LorreDor.Tests.Jobs
             Assert.StartsWith("[AssetDetailsTabbed > AssetDetailsEditable]", Run("answer Add new asset"));
             Run("type CodeValue A0100", "type NewNameValue Lamp", "tap Save");
             var lamp = Asset("A0100");
-            Assert.Equal(("Lamp", Stray, "L002"), (lamp.Name, lamp.RfidTag, lamp.ActualLocation));
+            Assert.Equal(("Lamp", Stray, "L002", true), (lamp.Name, lamp.RfidTag, lamp.ActualLocation, lamp.AuditTime.HasValue));
         }
 
         [Fact]
