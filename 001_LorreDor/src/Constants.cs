@@ -4,8 +4,8 @@ using LorreDor.Data.Enums;
 namespace LorreDor
 {
     /// <summary>
-    /// App-wide values. The Demo and Cloud server addresses default to the local stand-in server
-    /// and may be set before the active service is built.
+    /// App-wide values. The Demo and Cloud server addresses default to this machine's server on
+    /// 127.0.0.1:5000 and may be set before the active service is built.
     /// </summary>
     public static class Constants
     {

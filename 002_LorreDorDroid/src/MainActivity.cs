@@ -11,7 +11,6 @@ using LorreDor.Data;
 using LorreDor.Helpers;
 using LorreDor.Lang;
 using LorreDor.Model.Enums;
-using LorreDor.RFID;
 using ObleMex.Rfid.AsciiProtocol.Extensions;
 using Xamarin.Forms;
 
@@ -55,7 +54,6 @@ namespace LorreDor.Droid {
             DependencyService.Register<IImageResizer, ImageResizer>();
             DependencyService.Register<ILocalize, Localize>();
             DependencyService.Register<IAzureStorage, AzureStorage>();
-            DependencyService.Register<IRFID, Simulated.ZebraRfid>();
 
             emdkWrapper = new EMDKWrapper(this);
             scanReceiver.scanDataReceived += (sender, scan) => MessagingCenter.Send(App.Instance, TopicEnum.BARCODE.ToString(), scan);

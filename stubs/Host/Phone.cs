@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
@@ -47,6 +48,7 @@ namespace Host
             Environment.SetEnvironmentVariable("HOME", DataDir);
             Simulated.Phone.DataRoot = DataDir;
             Simulated.Phone.MainThread = looper;
+            LoadLibraries();
             log = new StreamWriter(Path.Combine(DataDir, "logcat.txt"), true) { AutoFlush = true };
             Simulated.Phone.Log = log;
             looper.Crashed += OnCrash;
@@ -60,6 +62,13 @@ namespace Host
         }
 
         public string DataDir { get; }
+
+        /// <summary>Loads the platform libraries the phone holds beside the app (the Zebra reader's SDK), so that Forms'
+        /// DependencyService, which looks once, when first asked, finds the implementations they declare.</summary>
+        public static void LoadLibraries()
+        {
+            Assembly.Load("Zebra.Stubs");
+        }
 
         /// <summary>The pages in front, the outermost first (the top modal page, else the main page, and their current pages).</summary>
         public IReadOnlyList<Page> Pages => looper.Invoke(Chain);

@@ -1,5 +1,6 @@
 // Stands in for a Zebra RFID reader and the native IRFID over its SDK that ZebraReader gets from DependencyService:
-// one reader, which on each trigger pull (Simulated.RfidReader.Triggered) reads the tags in the simulated field.
+// one reader, which on each trigger pull (Simulated.RfidReader.Triggered) reads the tags in the simulated field. It joins
+// as the SDK's platform library would: Forms' DependencyService finds it by its Dependency attribute once it is loaded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,6 +11,8 @@ using LorreDor.Model.Enums;
 using LorreDor.Model.RFID;
 using LorreDor.RFID;
 using Xamarin.Forms;
+
+[assembly: Dependency(typeof(Simulated.ZebraRfid))]
 
 namespace Simulated
 {

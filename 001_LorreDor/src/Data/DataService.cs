@@ -37,7 +37,6 @@ namespace LorreDor.Data
 
         private readonly FinrendaLinDatabase DB;
         private readonly IComService Com;
-        private bool testRfidEnabled;
 
         public DataService(FinrendaLinDatabase database, IComService comService)
         {
@@ -513,20 +512,21 @@ namespace LorreDor.Data
         }
 
         /// <summary>
-        /// RFID needs the FIND_RFID module in an active account licence, unless a test has enabled
-        /// it for this service.
+        /// RFID needs the FIND_RFID module in an active account licence.
         /// </summary>
         public bool IsRFIDEnabled()
         {
             var account = DB.GetCurrentAccount();
-            return testRfidEnabled || (account != null && account.LicenseStatus == AccountLicenseStatus.Active
-                && (account.LicenseModules ?? "").Split(',').Any(x => x.Trim() == LicenseModules.FIND_RFID.ToString()));
+            return account != null && account.LicenseStatus == AccountLicenseStatus.Active
+                && (account.LicenseModules ?? "").Split(',').Any(x => x.Trim() == LicenseModules.FIND_RFID.ToString());
         }
 
+        /// <summary>
+        /// RFID follows the account's licence alone: a test enables nothing.
+        /// </summary>
         public bool EnableTestRFID()
         {
-            testRfidEnabled = true;
-            return true;
+            return false;
         }
 
         public bool UpdateSettingForTest(string key, Permission value)

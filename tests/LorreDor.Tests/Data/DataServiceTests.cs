@@ -137,6 +137,8 @@ namespace LorreDor.Tests.Data
             var result = data.CheckLoggedinAccount(username);
 
             Assert.Equal((expected, expected == LoginStatus.Successfull), (result.LoginStatus, result.Status));
+            // RFID follows the licence alone: the test switch enables nothing.
+            Assert.False(data.EnableTestRFID());
             Assert.Equal(licence == AccountLicenseStatus.Active, data.IsRFIDEnabled());
         }
 

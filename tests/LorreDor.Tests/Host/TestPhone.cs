@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
@@ -30,6 +31,10 @@ namespace LorreDor.Tests.Host
         }
 
         public global::Host.Phone Phone { get; }
+
+        /// <summary>The test process is the phone: the platform libraries are loaded before any test asks DependencyService.</summary>
+        [ModuleInitializer]
+        internal static void LoadLibraries() => global::Host.Phone.LoadLibraries();
 
         /// <summary>The screen after the last command.</summary>
         public string Screen { get; private set; }

@@ -320,7 +320,9 @@ namespace LorreDor.Tests.Jobs
             Run("answer OK", "select SearchListView 14", "answer Select", "tap searchIcon.png", "type Barcode C03", "select SearchListView 0", "answer Select");
             Assert.Contains("CostCenterName Label \"Logistics\"", phone.Screen);
 
-            var screen = Run("tap searchIcon.png", "type Barcode A0007", "select SearchListView 0", "answer Select");
+            // The row shows the asset's organization, which tells apart one code in two organizations.
+            Assert.Contains("[0] iconAssetB | \"A0007\" | \"ORG2\" | \"Forklift\"", Run("tap searchIcon.png", "type Barcode A0007"));
+            var screen = Run("select SearchListView 0", "answer Select");
             Assert.StartsWith("[Inventory]", screen);
             Assert.Contains("AssetName Label \"Forklift\"", screen);
             Assert.Equal("L004", Asset("A0007", "ORG2").ActualLocation);
