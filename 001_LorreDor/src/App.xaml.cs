@@ -116,7 +116,10 @@ namespace LorreDor
             }
         }
 
-        private static string DeviceValue(SettingKeys key) => Database.IsDatabaseActive() ? Database.GetDeviceSetting(key.Key)?.SettingValue : null;
+        private static string DeviceValue(SettingKeys key)
+        {
+            return Database.IsDatabaseActive() ? Database.GetDeviceSetting(key.Key)?.SettingValue : null;
+        }
 
         public void NavigateToLogin()
         {

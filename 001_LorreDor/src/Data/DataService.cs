@@ -45,7 +45,10 @@ namespace LorreDor.Data
         }
 
         #region Look-ups
-        public Inventory GetCurrentInventory() => DB.GetInventories().FirstOrDefault();
+        public Inventory GetCurrentInventory()
+        {
+            return DB.GetInventories().FirstOrDefault();
+        }
 
         /// <summary>
         /// A renamed location is found by its new code too, as AddLocation sends the new code back.
@@ -66,14 +69,20 @@ namespace LorreDor.Data
             return DB.GetInventoryCostCenterForCode(code) ?? DB.GetInventoryCostCenterForNewCode(code);
         }
 
-        public InventoryAsset GetInventoryAsset(Guid? id) => id == null ? null : DB.GetInventoryAsset(id);
+        public InventoryAsset GetInventoryAsset(Guid? id)
+        {
+            return id == null ? null : DB.GetInventoryAsset(id);
+        }
 
         public InventoryAsset GetInventoryAssetForCode(string code, string organizationCode)
         {
             return DB.GetInventoryAssetForCode(code, organizationCode) ?? DB.GetInventoryAssetForNewCode(code, organizationCode);
         }
 
-        public Task<IEnumerable<InventoryAsset>> GetInventoryAssetsForCode(string code) => Task.Run(() => DB.GetInventoryAssetsForCode(code));
+        public Task<IEnumerable<InventoryAsset>> GetInventoryAssetsForCode(string code)
+        {
+            return Task.Run(() => DB.GetInventoryAssetsForCode(code));
+        }
 
         /// <summary>
         /// A paired tag is only stored as NewRfidTag until the next sync, so it is looked up too.
@@ -104,11 +113,20 @@ namespace LorreDor.Data
             return Task.Run(() => DB.GetAuditedAssets().Where(x => x.IsNew == true));
         }
 
-        public AccountUser GetAccountUserById(Guid userId) => DB.GetAccountUser(userId);
+        public AccountUser GetAccountUserById(Guid userId)
+        {
+            return DB.GetAccountUser(userId);
+        }
 
-        public string GetInventoryName(Guid id) => DB.GetInventory(id)?.Description;
+        public string GetInventoryName(Guid id)
+        {
+            return DB.GetInventory(id)?.Description;
+        }
 
-        public string GetAccountUserName(Guid id) => DB.GetAccountUser(id)?.Username;
+        public string GetAccountUserName(Guid id)
+        {
+            return DB.GetAccountUser(id)?.Username;
+        }
 
         /// <summary>
         /// Empty when the asset has no owner; null only when its owner code is unknown.
@@ -124,13 +142,25 @@ namespace LorreDor.Data
             return string.IsNullOrEmpty(asset.NewAssetOwner) ? asset.AssetOwner : asset.NewAssetOwner;
         }
 
-        public string GetAssetOwnerCodeForAsset(InventoryAsset asset) => GetCurrentAssetOwnerCode(asset);
+        public string GetAssetOwnerCodeForAsset(InventoryAsset asset)
+        {
+            return GetCurrentAssetOwnerCode(asset);
+        }
 
-        public AssetOwner GetAssetOwner(string code) => string.IsNullOrEmpty(code) ? null : DB.GetAssetOwnerForCode(code);
+        public AssetOwner GetAssetOwner(string code)
+        {
+            return string.IsNullOrEmpty(code) ? null : DB.GetAssetOwnerForCode(code);
+        }
 
-        public string GetCodeValueForEntity(InventoryEntity entity) => string.IsNullOrEmpty(entity.NewCode) ? entity.Code : entity.NewCode;
+        public string GetCodeValueForEntity(InventoryEntity entity)
+        {
+            return string.IsNullOrEmpty(entity.NewCode) ? entity.Code : entity.NewCode;
+        }
 
-        public string GetNameValueForEntity(InventoryEntity entity) => string.IsNullOrEmpty(entity.NewName) ? entity.Name : entity.NewName;
+        public string GetNameValueForEntity(InventoryEntity entity)
+        {
+            return string.IsNullOrEmpty(entity.NewName) ? entity.Name : entity.NewName;
+        }
 
         public string GetRfidValueForEntity(InventoryEntity entity)
         {
@@ -148,28 +178,90 @@ namespace LorreDor.Data
             return Task.Run(() => DB.GetCostCenters().Where(x => x.HasChanged || x.IsNew == true));
         }
 
-        public Task<IEnumerable<InventoryLocation>> GetAllLocations() => Task.Run(() => DB.GetLocations());
-        public Task<IEnumerable<InventoryCostCenter>> GetAllCostCenters() => Task.Run(() => DB.GetCostCenters());
-        public Task<IEnumerable<InventoryAsset>> GetAllAssets() => Task.Run(() => DB.GetAssets());
-        public Task<IEnumerable<AssetOwner>> GetAllAssetOwners() => Task.Run(() => DB.GetAssetOwners());
-        public Task<IEnumerable<InventoryLocation>> GetLocationsForFilter(string filter) => Task.Run(() => DB.GetLocationsForCodeFilter(filter));
-        public Task<IEnumerable<InventoryCostCenter>> GetCostCentersForFilter(string filter) => Task.Run(() => DB.GetCostCentersForCodeFilter(filter));
-        public Task<IEnumerable<InventoryAsset>> GetAssetsForFilter(string filter) => Task.Run(() => DB.GetAssetsForCodeFilter(filter));
-        public Task<IEnumerable<AssetOwner>> GetAssetOwnersForFilter(string filter) => Task.Run(() => DB.GetAssetOwnersForCodeFilter(filter));
-        public Task<IEnumerable<InventoryAsset>> GetChangedAssets(DateTime? changedFrom) => Task.Run(() => DB.GetChangedInventoryAssets(changedFrom));
-        public Task<IEnumerable<InventoryCostCenter>> GetChangedCostCenters(DateTime? changedFrom) => Task.Run(() => DB.GetChangedInventoryCostCenters(changedFrom));
-        public Task<IEnumerable<InventoryLocation>> GetChangedInventoryLocations(DateTime? changedFrom) => Task.Run(() => DB.GetChangedInventoryLocation(changedFrom));
+        public Task<IEnumerable<InventoryLocation>> GetAllLocations()
+        {
+            return Task.Run(() => DB.GetLocations());
+        }
+
+        public Task<IEnumerable<InventoryCostCenter>> GetAllCostCenters()
+        {
+            return Task.Run(() => DB.GetCostCenters());
+        }
+
+        public Task<IEnumerable<InventoryAsset>> GetAllAssets()
+        {
+            return Task.Run(() => DB.GetAssets());
+        }
+
+        public Task<IEnumerable<AssetOwner>> GetAllAssetOwners()
+        {
+            return Task.Run(() => DB.GetAssetOwners());
+        }
+
+        public Task<IEnumerable<InventoryLocation>> GetLocationsForFilter(string filter)
+        {
+            return Task.Run(() => DB.GetLocationsForCodeFilter(filter));
+        }
+
+        public Task<IEnumerable<InventoryCostCenter>> GetCostCentersForFilter(string filter)
+        {
+            return Task.Run(() => DB.GetCostCentersForCodeFilter(filter));
+        }
+
+        public Task<IEnumerable<InventoryAsset>> GetAssetsForFilter(string filter)
+        {
+            return Task.Run(() => DB.GetAssetsForCodeFilter(filter));
+        }
+
+        public Task<IEnumerable<AssetOwner>> GetAssetOwnersForFilter(string filter)
+        {
+            return Task.Run(() => DB.GetAssetOwnersForCodeFilter(filter));
+        }
+
+        public Task<IEnumerable<InventoryAsset>> GetChangedAssets(DateTime? changedFrom)
+        {
+            return Task.Run(() => DB.GetChangedInventoryAssets(changedFrom));
+        }
+
+        public Task<IEnumerable<InventoryCostCenter>> GetChangedCostCenters(DateTime? changedFrom)
+        {
+            return Task.Run(() => DB.GetChangedInventoryCostCenters(changedFrom));
+        }
+
+        public Task<IEnumerable<InventoryLocation>> GetChangedInventoryLocations(DateTime? changedFrom)
+        {
+            return Task.Run(() => DB.GetChangedInventoryLocation(changedFrom));
+        }
 
         public Task<Organization> GetOrganization(Guid? organizationId)
         {
             return Task.FromResult(organizationId == null ? null : DB.GetOrganization(organizationId.Value));
         }
 
-        public Task<Organization> GetOrganizationForCode(string code) => Task.FromResult(DB.GetOrganizationForCode(code));
-        public Task<Organization> GetDefaultDeviceOrganization() => Task.FromResult(DefaultDeviceOrganization());
-        public Task<IEnumerable<Organization>> GetAllOrganizations() => Task.Run(() => DB.GetOrganizations());
-        public Task<IEnumerable<Organization>> GetOrganizationsForFilter(string filter) => Task.Run(() => DB.GetOrganizationsForCodeFilter(filter));
-        public IEnumerable<AccountProfile> GetAccountProfiles() => DB.GetAccountProfiles();
+        public Task<Organization> GetOrganizationForCode(string code)
+        {
+            return Task.FromResult(DB.GetOrganizationForCode(code));
+        }
+
+        public Task<Organization> GetDefaultDeviceOrganization()
+        {
+            return Task.FromResult(DefaultDeviceOrganization());
+        }
+
+        public Task<IEnumerable<Organization>> GetAllOrganizations()
+        {
+            return Task.Run(() => DB.GetOrganizations());
+        }
+
+        public Task<IEnumerable<Organization>> GetOrganizationsForFilter(string filter)
+        {
+            return Task.Run(() => DB.GetOrganizationsForCodeFilter(filter));
+        }
+
+        public IEnumerable<AccountProfile> GetAccountProfiles()
+        {
+            return DB.GetAccountProfiles();
+        }
 
         private Organization DefaultDeviceOrganization()
         {
@@ -178,20 +270,75 @@ namespace LorreDor.Data
         #endregion
 
         #region Counts and reports
-        public int GetNumberOfTotalAssets() => DB.GetNumberOfAssets();
-        public int GetNumberOfAuditedAssets() => DB.GetNumberOfAuditedAssets();
-        public int GetNumberOfRemainingAssetsForLocationAndCC(InventoryLocation location, InventoryCostCenter costCenter) => DB.GetNumberOfAssets(location, costCenter, false);
-        public int GetNumberOfAuditedAssetsForLocationAndCC(InventoryLocation location, InventoryCostCenter costCenter) => DB.GetNumberOfAssets(location, costCenter, true);
-        public int GetNumberOfTotalLocations() => DB.GetNumberOfLocations();
-        public int GetNumberOfVisitedLocations() => DB.GetNumberOfVisitedLocations();
-        public int GetNumberOfRemainingLocations() => DB.GetNumberOfRemainingLocations();
-        public int GetNumberOfAddedAssets() => DB.GetNumberOfAddedAssets();
-        public int GetNumberOfMovedAssets() => DB.GetNumberOfMovedAssets();
-        public int GetNumberOfWrittenOffAssets() => DB.GetNumberOfWriteOffAssets();
-        public int GetNumberOfCostCenters() => DB.GetNumberOfCostCenters();
-        public int GetNumberOfAssetOwners() => DB.GetNumberOfAssetOwners();
-        public int GetNumberOfOrganizations() => DB.GetNumberOfOrganizations();
-        public int GetUnsyncedAuditedAssetsCount() => DB.GetNumberOfUnsyncedAuditedAssets();
+        public int GetNumberOfTotalAssets()
+        {
+            return DB.GetNumberOfAssets();
+        }
+
+        public int GetNumberOfAuditedAssets()
+        {
+            return DB.GetNumberOfAuditedAssets();
+        }
+
+        public int GetNumberOfRemainingAssetsForLocationAndCC(InventoryLocation location, InventoryCostCenter costCenter)
+        {
+            return DB.GetNumberOfAssets(location, costCenter, false);
+        }
+
+        public int GetNumberOfAuditedAssetsForLocationAndCC(InventoryLocation location, InventoryCostCenter costCenter)
+        {
+            return DB.GetNumberOfAssets(location, costCenter, true);
+        }
+
+        public int GetNumberOfTotalLocations()
+        {
+            return DB.GetNumberOfLocations();
+        }
+
+        public int GetNumberOfVisitedLocations()
+        {
+            return DB.GetNumberOfVisitedLocations();
+        }
+
+        public int GetNumberOfRemainingLocations()
+        {
+            return DB.GetNumberOfRemainingLocations();
+        }
+
+        public int GetNumberOfAddedAssets()
+        {
+            return DB.GetNumberOfAddedAssets();
+        }
+
+        public int GetNumberOfMovedAssets()
+        {
+            return DB.GetNumberOfMovedAssets();
+        }
+
+        public int GetNumberOfWrittenOffAssets()
+        {
+            return DB.GetNumberOfWriteOffAssets();
+        }
+
+        public int GetNumberOfCostCenters()
+        {
+            return DB.GetNumberOfCostCenters();
+        }
+
+        public int GetNumberOfAssetOwners()
+        {
+            return DB.GetNumberOfAssetOwners();
+        }
+
+        public int GetNumberOfOrganizations()
+        {
+            return DB.GetNumberOfOrganizations();
+        }
+
+        public int GetUnsyncedAuditedAssetsCount()
+        {
+            return DB.GetNumberOfUnsyncedAuditedAssets();
+        }
 
         public Task<IEnumerable<ReportEntity>> GetReportData(ReportType type, string filter)
         {
@@ -240,7 +387,10 @@ namespace LorreDor.Data
             }
         }
 
-        public bool SaveAssetDetails(InventoryAsset asset) => Save(asset) == SaveStatus.Success;
+        public bool SaveAssetDetails(InventoryAsset asset)
+        {
+            return Save(asset) == SaveStatus.Success;
+        }
 
         public SaveStatus SaveNewLocation(InventoryLocation location, bool checkForDuplicates)
         {
@@ -284,7 +434,10 @@ namespace LorreDor.Data
             return IsUnique(id, DB.GetInventoryCostCenterForCode(newCode), DB.GetInventoryCostCenterForNewCode(newCode));
         }
 
-        private static bool IsUnique(Guid id, params EntityWithId[] found) => found.All(x => x == null || x.Id == id);
+        private static bool IsUnique(Guid id, params EntityWithId[] found)
+        {
+            return found.All(x => x == null || x.Id == id);
+        }
 
         private SaveStatus Save(EntityWithId entity, bool isFromSync = false)
         {
@@ -299,14 +452,45 @@ namespace LorreDor.Data
             }
         }
 
-        public bool SaveNewAssetImage(InventoryAssetImage image) => Save(image) == SaveStatus.Success;
-        public bool UpdateAssetImage(InventoryAssetImage entity) => Save(entity) == SaveStatus.Success;
-        public bool DeleteAssetImage(InventoryAssetImage entity) => DB.DeleteAssetImage(entity);
-        public Task<IEnumerable<InventoryAssetImage>> GetImagesForAsset(InventoryAsset asset) => Task.Run(() => DB.GetAssetImagesForAsset(asset));
-        public Task<IEnumerable<InventoryAssetImage>> GetAllAssetImages() => Task.Run(() => DB.GetAssetImages());
-        public int GetNumberOfImagesForAsset(InventoryAsset asset) => DB.GetNumberOfImagesForAsset(asset);
-        public int GetTotalNumberOfImages() => DB.GetTotalNumberOfImages();
-        public bool IsImageHistorySupported() => Com.IsImageHistorySupported();
+        public bool SaveNewAssetImage(InventoryAssetImage image)
+        {
+            return Save(image) == SaveStatus.Success;
+        }
+
+        public bool UpdateAssetImage(InventoryAssetImage entity)
+        {
+            return Save(entity) == SaveStatus.Success;
+        }
+
+        public bool DeleteAssetImage(InventoryAssetImage entity)
+        {
+            return DB.DeleteAssetImage(entity);
+        }
+
+        public Task<IEnumerable<InventoryAssetImage>> GetImagesForAsset(InventoryAsset asset)
+        {
+            return Task.Run(() => DB.GetAssetImagesForAsset(asset));
+        }
+
+        public Task<IEnumerable<InventoryAssetImage>> GetAllAssetImages()
+        {
+            return Task.Run(() => DB.GetAssetImages());
+        }
+
+        public int GetNumberOfImagesForAsset(InventoryAsset asset)
+        {
+            return DB.GetNumberOfImagesForAsset(asset);
+        }
+
+        public int GetTotalNumberOfImages()
+        {
+            return DB.GetTotalNumberOfImages();
+        }
+
+        public bool IsImageHistorySupported()
+        {
+            return Com.IsImageHistorySupported();
+        }
 
         public async Task<InventoryAssetImage> GetInventoryAssetImage(Guid inventoryId, Guid assetId, Guid imageId, bool fetchOnline)
         {
@@ -331,15 +515,33 @@ namespace LorreDor.Data
             return Com.GetListOfImages(new AssetImagesRequest { InventoryId = asset.Inventory, AssetId = asset.Id.Value });
         }
 
-        public bool DropDatabase() => DB.ClearDatabase();
-        public bool ReloadDatabase() => DB.ReloadDatabase();
-        public Task<bool> IsDatabaseActive() => Task.FromResult(DB.IsDatabaseActive());
-        public bool CheckDefaultSettings() => DB.CheckDefaultSettings() >= 0;
+        public bool DropDatabase()
+        {
+            return DB.ClearDatabase();
+        }
+
+        public bool ReloadDatabase()
+        {
+            return DB.ReloadDatabase();
+        }
+
+        public Task<bool> IsDatabaseActive()
+        {
+            return Task.FromResult(DB.IsDatabaseActive());
+        }
+
+        public bool CheckDefaultSettings()
+        {
+            return DB.CheckDefaultSettings() >= 0;
+        }
 
         /// <summary>
         /// Until the first sync has stored an account and an inventory the app has nothing to work on.
         /// </summary>
-        public bool IsInitialSyncRequired() => GetCurrentInventory() == null || DB.GetCurrentAccount() == null;
+        public bool IsInitialSyncRequired()
+        {
+            return GetCurrentInventory() == null || DB.GetCurrentAccount() == null;
+        }
 
         /// <summary>
         /// Clears what belongs to one inventory; organizations, users and settings stay.
@@ -366,7 +568,10 @@ namespace LorreDor.Data
             });
         }
 
-        public Task<bool> ClearEntity<T>() => Task.Run(() => DB.ClearTable<T>() >= 0);
+        public Task<bool> ClearEntity<T>()
+        {
+            return Task.Run(() => DB.ClearTable<T>() >= 0);
+        }
 
         /// <summary>
         /// Called once the server has processed the pushed changes, so they are not sent again.
@@ -392,10 +597,25 @@ namespace LorreDor.Data
             });
         }
 
-        public SyncHistory GetLastSync() => DB.GetSyncHistory().OrderByDescending(x => x.CreatedDate).FirstOrDefault();
-        public SyncHistory GetLastSync(Guid inventoryId) => DB.GetSyncHistory().Where(x => x.Inventory == inventoryId).OrderByDescending(x => x.CreatedDate).FirstOrDefault();
-        public SyncHistory GetSyncById(Guid syncId) => DB.GetSyncHistory().FirstOrDefault(x => x.SynchronizationId == syncId);
-        public Task<bool> SaveSyncHistory(SyncHistory history) => Task.FromResult(Save(history) == SaveStatus.Success);
+        public SyncHistory GetLastSync()
+        {
+            return DB.GetSyncHistory().OrderByDescending(x => x.CreatedDate).FirstOrDefault();
+        }
+
+        public SyncHistory GetLastSync(Guid inventoryId)
+        {
+            return DB.GetSyncHistory().Where(x => x.Inventory == inventoryId).OrderByDescending(x => x.CreatedDate).FirstOrDefault();
+        }
+
+        public SyncHistory GetSyncById(Guid syncId)
+        {
+            return DB.GetSyncHistory().FirstOrDefault(x => x.SynchronizationId == syncId);
+        }
+
+        public Task<bool> SaveSyncHistory(SyncHistory history)
+        {
+            return Task.FromResult(Save(history) == SaveStatus.Success);
+        }
 
         public SupportedLanguage GetLanguage(Guid langId)
         {
@@ -409,7 +629,10 @@ namespace LorreDor.Data
             }
         }
 
-        public Task<bool> AnySupportedLanguages() => Task.FromResult(DB.GetSupportedLanguages().Any());
+        public Task<bool> AnySupportedLanguages()
+        {
+            return Task.FromResult(DB.GetSupportedLanguages().Any());
+        }
         #endregion
 
         #region Settings and permissions
@@ -423,7 +646,10 @@ namespace LorreDor.Data
             }
         }
 
-        public bool SaveDeviceSetting(DeviceSetting setting) => Save(setting) == SaveStatus.Success;
+        public bool SaveDeviceSetting(DeviceSetting setting)
+        {
+            return Save(setting) == SaveStatus.Success;
+        }
 
         public bool SaveProfileSetting(ProfileSetting setting)
         {
@@ -434,23 +660,80 @@ namespace LorreDor.Data
             return Save(setting) == SaveStatus.Success;
         }
 
-        public Task<IEnumerable<Setting>> GetFilteredProfileSettings() => Task.Run(() => DB.GetProfileSettings(CurrentProfileId).Where(IsKnownSetting).Cast<Setting>());
-        public Task<IEnumerable<Setting>> GetFilteredAccountSettings() => Task.Run(() => DB.GetAccountSettings(CurrentAccountId).Where(IsKnownSetting).Cast<Setting>());
+        public Task<IEnumerable<Setting>> GetFilteredProfileSettings()
+        {
+            return Task.Run(() => DB.GetProfileSettings(CurrentProfileId).Where(IsKnownSetting).Cast<Setting>());
+        }
 
-        private static bool IsKnownSetting(Setting setting) => SettingKeys.AllSettings.Any(x => x.Key == setting.Key);
+        public Task<IEnumerable<Setting>> GetFilteredAccountSettings()
+        {
+            return Task.Run(() => DB.GetAccountSettings(CurrentAccountId).Where(IsKnownSetting).Cast<Setting>());
+        }
 
-        public Permission IsManualAuditAllowed() => GetPermission(SettingKeys.AllowManualAudit);
-        public Permission IsDiplayReauditNotification() => GetPermission(SettingKeys.AssetReauditNotification);
-        public Permission IsAllowAssetLocationMove() => GetPermission(SettingKeys.AssetLocationMove);
-        public Permission IsAllowAssetCostCenterMove() => GetPermission(SettingKeys.AssetCostCenterMove);
-        public Permission IsAllowAddLocation() => GetPermission(SettingKeys.AllowAddLocation);
-        public Permission IsAllowAddCostCenter() => GetPermission(SettingKeys.AllowAddCostCenter);
-        public Permission IsAllowRenameLocation() => GetPermission(SettingKeys.AllowRenameLocation);
-        public Permission IsAllowAddAsset() => GetPermission(SettingKeys.AllowAddAsset);
-        public Permission IsAllowRenameAsset() => GetPermission(SettingKeys.AllowRenameAsset);
-        public Permission IsAllowChangeAssetCode() => GetPermission(SettingKeys.AllowChangeAssetCode);
-        public Permission IsAllowAuditWhenNoCostCenterIsSelected() => GetPermission(SettingKeys.AllowAuditWhenNoCostCenterIsSelected);
-        public Permission IsAllowCameraCapture() => GetPermission(SettingKeys.AllowCameraCapture);
+        private static bool IsKnownSetting(Setting setting)
+        {
+            return SettingKeys.AllSettings.Any(x => x.Key == setting.Key);
+        }
+
+        public Permission IsManualAuditAllowed()
+        {
+            return GetPermission(SettingKeys.AllowManualAudit);
+        }
+
+        public Permission IsDiplayReauditNotification()
+        {
+            return GetPermission(SettingKeys.AssetReauditNotification);
+        }
+
+        public Permission IsAllowAssetLocationMove()
+        {
+            return GetPermission(SettingKeys.AssetLocationMove);
+        }
+
+        public Permission IsAllowAssetCostCenterMove()
+        {
+            return GetPermission(SettingKeys.AssetCostCenterMove);
+        }
+
+        public Permission IsAllowAddLocation()
+        {
+            return GetPermission(SettingKeys.AllowAddLocation);
+        }
+
+        public Permission IsAllowAddCostCenter()
+        {
+            return GetPermission(SettingKeys.AllowAddCostCenter);
+        }
+
+        public Permission IsAllowRenameLocation()
+        {
+            return GetPermission(SettingKeys.AllowRenameLocation);
+        }
+
+        public Permission IsAllowAddAsset()
+        {
+            return GetPermission(SettingKeys.AllowAddAsset);
+        }
+
+        public Permission IsAllowRenameAsset()
+        {
+            return GetPermission(SettingKeys.AllowRenameAsset);
+        }
+
+        public Permission IsAllowChangeAssetCode()
+        {
+            return GetPermission(SettingKeys.AllowChangeAssetCode);
+        }
+
+        public Permission IsAllowAuditWhenNoCostCenterIsSelected()
+        {
+            return GetPermission(SettingKeys.AllowAuditWhenNoCostCenterIsSelected);
+        }
+
+        public Permission IsAllowCameraCapture()
+        {
+            return GetPermission(SettingKeys.AllowCameraCapture);
+        }
 
         /// <summary>
         /// Stored as the Permission number ("0" No, "1" Yes, "2" Ask) or its name. No row gives
@@ -466,17 +749,50 @@ namespace LorreDor.Data
             return Enum.TryParse(value, true, out Permission permission) && Enum.IsDefined(typeof(Permission), permission) ? permission : Permission.Unknown;
         }
 
-        public bool UserHasClaim(string claimType) => DB.UserHasClaim(claimType);
-        public bool IsShowUnknownTags() => GetSetting(SettingKeys.ShowUnknownTags)?.SettingValue == "1";
-        public bool IsShowDoneTags() => GetSetting(SettingKeys.ShowDoneTags)?.SettingValue == "1";
-        public bool IsClearCostCenterAfterLocationMove() => GetSetting(SettingKeys.ClearCostCenterAfterLocationChange)?.SettingValue == "1";
+        public bool UserHasClaim(string claimType)
+        {
+            return DB.UserHasClaim(claimType);
+        }
 
-        public int GetLocationCodeLength() => GetNumber(SettingKeys.LocationCodeLength);
-        public int GetCostCenterCodeLength() => GetNumber(SettingKeys.CostCenterLength);
-        public int GetAssetCodeLength() => GetNumber(SettingKeys.AssetCodeLength);
-        public int GetAssetOwnerCodeLength() => GetNumber(SettingKeys.AssetOwnerCodeLength);
+        public bool IsShowUnknownTags()
+        {
+            return GetSetting(SettingKeys.ShowUnknownTags)?.SettingValue == "1";
+        }
 
-        private int GetNumber(SettingKeys key) => int.TryParse(GetSetting(key)?.SettingValue, out int value) ? value : 0;
+        public bool IsShowDoneTags()
+        {
+            return GetSetting(SettingKeys.ShowDoneTags)?.SettingValue == "1";
+        }
+
+        public bool IsClearCostCenterAfterLocationMove()
+        {
+            return GetSetting(SettingKeys.ClearCostCenterAfterLocationChange)?.SettingValue == "1";
+        }
+
+        public int GetLocationCodeLength()
+        {
+            return GetNumber(SettingKeys.LocationCodeLength);
+        }
+
+        public int GetCostCenterCodeLength()
+        {
+            return GetNumber(SettingKeys.CostCenterLength);
+        }
+
+        public int GetAssetCodeLength()
+        {
+            return GetNumber(SettingKeys.AssetCodeLength);
+        }
+
+        public int GetAssetOwnerCodeLength()
+        {
+            return GetNumber(SettingKeys.AssetOwnerCodeLength);
+        }
+
+        private int GetNumber(SettingKeys key)
+        {
+            return int.TryParse(GetSetting(key)?.SettingValue, out int value) ? value : 0;
+        }
 
         /// <summary>
         /// CodeLengthRule holds the AuditMode (number or name); anything but DynamicLength is fixed.
@@ -487,11 +803,30 @@ namespace LorreDor.Data
             return Enum.TryParse(value, true, out AuditMode mode) && mode == AuditMode.DynamicLength ? AuditMode.DynamicLength : AuditMode.FixedLength;
         }
 
-        public bool UpdateLastUsername(string username) => SetDeviceValue(SettingKeys.LastUsername, username);
-        public string GetLastUsername() => GetDeviceValue(SettingKeys.LastUsername);
-        public void StoreLastConnectedReader(string readerName) => SetDeviceValue(SettingKeys.LastConnectedReader, readerName);
-        public string GetLastConnectedReader() => GetDeviceValue(SettingKeys.LastConnectedReader);
-        public bool IsDemoMode() => GetDeviceValue(SettingKeys.SyncMethod) == "1";
+        public bool UpdateLastUsername(string username)
+        {
+            return SetDeviceValue(SettingKeys.LastUsername, username);
+        }
+
+        public string GetLastUsername()
+        {
+            return GetDeviceValue(SettingKeys.LastUsername);
+        }
+
+        public void StoreLastConnectedReader(string readerName)
+        {
+            SetDeviceValue(SettingKeys.LastConnectedReader, readerName);
+        }
+
+        public string GetLastConnectedReader()
+        {
+            return GetDeviceValue(SettingKeys.LastConnectedReader);
+        }
+
+        public bool IsDemoMode()
+        {
+            return GetDeviceValue(SettingKeys.SyncMethod) == "1";
+        }
 
         /// <summary>
         /// The device id is kept once read, as a setting.
@@ -539,7 +874,10 @@ namespace LorreDor.Data
         private Guid CurrentAccountId => DB.GetCurrentAccount()?.Id ?? Guid.Empty;
         private Guid CurrentProfileId => DB.GetAccountProfiles().FirstOrDefault()?.Id ?? Guid.Empty;
 
-        private string GetDeviceValue(SettingKeys key) => DB.GetDeviceSetting(key.Key)?.SettingValue;
+        private string GetDeviceValue(SettingKeys key)
+        {
+            return DB.GetDeviceSetting(key.Key)?.SettingValue;
+        }
 
         private bool SetDeviceValue(SettingKeys key, string value)
         {
@@ -666,7 +1004,10 @@ namespace LorreDor.Data
             return result;
         }
 
-        private static bool IsActive(AccountUser user) => user != null && user.LicenseStatus == UserLicenseStatus.Activated;
+        private static bool IsActive(AccountUser user)
+        {
+            return user != null && user.LicenseStatus == UserLicenseStatus.Activated;
+        }
 
         /// <summary>
         /// Stores the session user and time, remembers the username and applies the user's
@@ -843,9 +1184,15 @@ namespace LorreDor.Data
             return resp.Response == ApiResponse.NotFound ? SyncResult.Success() : ToSyncResult(resp);
         }
 
-        public async Task<SyncResult> StartNewSynchronization(string terminalId) => ToSyncResult(await Com.StartNewSynchronization(terminalId));
+        public async Task<SyncResult> StartNewSynchronization(string terminalId)
+        {
+            return ToSyncResult(await Com.StartNewSynchronization(terminalId));
+        }
 
-        public async Task<SyncResult> SetSyncTransferedStatus(Guid synchronizationId) => ToSyncResult(await Com.SetSyncTransferedStatus(synchronizationId));
+        public async Task<SyncResult> SetSyncTransferedStatus(Guid synchronizationId)
+        {
+            return ToSyncResult(await Com.SetSyncTransferedStatus(synchronizationId));
+        }
 
         public async Task<SyncResult> SetSyncFinishedStatus(Guid synchronizationId, Guid lastSyncUserId, AppVersion appVersion, string osVersion, string deviceModel)
         {
@@ -1004,7 +1351,10 @@ namespace LorreDor.Data
         /// <summary>
         /// Copies the members of the same name, as the server's DTOs carry the entity's fields.
         /// </summary>
-        private static T Map<T>(object source) => JObject.FromObject(source).ToObject<T>();
+        private static T Map<T>(object source)
+        {
+            return JObject.FromObject(source).ToObject<T>();
+        }
 
         private static T Fail<T>(T result, ApiResponse response) where T : StatusResult
         {

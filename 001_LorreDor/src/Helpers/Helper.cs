@@ -50,18 +50,30 @@ namespace LorreDor.Helpers
             return code.Length > 0 && code.All(c => c >= 0x20 && c < 0x7F) ? code : null;
         }
 
-        public string TrimString(string value) => Trim(value, 20);
+        public string TrimString(string value)
+        {
+            return Trim(value, 20);
+        }
 
-        public string TrimStringExtraLong(string value) => Trim(value, 35);
+        public string TrimStringExtraLong(string value)
+        {
+            return Trim(value, 35);
+        }
 
-        public string TrimStringSuperExtraLong(string value) => Trim(value, 60);
+        public string TrimStringSuperExtraLong(string value)
+        {
+            return Trim(value, 60);
+        }
 
         private string Trim(string value, int length)
         {
             return value == null || value.Length <= length ? value : value.Substring(0, length - 3) + "...";
         }
 
-        public string SafeString(string value) => value ?? string.Empty;
+        public string SafeString(string value)
+        {
+            return value ?? string.Empty;
+        }
 
         public string GetLocalisedDuration(TimeSpan duration)
         {
@@ -94,6 +106,9 @@ namespace LorreDor.Helpers
         /// <summary>
         /// Doubles single quotes for SQL built as text; null stays null.
         /// </summary>
-        public string EscapeSingleQuoteForSqlite(string value) => value?.Replace("'", "''");
+        public string EscapeSingleQuoteForSqlite(string value)
+        {
+            return value?.Replace("'", "''");
+        }
     }
 }

@@ -45,12 +45,18 @@ namespace LorreDor.Model.Comm.Response
 
     public class InventoryResponse : BaseResponse<InventoryDTO, InventoryResponse>
     {
-        public static InventoryResponse Success(ApiResponse response, InventoryDTO data) => Success(data, response);
+        public static InventoryResponse Success(ApiResponse response, InventoryDTO data)
+        {
+            return Success(data, response);
+        }
     }
 
     public class UserProfileResponse : BaseResponse<UserProfileDTO, UserProfileResponse>
     {
-        public static UserProfileResponse Success(ApiResponse response, UserProfileDTO data) => Success(data, response);
+        public static UserProfileResponse Success(ApiResponse response, UserProfileDTO data)
+        {
+            return Success(data, response);
+        }
     }
 
     /// <summary>
@@ -58,11 +64,17 @@ namespace LorreDor.Model.Comm.Response
     /// </summary>
     public class NoContentResponse : BaseResponse<object, NoContentResponse>
     {
-        public static NoContentResponse Success(ApiResponse response) => Success(null, response);
+        public static NoContentResponse Success(ApiResponse response)
+        {
+            return Success(null, response);
+        }
     }
 
     public class SyncResponse : BaseResponse<object, SyncResponse>
     {
-        public static SyncResponse Success(ApiResponse response) => Success(null, response);
+        public static SyncResponse Success(ApiResponse response)
+        {
+            return Success(null, response);
+        }
     }
 }
