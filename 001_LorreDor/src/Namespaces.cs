@@ -8,3 +8,4 @@ namespace LorreDor.Model.ListView.Settings { }
 namespace LorreDor.Model.Setting { }
 namespace LorreDor.Services.DB { }
 namespace LorreDor.Services.Interfaces { }
+namespace ObleMex.Rfid.AsciiProtocol.Connections { }

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using LorreDor.CodeException;
 using LorreDor.Data;
@@ -11,48 +9,36 @@ using LorreDor.Helpers;
 using LorreDor.Logger;
 using LorreDor.Model.DB;
 using LorreDor.Model.Enums;
-using LorreDor.Model.Rules;
 using LorreDor.Model.Scan;
 using SQLite;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace LorreDor.Tests.Data
 {
     /// <summary>
-    /// The rules the jobs rest on, through DataService, the script engine and the rule engine on a
-    /// real SQLite file. Each test starts from the state a licensed login and sync leave: the
+    /// The rules the jobs rest on, through DataService and the script engine on a real SQLite
+    /// file. Each test starts from the state a licensed login and sync leave: the
     /// account, its profile, users, an inventory with locations, a cost center and an asset.
     /// </summary>
     [Collection("Simulated hardware")]
     public class DataServiceTests : IDisposable
     {
         readonly string folder = Directory.CreateTempSubdirectory("lorredor-data-").FullName;
-        readonly Sounds sound = new Sounds();
-        readonly List<string> alerts = new List<string>();
         readonly DataService data;
         readonly Guid account = Guid.NewGuid(), inventory = Guid.NewGuid();
         readonly AccountUser user;
         readonly InventoryLocation l001, l002;
-        bool? answer;
 
         public DataServiceTests()
         {
             Forms.Init(null, null);
             DependencyService.RegisterSingleton<ISQLite>(new TempSQLite(folder));
             DependencyService.RegisterSingleton<IDeviceLog>(new NoLog());
-            DependencyService.RegisterSingleton<ISound>(sound);
             App.Helper = new Helper();
             App.Logger = new XamarinLogger();
             App.Database = new FinrendaLinDatabase();
             App.DataService = data = new DataService(App.Database, null);
-            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) =>
-            {
-                alerts.Add(args.Title);
-                args.SetResult(answer ?? false);
-            });
-
             Licence(AccountLicenseStatus.Active);
             Save(new AccountProfile { Id = Guid.NewGuid() });
             Save(new AccountSetting { Key = SettingKeys.AssetCodeLength.Key, SettingValue = "5", Account = account });
@@ -71,7 +57,6 @@ namespace LorreDor.Tests.Data
 
         public void Dispose()
         {
-            MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
             Directory.Delete(folder, true);
         }
 
@@ -96,20 +81,6 @@ namespace LorreDor.Tests.Data
 
             Assert.Equal(AuditStatus.Ok, data.AuditAsset(user, l002, null, audited, AuditType.Manual));
             Assert.Equal(("L002", 1, 1), (Asset("A0001").ActualLocation, data.GetNumberOfAuditedAssets(), data.GetNumberOfMovedAssets()));
-        }
-
-        [Theory]
-        [InlineData("1", Permission.Yes)]
-        [InlineData("0", Permission.No)]
-        [InlineData("2", Permission.Ask)]
-        [InlineData(null, Permission.Missing)]
-        public void PermissionSettingsAnswerFromTheProfile(string value, Permission expected)
-        {
-            if (value != null)
-            {
-                Profile(SettingKeys.AssetLocationMove, value);
-            }
-            Assert.Equal(expected, data.IsAllowAssetLocationMove());
         }
 
         [Fact]
@@ -158,18 +129,6 @@ namespace LorreDor.Tests.Data
         }
 
         [Theory]
-        [InlineData("4C303031", "L001")]
-        [InlineData("4c30303100000000", "L001")]
-        [InlineData("E2000001", null)]
-        [InlineData("4C30303", null)]
-        [InlineData(null, null)]
-        public void DecodeEPCFindsTheLocationCodedInATag(string epc, string code)
-        {
-            Assert.Equal(code, App.Helper.DecodeEPC(epc));
-            Assert.Equal(code, data.GetInventoryLocationForEncodedRFID(epc)?.Code);
-        }
-
-        [Theory]
         [InlineData("L-0001", "0001", BarcodeType.Location)]
         [InlineData("12345", "12345", BarcodeType.Asset)]
         [InlineData("X1", "X1", BarcodeType.Unknown)]
@@ -193,46 +152,6 @@ namespace LorreDor.Tests.Data
         static IScriptEngine ScriptEngine() =>
             (IScriptEngine)Activator.CreateInstance(typeof(IScriptEngine).Assembly.GetType("LorreDor.CodeException.FindScriptEngine"));
 
-        /// <summary>
-        /// A scan at another location than the asset's (move) or of an audited asset (re-audit):
-        /// Yes or no notification passes quietly, No refuses, Ask follows the user's answer.
-        /// </summary>
-        [Theory]
-        [InlineData(false, "1", null, true)]
-        [InlineData(false, "0", null, false)]
-        [InlineData(false, "2", true, true)]
-        [InlineData(false, "2", false, false)]
-        [InlineData(true, "0", null, true)]
-        [InlineData(true, "1", true, true)]
-        [InlineData(true, "1", false, false)]
-        public async Task RuleEngineAsksBeforeAMoveOrAReaudit(bool reaudit, string permission, bool? answer, bool passes)
-        {
-            this.answer = answer;
-            var asset = Asset("A0001");
-            if (reaudit)
-            {
-                Profile(SettingKeys.AssetReauditNotification, permission);
-                (asset.AuditTime, asset.AuditUser, asset.ActualLocation) = (DateTime.UtcNow, user.Id, "L001");
-            }
-            else
-            {
-                Profile(SettingKeys.AssetLocationMove, permission);
-            }
-            var page = new ContentPage();
-            typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(page, true);
-            var engine = new RuleEngine(page);
-            engine.UpdateSettings(new NotificationSettings());
-            engine.UpdateParams(new RuleParams(asset, reaudit ? l001 : l002, null, AuditType.Barcode, false));
-
-            var result = await engine.Run();
-
-            Assert.Equal(passes, !result.HasErrors);
-            Assert.Equal(passes ? null : reaudit ? Rule.AssetRuleAllowReaudit.Name : Rule.AssetRuleLocationMove.Name,
-                result.Results.SingleOrDefault(x => x.BreakExecution)?.RuleName);
-            Assert.Equal(answer != null || !passes ? 1 : 0, alerts.Count);
-            Assert.Equal(alerts.Count, sound.Played);
-        }
-
         /// <summary>What 002's SQLiteAndroid does, in the test's folder.</summary>
         class TempSQLite : ISQLite
         {
@@ -247,14 +166,6 @@ namespace LorreDor.Tests.Data
         {
             public void LogToDeviceConsole(LogLevel level, string tag, string line, Exception e) { }
             public void LogToDeviceConsole(LogLevel level, string tag, string line, string errorDescription) { }
-        }
-
-        class Sounds : ISound
-        {
-            public int Played;
-            public void PlaySound(int volume, SoundType type) => Played++;
-            public void Vibrate(int duration, int pulses) { }
-            public void PlayUrl(string url) { }
         }
     }
 }

@@ -54,8 +54,8 @@ namespace LorreDor.Tests.Host
         {
             OnUiThread(async () =>
             {
-                Save(SettingKeys.SyncMethod, "0");
-                Save(SettingKeys.ServerUrl, server);
+                Set(SettingKeys.SyncMethod, "0");
+                Set(SettingKeys.ServerUrl, server);
                 App.ResetActiveService();
                 var data = App.DataService;
                 Assert.True((await data.CheckLogin(user, password, App.Helper.DeviceInfo.GetDeviceId())).Status);
@@ -83,10 +83,7 @@ namespace LorreDor.Tests.Host
         /// "--data", FILE); returns its address.</summary>
         public static string StartServer(params string[] options)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var url = Nowhere();
             var main = Assembly.Load("Server").EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", url, "--Logging:LogLevel:Default=Warning" }.Concat(options).ToArray() })) { IsBackground = true }.Start();
             using (var http = new HttpClient())
@@ -106,17 +103,37 @@ namespace LorreDor.Tests.Host
             }
         }
 
+        /// <summary>An address on the loopback where nobody listens.</summary>
+        public static string Nowhere()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            listener.Stop();
+            return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>Writes the setting where the app keeps it; one it has nowhere yet becomes a device setting.</summary>
+        public void Set(SettingKeys key, string value) => OnUiThread(() =>
+        {
+            var setting = App.DataService.GetSetting(key) ?? new DeviceSetting { Key = key.Key };
+            setting.SettingValue = value;
+            return Task.FromResult(App.Database.SaveOrUpdate(setting));
+        });
+
+        public InventoryAsset Asset(string code, string organization = null) =>
+            OnUiThread(() => Task.FromResult(App.DataService.GetInventoryAssetForCode(code, organization)));
+
+        /// <summary>What the app has written to the phone's log so far.</summary>
+        public string Logcat()
+        {
+            using var log = new FileStream(Path.Combine(Phone.DataDir, "logcat.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(log).ReadToEnd();
+        }
+
         public void Dispose()
         {
             Phone.Dispose();
             Directory.Delete(Phone.DataDir, true);
-        }
-
-        private static void Save(SettingKeys key, string value)
-        {
-            var setting = App.DataService.GetSetting(key) as DeviceSetting ?? new DeviceSetting { Key = key.Key };
-            setting.SettingValue = value;
-            App.DataService.SaveDeviceSetting(setting);
         }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Azure.Storage.Blobs;
 using LorreDor.Data.Enums;
 using LorreDor.RFID;
@@ -89,10 +87,7 @@ namespace LorreDor.Tests.Jobs
         public void ASavedServerAddressServesTheNextSync()
         {
             using var phone = Settings();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            listener.Stop();
-            phone.Run("type ServerUrlValue http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            phone.Run("type ServerUrlValue " + TestPhone.Nowhere());
             phone.Run("tap Save");
             phone.Run("tap Sync data");
             var screen = phone.Run("tap SyncButton");

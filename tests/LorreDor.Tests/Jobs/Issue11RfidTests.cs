@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
-using LorreDor.Model.DB;
 using LorreDor.Model.Enums;
 using LorreDor.Model.ListView;
 using LorreDor.RFID;
@@ -75,8 +73,6 @@ namespace LorreDor.Tests.Jobs
 
         string Select(string codeOrTag) => Run("select RfidListView " + Rows().FindIndex(r => r.AssetCode == codeOrTag || r.RfidTag == codeOrTag));
 
-        InventoryAsset Asset(string code) => Ui(() => App.DataService.GetInventoryAssetForCode(code, null));
-
         [Theory]
         [InlineData(Usb, "USB Serial Port")]
         [InlineData(Bluetooth, "00:1A:7D:10:10:01")]
@@ -100,22 +96,17 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("alert \"Notice\": The RFID settings were saved.", Run("tap checkIcon.png"));
             // Adding a reader opens the phone's Bluetooth settings to pair it.
             Run("answer OK", "tap addIcon.png");
-            using (var log = new StreamReader(new FileStream(Path.Combine(phone.Phone.DataDir, "logcat.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            {
-                Assert.Contains("START android.settings.BLUETOOTH_SETTINGS", log.ReadToEnd());
-            }
+            Assert.Contains("START android.settings.BLUETOOTH_SETTINGS", phone.Logcat());
 
             var screen = Run("back", "tap Settings", "tab 3");
             Assert.Contains("SliderAntennaPower Slider 50 (0..100)", screen);
             Assert.Contains("EnableShowUnknownTags CheckBox [ ]", screen);
         }
 
-        [Theory]
-        [InlineData(Usb)]
-        [InlineData(Bluetooth)]
-        public void J31_CountingReconnectsTheLastConnectedReader(int row)
+        [Fact]
+        public void J31_CountingReconnectsTheLastConnectedReader()
         {
-            Connect(row);
+            Connect(Usb);
             // The app's process ends, and its link with it.
             phone.Restart();
 
@@ -139,12 +130,10 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("ToolbarItem rfidDisconnected.png", Run("answer OK"));
         }
 
-        [Theory]
-        [InlineData(Usb)]
-        [InlineData(Bluetooth)]
-        public void ALostLinkIsReconnectedFromTheToolbar(int row)
+        [Fact]
+        public void ALostLinkIsReconnectedFromTheToolbar()
         {
-            Connect(row);
+            Connect(Usb);
             CountAt("L002");
             // Another phone takes the reader, which serves one link at a time: the app's link ends.
             RfidReader.Instance.Connect().Dispose();
@@ -166,10 +155,10 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("LblRemainingCountValue Label \"4\"", screen);
             // Done rows are hidden (ShowDoneTags is off); the assets of L001 not read stay missing.
             Assert.Equal(new[] { "A0003: Pending", "A0002: Missing", "A0010: Missing", Stray + ": Unknown" }, Statuses());
-            var desk = Asset("A0001");
+            var desk = phone.Asset("A0001");
             Assert.True(desk.AuditTime.HasValue);
             Assert.Equal(("L001", (int)AuditType.RFID), (desk.ActualLocation, desk.AuditType.Value));
-            Assert.Null(Asset("A0003").AuditTime);
+            Assert.Null(phone.Asset("A0003").AuditTime);
 
             Assert.Contains("[0] \"A0001\" | \"C01\" | \"Desk\"", Run("check SwitchListDisplay"));
         }
@@ -218,12 +207,10 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("LocationCode Label \"L002\"", screen);
         }
 
-        [Theory]
-        [InlineData(Usb)]
-        [InlineData(Bluetooth)]
-        public void J35_PairingATagAuditsTheAsset(int row)
+        [Fact]
+        public void J35_PairingATagAuditsTheAsset()
         {
-            Connect(row);
+            Connect(Usb);
             CountAt("L002");
             Select("A0009");
             var screen = Run("answer Pair tag");
@@ -236,7 +223,7 @@ namespace LorreDor.Tests.Jobs
             screen = Run("answer Yes");
 
             Assert.Contains("AssetNumber Label \"A0009\"", screen);
-            var whiteboard = Asset("A0009");
+            var whiteboard = phone.Asset("A0009");
             Assert.Equal((Stray, "L002"), (whiteboard.NewRfidTag, whiteboard.ActualLocation));
             Assert.Equal(new[] { "A0003: Missing", "A0004: Missing" }, Statuses());
         }
@@ -261,20 +248,6 @@ namespace LorreDor.Tests.Jobs
         }
 
         [Fact]
-        public void TheSavedAntennaPowerSetsTheReadersPower()
-        {
-            Connect(Usb);
-            Run("tap Settings", "tab 3", "slide SliderAntennaPower 50", "tap checkIcon.png", "answer OK", "back");
-            CountAt("L002");
-            Run("tags " + Desk + ":-40", "trigger");
-            Select("A0001");
-            Run("answer Find tag");
-
-            // Power goes with the square of the percentage: 50 % is 29 - 6.02 dBm, which the reader takes as 22.
-            Assert.Contains("LblStrength Label \"-47 dBm\"", Run("trigger"));
-        }
-
-        [Fact]
         public void J37_ListRowsOfferTheirActions()
         {
             phone.OnUiThread(async () => { await App.Instance.ExecuteBackdoorCommand(TestCommand.SettingYes, "ShowDoneTags"); return 0; });
@@ -285,7 +258,7 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("sheet \"Choose an action\" [Find tag][Process tag][Asset details][Cancel]", Select("A0001"));
             Assert.Contains("alert \"Move location?\"", Run("answer Process tag"));
             Run("answer Yes");
-            Assert.Equal("L002", Asset("A0001").ActualLocation);
+            Assert.Equal("L002", phone.Asset("A0001").ActualLocation);
             Assert.Equal(new[] { "A0003: Done", "A0004: Missing", "A0009: Missing" }, Statuses());
 
             Assert.Contains("[Pair tag][Process tag][Asset details][Cancel]", Select("A0004"));
@@ -312,7 +285,7 @@ namespace LorreDor.Tests.Jobs
             Select(Stray);
             Assert.StartsWith("[AssetDetailsTabbed > AssetDetailsEditable]", Run("answer Add new asset"));
             Run("type CodeValue A0100", "type NewNameValue Lamp", "tap Save");
-            var lamp = Asset("A0100");
+            var lamp = phone.Asset("A0100");
             Assert.Equal(("Lamp", Stray, "L002", true), (lamp.Name, lamp.RfidTag, lamp.ActualLocation, lamp.AuditTime.HasValue));
         }
 

@@ -51,7 +51,7 @@ namespace LorreDor.Tests.Jobs
         {
             using var phone = new TestPhone();
             phone.License(TestPhone.StartServer());
-            phone.OnUiThread(() => Task.FromResult(Save(SettingKeys.ServerUrl, TestPhone.StartServer())));
+            phone.Set(SettingKeys.ServerUrl, TestPhone.StartServer());
             phone.Restart();
             phone.Run("tap Sync data");
             Assert.Contains(AppResources.msgUserSessionExpired, phone.Run("tap SyncButton"));
@@ -236,13 +236,6 @@ namespace LorreDor.Tests.Jobs
             var path = Path.Combine(phone.Phone.DataDir, "server.json");
             File.WriteAllText(path, seed.ToString());
             return path;
-        }
-
-        private static bool Save(SettingKeys key, string value)
-        {
-            var setting = (DeviceSetting)App.DataService.GetSetting(key);
-            setting.SettingValue = value;
-            return App.DataService.SaveDeviceSetting(setting);
         }
 
         private static void AssertLicenceMessage(string screen)

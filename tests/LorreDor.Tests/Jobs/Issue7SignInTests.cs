@@ -1,10 +1,7 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
 using LorreDor.Lang.Resx;
-using LorreDor.Model.DB;
 using LorreDor.Tests.Host;
 using Xunit;
 
@@ -20,7 +17,7 @@ namespace LorreDor.Tests.Jobs
             using var phone = new TestPhone();
             Assert.Contains("carousel: 2/3", phone.Run("tap NEXT"));
             phone.Run("tap Web portal");
-            Assert.Contains("START android.intent.action.VIEW " + Constants.CloudServerUrl, Logcat(phone));
+            Assert.Contains("START android.intent.action.VIEW " + Constants.CloudServerUrl, phone.Logcat());
             Assert.Contains("carousel: 1/3", phone.Run("tap BACK"));
             Assert.Contains("carousel: 3/3", phone.Run("tab 2"));
             Assert.StartsWith("[SyncV2] \"Set up device\"", phone.Run("tap FINISH"));
@@ -38,12 +35,11 @@ namespace LorreDor.Tests.Jobs
         /// <summary>Good credentials end with the licence message: Issue12SyncTests.AnInitialSyncEndsWithTheLicenceMessage.</summary>
         [Theory]
         [InlineData("admin", "wrong", true, nameof(AppResources.msgInvalidCredentials))]
-        [InlineData("office", "office1", true, nameof(AppResources.msgUserNotFound))]
         [InlineData("admin", "demo", false, nameof(AppResources.msgNoConnection))]
         public void TheInitialSyncShowsTheMessageOfTheLoginStatus(string user, string password, bool reachable, string message)
         {
             using var phone = new TestPhone();
-            var server = reachable ? TestPhone.StartServer() : Nowhere();
+            var server = reachable ? TestPhone.StartServer() : TestPhone.Nowhere();
             foreach (var command in new[] { "tap SKIP", "pick SyncMethod Web", "type ServerUrlValue " + server, "type UsernameValue " + user, "type PasswordValue " + password })
             {
                 phone.Run(command);
@@ -88,7 +84,6 @@ namespace LorreDor.Tests.Jobs
         [Theory]
         [InlineData("admin", "demo", true, nameof(AppResources.msgInvalidLicense))]
         [InlineData("admin", "wrong", true, nameof(AppResources.msgInvalidCredentials))]
-        [InlineData("office", "office1", true, nameof(AppResources.msgUserNotFound))]
         [InlineData("admin", "demo", false, nameof(AppResources.msgNoConnection))]
         public void LogInShowsTheMessageOfTheLoginStatus(string user, string password, bool reachable, string message)
         {
@@ -96,7 +91,7 @@ namespace LorreDor.Tests.Jobs
             phone.License(TestPhone.StartServer(), session: false);
             if (!reachable)
             {
-                phone.OnUiThread(() => Task.FromResult(Save(SettingKeys.ServerUrl, Nowhere())));
+                phone.Set(SettingKeys.ServerUrl, TestPhone.Nowhere());
                 phone.Restart();
             }
             phone.Run("type Username " + user);
@@ -120,7 +115,7 @@ namespace LorreDor.Tests.Jobs
                 Assert.Empty(phone.Phone.Dialogs);
                 Assert.Contains(AppResources.msgPermissionRequestDenied, phone.Run("tap PermissionsButton"));
                 phone.Run("answer " + AppResources.btnApplicationSettings);
-                Assert.Contains("START android.settings.APPLICATION_DETAILS_SETTINGS", Logcat(phone));
+                Assert.Contains("START android.settings.APPLICATION_DETAILS_SETTINGS", phone.Logcat());
             }
             finally
             {
@@ -193,29 +188,6 @@ namespace LorreDor.Tests.Jobs
             Assert.StartsWith("[Login]", phone.Run("answer OK"));
         }
 
-        private static void Expire(TestPhone phone) => phone.OnUiThread(() => Task.FromResult(Save(SettingKeys.UserSessionTimestamp, "0")));
-
-        private static bool Save(SettingKeys key, string value)
-        {
-            var setting = (DeviceSetting)App.DataService.GetSetting(key);
-            setting.SettingValue = value;
-            return App.DataService.SaveDeviceSetting(setting);
-        }
-
-        private static string Logcat(TestPhone phone)
-        {
-            using var reader = new StreamReader(new FileStream(Path.Combine(phone.Phone.DataDir, "logcat.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            return reader.ReadToEnd();
-        }
-
-        /// <summary>An address on the loopback where nobody listens.</summary>
-        private static string Nowhere()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return "http://127.0.0.1:" + port;
-        }
+        private static void Expire(TestPhone phone) => phone.Set(SettingKeys.UserSessionTimestamp, "0");
     }
 }

@@ -29,7 +29,7 @@ namespace LorreDor.Tests.Jobs
             phone.License(Server.Value, "");
             foreach (var (key, value) in settings)
             {
-                Set(key, value);
+                phone.Set(key, value);
             }
             return phone.Run("tap InventoryButton");
         }
@@ -41,22 +41,6 @@ namespace LorreDor.Tests.Jobs
                 Assert.DoesNotContain("\n! ", "\n" + phone.Run(command));
             }
             return phone.Screen;
-        }
-
-        void Set(SettingKeys key, string value) => phone.OnUiThread(() =>
-        {
-            var setting = App.DataService.GetSetting(key) ?? new DeviceSetting { Key = key.Key };
-            setting.SettingValue = value;
-            return Task.FromResult(App.Database.SaveOrUpdate(setting));
-        });
-
-        InventoryAsset Asset(string code, string organization = null) =>
-            phone.OnUiThread(() => Task.FromResult(App.DataService.GetInventoryAssetForCode(code, organization)));
-
-        string Logcat()
-        {
-            using var log = new FileStream(Path.Combine(phone.Phone.DataDir, "logcat.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(log).ReadToEnd();
         }
 
         [Fact]
@@ -94,9 +78,9 @@ namespace LorreDor.Tests.Jobs
             var screen = Run("scan L001", "scan C01", "scan A0001");
             Assert.Contains("AssetName Label \"Desk\"", screen);
             Assert.Contains("RemainingItemsCount Label \"1\"", screen);
-            Assert.Contains("tone PropAck", Logcat());
-            Assert.Contains("vibrate 100 ms", Logcat());
-            Assert.Equal("L001", Asset("A0001").ActualLocation);
+            Assert.Contains("tone PropAck", phone.Logcat());
+            Assert.Contains("vibrate 100 ms", phone.Logcat());
+            Assert.Equal("L001", phone.Asset("A0001").ActualLocation);
 
             screen = Run("back");
             Assert.Contains("AuditedAssetsValue Label \"1\"", screen);
@@ -131,9 +115,9 @@ namespace LorreDor.Tests.Jobs
             }
             Assert.DoesNotContain("alert", phone.Screen);
             Assert.Contains("AssetNumber Label \"" + (audited ? scans.Split(' ')[0] : "/") + "\"", phone.Screen);
-            Assert.Equal(location, Asset(scans.Split(' ')[0]).ActualLocation);
+            Assert.Equal(location, phone.Asset(scans.Split(' ')[0]).ActualLocation);
             // The error signal sounds once a rule asks or refuses.
-            Assert.Equal(question != null || !audited, Logcat().Contains("tone PropNack") && Logcat().Contains("vibrate 300 ms"));
+            Assert.Equal(question != null || !audited, phone.Logcat().Contains("tone PropNack") && phone.Logcat().Contains("vibrate 300 ms"));
         }
 
         [Fact]
@@ -159,7 +143,7 @@ namespace LorreDor.Tests.Jobs
         public void J14TheCameraButtonFollowsTheSettingAndARefusedPermissionLeadsToTheAppSettings()
         {
             Assert.DoesNotContain("iconBarcodeCapture", Count((SettingKeys.AllowCameraCapture, "2")));
-            Set(SettingKeys.AllowCameraCapture, "1");
+            phone.Set(SettingKeys.AllowCameraCapture, "1");
             Run("back", "tap InventoryButton");
             Simulated.Phone.GrantWhenAsked = false;
             try
@@ -188,8 +172,8 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("OrganizationName Label \"Branch\"", phone.Screen);
             var screen = Run("tap OK");
             Assert.Contains("AssetNumber Label \"A0005\"", screen);
-            Assert.NotNull(Asset("A0005", "ORG2").AuditTime);
-            Assert.Null(Asset("A0005", "ORG1").AuditTime);
+            Assert.NotNull(phone.Asset("A0005", "ORG2").AuditTime);
+            Assert.Null(phone.Asset("A0005", "ORG1").AuditTime);
         }
 
         [Fact]
@@ -249,8 +233,8 @@ namespace LorreDor.Tests.Jobs
             var screen = Run("scan L001", "scan A0005");
             Assert.Contains("[Asset: Printer | Head Office][Asset: Printer | Branch][Cancel]", screen);
             Run("answer Asset: Printer | Branch", "answer Yes");
-            Assert.Equal("L001", Asset("A0005", "ORG2").ActualLocation);
-            Assert.Null(Asset("A0005", "ORG1").AuditTime);
+            Assert.Equal("L001", phone.Asset("A0005", "ORG2").ActualLocation);
+            Assert.Null(phone.Asset("A0005", "ORG1").AuditTime);
 
             Assert.Contains("[Add as location][Add as cost center][Add as asset][Cancel]", Run("scan X12"));
             screen = Run("answer Add as location");
@@ -325,7 +309,7 @@ namespace LorreDor.Tests.Jobs
             var screen = Run("select SearchListView 0", "answer Select");
             Assert.StartsWith("[Inventory]", screen);
             Assert.Contains("AssetName Label \"Forklift\"", screen);
-            Assert.Equal("L004", Asset("A0007", "ORG2").ActualLocation);
+            Assert.Equal("L004", phone.Asset("A0007", "ORG2").ActualLocation);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace LorreDor.Tests.Jobs
             phone.Run("type NewAssetOwnerValue O002");
             phone.Run("type NewOrganizationValue ORG2");
             Assert.Contains("AssetName Label \"Coffee machine\"", phone.Run("tap Save"));
-            var asset = Asset(phone, "A0099", "ORG2");
+            var asset = phone.Asset("A0099", "ORG2");
             Assert.Equal((true, "Kitchen", "O002", "L001", (int?)1), (asset.IsNew.Value, asset.Description, asset.NewAssetOwner, asset.ActualLocation, asset.AuditType));
             Assert.NotNull(asset.AuditTime);
         }
@@ -61,7 +61,7 @@ namespace LorreDor.Tests.Jobs
             }
             phone.Run("check WriteOffValue");
             Assert.Contains("AssetNumber Label \"A0033\"", phone.Run("tap Save"));
-            var asset = Asset(phone, "A0003", null);
+            var asset = phone.Asset("A0003");
             Assert.Equal(("A0033", "Laptop Pro", "13 inch", "SN-9", "ok", true, (int?)2), (asset.NewCode, asset.NewName, asset.Description, asset.SerialNumber, asset.AuditComment, asset.WriteOff, asset.AssetCount));
         }
 
@@ -73,7 +73,7 @@ namespace LorreDor.Tests.Jobs
             phone.Run("type DescriptionValue 13 inch");
             Assert.Contains("alert \"Notice\": You have unsaved changes. [Discard changes][Cancel]", phone.Run("back"));
             Assert.StartsWith("[Inventory]", phone.Run("answer Discard changes"));
-            Assert.Null(Asset(phone, "A0003", null).Description);
+            Assert.Null(phone.Asset("A0003").Description);
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace LorreDor.Tests.Jobs
             phone.Run("select SearchListView 0");
             Assert.Contains("NewOrganizationValue Entry \"ORG2\"", phone.Run("tap checkIcon.png"));
             phone.Run("tap Save");
-            Assert.Equal("O003", Asset(phone, "A0003", "ORG2").NewAssetOwner);
+            Assert.Equal("O003", phone.Asset("A0003", "ORG2").NewAssetOwner);
         }
 
         [Fact]
@@ -114,7 +114,7 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("[1] (StreamImageSource) | \"Write-off\" | \"Scratch on lid\"", screen);
             var image = Images(phone, "A0003", null).Single();
             Assert.Equal(("1600x1200", "128x96"), (Size(image.Image), Size(image.Thumbnail)));
-            Assert.True(Asset(phone, "A0003", null).HasChanged);
+            Assert.True(phone.Asset("A0003").HasChanged);
         }
 
         [Fact]
@@ -161,7 +161,7 @@ namespace LorreDor.Tests.Jobs
         {
             using var phone = Counting("L001");
             // As the RFID page adds an unknown tag: the asset comes without a code, which the user types.
-            var asset = new InventoryAsset { IsNew = true, HasChanged = true, Inventory = Asset(phone, "A0001", null).Inventory };
+            var asset = new InventoryAsset { IsNew = true, HasChanged = true, Inventory = phone.Asset("A0001").Inventory };
             phone.OnUiThread(async () =>
             {
                 await phone.Phone.Page.Navigation.PushAsync(new AssetDetailsTabbed(asset, null, AssetDetailsMode.New, AuditMode.FixedLength));
@@ -198,7 +198,7 @@ namespace LorreDor.Tests.Jobs
             phone.Run("tap TakePhotoButton");
             Assert.Contains("*Images(1)", phone.Run("tap TakePhotoButton"));
             Assert.Empty(Images(phone, "A0003", null));
-            Assert.Contains("An error occurred while trying to capture photo.", File.ReadAllText(Path.Combine(phone.Phone.DataDir, "logcat.txt")));
+            Assert.Contains("An error occurred while trying to capture photo.", phone.Logcat());
         }
 
         /// <summary>A licensed phone without the RFID module on the barcode counting page, at the location.</summary>
@@ -219,16 +219,13 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("*" + tab, phone.Run("tab " + tab));
         }
 
-        private static InventoryAsset Asset(TestPhone phone, string code, string organization) =>
-            phone.OnUiThread(() => Task.FromResult(App.DataService.GetInventoryAssetForCode(code, organization)));
-
         private static InventoryAssetImage[] Images(TestPhone phone, string code, string organization) =>
             phone.OnUiThread(async () => (await App.DataService.GetImagesForAsset(App.DataService.GetInventoryAssetForCode(code, organization))).ToArray());
 
         /// <summary>Stores photos of A0003 as a capture would.</summary>
         private static void Store(TestPhone phone, int count)
         {
-            var asset = Asset(phone, "A0003", null);
+            var asset = phone.Asset("A0003");
             var jpeg = Convert.ToBase64String(File.ReadAllBytes(Picture(phone, 16, 12)));
             for (int i = 0; i < count; i++)
             {
