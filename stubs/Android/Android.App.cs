@@ -80,7 +80,6 @@ namespace Android.App
         public bool NoHistory { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
-        public LaunchMode LaunchMode { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -104,6 +103,5 @@ namespace Android.App
         }
 
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
     }
 }

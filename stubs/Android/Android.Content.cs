@@ -27,9 +27,6 @@ namespace Android.Content
 
         public ContentResolver ContentResolver { get; } = new ContentResolver();
 
-        /// <summary>The app's private files folder, under <see cref="Phone.DataRoot"/>.</summary>
-        public Java.IO.File FilesDir => Folder("files");
-
         public Java.Lang.Object GetSystemService(string name) => name == UsbService ? Android.Hardware.Usb.UsbManager.Instance : null;
 
         public Permission CheckSelfPermission(string permission) => Phone.Check(permission);
@@ -249,8 +246,6 @@ namespace Android.Content.PM
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
         Portrait = 1,
     }
 
@@ -262,14 +257,6 @@ namespace Android.Content.PM
         UiMode = 0x200,
         ScreenSize = 0x400,
         SmallestScreenSize = 0x800,
-    }
-
-    public enum LaunchMode
-    {
-        Multiple = 0,
-        SingleTop = 1,
-        SingleTask = 2,
-        SingleInstance = 3,
     }
 
     [Flags]
@@ -334,7 +321,7 @@ namespace Android.Content.PM
                 .SelectMany(Types)
                 .Where(t => typeof(BroadcastReceiver).IsAssignableFrom(t) && t.GetCustomAttribute<BroadcastReceiverAttribute>()?.Enabled == true)
                 .Where(t => t.GetCustomAttributes<Android.App.IntentFilterAttribute>().Any(f =>
-                    f.Actions.Contains(intent.Action) && intent.Categories.All(c => f.Categories?.Contains(c) == true)))
+                    f.Actions.Contains(intent.Action) && intent.Categories.Count == 0))
                 .ToList();
         }
 

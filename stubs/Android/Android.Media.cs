@@ -16,7 +16,6 @@ namespace Android.Media
         PropBeep = 24,
         PropAck = 25,
         PropNack = 26,
-        PropPrompt = 27,
         PropBeep2 = 28,
     }
 

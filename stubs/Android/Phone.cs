@@ -47,10 +47,6 @@ namespace Simulated
         /// <summary>The activity in front, or null when the app is not showing.</summary>
         public static Activity CurrentActivity { get { lock (Activities) { return Activities.LastOrDefault(); } } }
 
-        public static void Grant(string permission) { lock (granted) { granted.Add(permission); } }
-
-        public static void Revoke(string permission) { lock (granted) { granted.Remove(permission); } }
-
         /// <summary>Closes the app and forgets what the user granted and which receivers were registered.</summary>
         public static void Reset()
         {

@@ -24,7 +24,6 @@ namespace Symbol.XamarinEMDK
         public enum STATUS_CODE
         {
             Success,
-            Failure,
             CheckXml,
         }
     }
