@@ -108,8 +108,9 @@ namespace LorreDor.Tests.Host
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            return "http://127.0.0.1:" + port;
         }
 
         /// <summary>Writes the setting where the app keeps it; one it has nowhere yet becomes a device setting.</summary>
