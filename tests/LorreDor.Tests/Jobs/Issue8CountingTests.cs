@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 using LorreDor.Data.Enums;
-using LorreDor.Model.DB;
 using LorreDor.Tests.Host;
 using SkiaSharp;
 using Xunit;
