@@ -344,10 +344,6 @@ namespace LorreDor.AnalyticsTracking
             }
         }
 
-        /// <summary>
-        /// Parameter order is crashes then usage, while the interface declares usage then crashes;
-        /// callers bound by name get the order swapped.
-        /// </summary>
         public async Task UpdateAnalyticsEnabled(bool crashes, bool usage)
         {
             await Crashes.SetEnabledAsync(crashes);

@@ -26,9 +26,6 @@ namespace LorreDor.AnalyticsTracking
         Task TrackBarcodeReaderScan();
         Task TrackDeviceCameraScan();
         Task TrackAssetImageTaken();
-        /// <summary>
-        /// The implementation declares these parameters in the opposite order, crashes then usage.
-        /// </summary>
-        Task UpdateAnalyticsEnabled(bool usage, bool crashes);
+        Task UpdateAnalyticsEnabled(bool crashes, bool usage);
     }
 }

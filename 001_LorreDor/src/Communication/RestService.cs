@@ -36,7 +36,7 @@ namespace LorreDor.Communication
 
         /// <summary>
         /// The tokens and client id given here are used for the first refresh. The client id is
-        /// also the one sent with every automatic refresh.
+        /// also the one sent with every automatic refresh until a login stores its own.
         /// </summary>
         public RestService(string url, string jwt, string refreshToken, string clientId)
         {            
@@ -48,7 +48,7 @@ namespace LorreDor.Communication
         }
         /// <summary>
         /// An instance built this way has no client id or tokens, so an automatic refresh sends
-        /// null values until Login stores a pair.
+        /// null values until Login stores them.
         /// </summary>
         public RestService()
         {
@@ -122,8 +122,9 @@ namespace LorreDor.Communication
                         // catch reports UnhandledException.
                         responseDTO = App.Helper.Deserialize<LoginResponseDTO>(stream);
                     }
-                    // On success the new tokens are stored and put on the client before the
-                    // response is returned. Every later call then uses them.
+                    // On success the new tokens and the client id are stored, and the tokens put on
+                    // the client, before the response is returned. Every later call then uses them.
+                    _clientId = clientId;
                     SetAuthenticationToken(responseDTO.Token, responseDTO.RefreshToken);
                     return LoginResponse.Success(responseDTO, ApiResponse.Successfull);
                 }

@@ -473,7 +473,7 @@ namespace LorreDor.Data
                 {
                     sb.Append($" AND o.Id = '{asset.Organization}'");
                 }
-                return database.CreateCommand($"SELECT COUNT(*) FROM InventoryAssetImage iai JOIN InventoryAsset ia ON iai.AssetCode = ia.Code JOIN Organization o ON o.Code = iai.OrganizationCode {sb}").ExecuteScalar<int>();
+                return database.CreateCommand($"SELECT COUNT(*) FROM InventoryAssetImage iai JOIN InventoryAsset ia ON iai.AssetCode = ia.Code JOIN Organization o ON o.Code = iai.OrganizationCode AND o.Id = ia.Organization {sb}").ExecuteScalar<int>();
             }
         }
 

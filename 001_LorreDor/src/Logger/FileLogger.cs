@@ -39,9 +39,9 @@ namespace LorreDor.Logger
             line += PrepareExceptionLog(e, true);
 
             // The stack trace goes out as a second line under the tag plus ".StackTrace", and only
-            // if the first line was written.
+            // if there is an exception and the first line was written.
             bool logged = await WriteLogAsync(tag, line, LogLevel.Error);
-            if (logged)
+            if (logged && e != null)
             {
                 await WriteLogAsync(tag + ".StackTrace", e.StackTrace, LogLevel.Error);
             }

@@ -166,7 +166,14 @@ namespace LorreDor.RFID
 			// A new configurator is built on each call and sent through the shared commander, so
 			// EnableReader must have bound a transport first.
 			rfidConfigurator = new InventoryConfigurator(commander, rfidConfig);
-			rfidConfigurator.Configure();
+			try
+			{
+				rfidConfigurator.Configure();
+			}
+			catch (Exception e)
+			{
+				return new StatusResult(false, e.Message);
+			}
 			return new StatusResult(true);
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
@@ -6,6 +7,7 @@ using LorreDor.Lang.Resx;
 using LorreDor.Model.DB;
 using LorreDor.Model.Enums;
 using LorreDor.Model.Messaging;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 
 namespace LorreDor.Screens
@@ -110,6 +112,16 @@ namespace LorreDor.Screens
                 NewOrganizationValue.Text = arg;
             });
 
+            // Fields are filled from the asset only on the first appearance, so coming back from a
+            // selection dialog does not overwrite what the user has typed. The fields are hidden
+            // after that, as filling them shows the owner and organization fields.
+            if (FirstStart)
+            {
+                FirstStart = false;
+
+                await UpdateAssetInfo();
+            }
+
             if (Edit)
             {
                 HideAndUpdateFieldsForEdit();
@@ -117,15 +129,6 @@ namespace LorreDor.Screens
             else
             {
                 HideAndUpdateFieldsForAdd();
-            }
-
-            // Fields are filled from the asset only on the first appearance, so coming back from a
-            // selection dialog does not overwrite what the user has typed.
-            if (FirstStart)
-            {
-                FirstStart = false;
-
-                await UpdateAssetInfo();
             }
         }
 
@@ -368,11 +371,12 @@ namespace LorreDor.Screens
             bool valid = true;
 
             // Make a backup of the current asset in case that the update fails
-            InventoryAsset originalAsset = CurrentAsset;
+            InventoryAsset originalAsset = JsonConvert.DeserializeObject<InventoryAsset>(JsonConvert.SerializeObject(CurrentAsset));
             // Stays the generic message unless a specific check below replaces it; later failures
             // overwrite earlier messages.
             string notification = AppResources.msgAssetDetailsInvalid;
             string organizationCode = null;
+            IEnumerable<InventoryAssetImage> images = null;
 
             if (DescriptionValue != null && DescriptionValue.Text != null)
             {
@@ -450,16 +454,9 @@ namespace LorreDor.Screens
 
                 if (organization != null)
                 {
-                    // Update Image Organization Codes
-                    var images = await App.DataService.GetImagesForAsset(CurrentAsset);
-                    if (images != null && images.Count() > 0)
-                    {
-                        foreach (InventoryAssetImage image in images)
-                        {
-                            image.OrganizationCode = organization.Code;
-                            App.DataService.UpdateAssetImage(image);
-                        }
-                    }
+                    // The images are found under the asset's organization before it changes; they
+                    // take the new code once the asset is saved.
+                    images = await App.DataService.GetImagesForAsset(CurrentAsset);
 
                     CurrentAsset.Organization = organization.Id;
                     organizationCode = organization.Code;
@@ -593,6 +590,16 @@ namespace LorreDor.Screens
                 // Save to database
                 if (App.DataService.SaveAssetDetails(CurrentAsset))
                 {
+                    // Update Image Organization Codes
+                    if (images != null && images.Count() > 0)
+                    {
+                        foreach (InventoryAssetImage image in images)
+                        {
+                            image.OrganizationCode = organizationCode;
+                            App.DataService.UpdateAssetImage(image);
+                        }
+                    }
+
                     await Navigation.PopAsync();
 
                     // The scanning screens get the new code when one is set, otherwise the

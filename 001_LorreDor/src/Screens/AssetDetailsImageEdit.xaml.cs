@@ -170,8 +170,9 @@ namespace LorreDor.Screens
             }
             catch
             {
-                // Any exception while saving closes the page without showing a message.
-                await Navigation.PopAsync();
+                // Any exception while saving is reported as a failed update, and the page stays
+                // open with the user's edits.
+                await DisplayAlert(Lang.Resx.AppResources.titleImageUpdate, Lang.Resx.AppResources.msgImageUpdateFailed, Lang.Resx.AppResources.btnOk);
             }
         }
 

@@ -362,6 +362,11 @@ namespace LorreDor.Screens
         {
             // Open image edit page on tap
             AssetImageListItem selectedAsset = (AssetImageListItem)e.SelectedItem;
+            // A cleared selection opens nothing.
+            if (selectedAsset == null)
+            {
+                return;
+            }
             ReloadRequired = true;
             await Navigation.PushAsync(new AssetDetailsImageEdit(selectedAsset));
         }

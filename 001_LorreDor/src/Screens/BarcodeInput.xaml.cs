@@ -317,6 +317,11 @@ namespace LorreDor.Screens
             // clears the organization fields again, so the organization filled in just after may
             // be the one left showing depending on event order.
             var item = (ManualEntryListItem)e.SelectedItem;
+            // A cleared selection changes nothing.
+            if (item == null)
+            {
+                return;
+            }
 
             Barcode.Text = item.Code;
             OrganizationCode.Text = item.OrganizationCode;

@@ -72,6 +72,11 @@ namespace LorreDor.Screens
         private void OnListItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             var selectedItem = e.SelectedItem as SearchListItem;
+            // A cleared selection changes nothing.
+            if (selectedItem == null)
+            {
+                return;
+            }
             // Picking a row only fills in the code. The result is sent only when the user
             // confirms.
             Barcode.Text = selectedItem.Code;
@@ -114,6 +119,9 @@ namespace LorreDor.Screens
             // ticks do nothing.
             if (Barcode.Text != OldFilter)
             {
+                // The text is recorded as filtered before the query runs, so text typed while it
+                // runs is filtered on the next tick.
+                OldFilter = Barcode.Text;
                 ActivityIndicator.IsVisible = true;
                 SearchListView.ItemsSource = null;
 
@@ -149,9 +157,6 @@ namespace LorreDor.Screens
                 // the main thread.
                 SearchListView.ItemsSource = returnValue;
             }
-            // OldFilter is recorded even when nothing was reloaded, so it always holds the text
-            // seen on the last tick.
-            OldFilter = Barcode.Text;
         }
 
     }

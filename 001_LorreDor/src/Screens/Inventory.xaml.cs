@@ -531,9 +531,9 @@ namespace LorreDor.Screens
 
         private async Task DisplayInvalidCurrentDateWarning()
         {
-            // The UTC sync time is converted to local time using the device's current offset, so
-            // the message shows a time the user recognises.
-            var offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            // The UTC sync time is converted to local time using the device's offset at that time,
+            // so the message shows a time the user recognises.
+            var offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind((DateTime)LastSync.CreatedDate, DateTimeKind.Utc));
             var currentDate = ((DateTime)LastSync.CreatedDate).AddHours(offset.TotalHours);
 
             await DisplayAlert(AppResources.titleError, string.Format(AppResources.msgCurrentDateInvalid, currentDate.ToString()), AppResources.btnOk);
@@ -1638,10 +1638,14 @@ namespace LorreDor.Screens
             else if (action == AppResources.btnViewImageHistory)
             {
                 InventoryAsset assetInfo = App.DataService.GetInventoryAssetForCode(asset.Code, asset.OrganizationCode);
-                Organization org = await App.DataService.GetOrganization(assetInfo.Organization);
 
-                // Open images-only screen
-                await Navigation.PushAsync(new AssetDetailsTabbed(assetInfo, org, AssetDetailsMode.ImagesOnly, this.CurrentMode));
+                if (assetInfo != null)
+                {
+                    Organization org = await App.DataService.GetOrganization(assetInfo.Organization);
+
+                    // Open images-only screen
+                    await Navigation.PushAsync(new AssetDetailsTabbed(assetInfo, org, AssetDetailsMode.ImagesOnly, this.CurrentMode));
+                }
             }
 
             // The selection is reset so that tapping the same row again raises the event.

@@ -1618,7 +1618,10 @@ namespace LorreDor.Screens
             List<RfidAssetListItem> displayList = new List<RfidAssetListItem>();
             await Task.Factory.StartNew(() => 
             {
-                var tmpList = TagCache.ToList();
+                // One copy of the cache serves the whole list, as tags may be added or cleared
+                // meanwhile.
+                var cachedTags = TagCache.ToList();
+                var tmpList = cachedTags;
                 if (!App.DataService.IsShowDoneTags())
                 {
                     tmpList = tmpList.Where(x => x.Status != RfidTagStatus.Done).ToList();
@@ -1634,7 +1637,7 @@ namespace LorreDor.Screens
                 // An asset counts as covered when a cached entry in the same organization matches
                 // its tag, its code decoded from a tag, or its asset code. Tag and code matches
                 // ignore case.
-                var assetsWithoutTag = RemainingAssets.Where(x => !TagCache.Any(y => ((y.RfidTag?.ToUpper() == App.DataService.GetRfidValueForEntity(x)?.ToUpper() && y.OrganizationId == x.Organization) || (App.Helper.DecodeEPC(y.RfidTag) == App.DataService.GetCodeValueForEntity(x)?.ToUpper() && y.OrganizationId == x.Organization)
+                var assetsWithoutTag = RemainingAssets.Where(x => !cachedTags.Any(y => ((y.RfidTag?.ToUpper() == App.DataService.GetRfidValueForEntity(x)?.ToUpper() && y.OrganizationId == x.Organization) || (App.Helper.DecodeEPC(y.RfidTag) == App.DataService.GetCodeValueForEntity(x)?.ToUpper() && y.OrganizationId == x.Organization)
                                                                                                  || (y.AssetCode?.ToUpper() == App.DataService.GetCodeValueForEntity(x)?.ToUpper() && y.OrganizationId == x.Organization))));
                 displayList.AddRange(assetsWithoutTag.Select(x => new RfidAssetListItem()
                 {

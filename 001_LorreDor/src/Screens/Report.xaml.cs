@@ -107,10 +107,10 @@ namespace LorreDor.Screens
                 {
                     try
                     {
-                        // Convert nullable DateTime to DateTime with local timezone
-                        var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+                        // Convert nullable DateTime to DateTime with local timezone at that time
+                        var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(item.ChangedDate.Value, DateTimeKind.Utc));
 
-                        // A null ChangedDate throws here, and the item is replaced by a
+                        // A null ChangedDate throws above, and the item is replaced by a
                         // placeholder row instead of ending the whole load.
                         var date = item.ChangedDate.Value.AddHours(localOffset.TotalHours);
 

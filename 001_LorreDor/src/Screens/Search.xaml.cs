@@ -78,7 +78,7 @@ namespace LorreDor.Screens
             {
                 // The page is popped before the message is sent, so listeners that react to the
                 // expired session no longer find this page on the stack.
-                await Navigation.PopAsync();
+                await Navigation.PopModalAsync();
                 MessagingCenter.Send<string>("", "SessionExpired");
             }
         }
@@ -234,6 +234,9 @@ namespace LorreDor.Screens
         {
             if (Barcode.Text != oldFilter || checkboxChanged)
             {
+                // The text is recorded as filtered before the query runs, so text typed while it
+                // runs is filtered on the next call.
+                oldFilter = Barcode.Text;
                 ActivityIndicator.IsVisible = true;
 
                 // The list is emptied before the query starts, so results from the previous filter
@@ -335,10 +338,6 @@ namespace LorreDor.Screens
                     return items;
                 });
             }
-
-            // Updated even when filtering was skipped, so the next call compares against the text
-            // that was last seen.
-            oldFilter = Barcode.Text;
         }
     }
 }

@@ -30,11 +30,12 @@ namespace LorreDor.Screens
             };
 
             // Any slider change, including the programmatic one from loading settings, marks the
-            // page as needing a save and shows the save button.
+            // page as needing a save and shows the save button, beside the connect button while a
+            // reader is selected.
             SliderAntennaPower.ValueChanged += (s, e) =>
             {
                 IsSaveNedded = true;
-                UpdateToolbarIcons();
+                UpdateToolbarIcons(ReaderList.SelectedItem != null);
             };
         }
 

@@ -90,6 +90,14 @@ namespace LorreDor.Tests.Jobs
         }
 
         [Fact]
+        public void J45_MovingThePowerKeepsTheSelectedReadersConnectButton()
+        {
+            var screen = Run("tap Settings", "tab 3", "select ReaderList " + Usb, "slide SliderAntennaPower 50");
+            Assert.Contains("ToolbarItem connectIcon.png", screen);
+            Assert.Contains("ToolbarItem checkIcon.png", screen);
+        }
+
+        [Fact]
         public void J45_AntennaPowerAndShowUnknownTagsAreSavedAndAReaderCanBeAdded()
         {
             Run("tap Settings", "tab 3", "slide SliderAntennaPower 50", "check EnableShowUnknownTags");

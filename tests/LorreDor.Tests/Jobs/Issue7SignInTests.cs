@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
 using LorreDor.Lang.Resx;
+using LorreDor.Screens;
 using LorreDor.Tests.Host;
 using Xunit;
 
@@ -186,6 +187,24 @@ namespace LorreDor.Tests.Jobs
             Assert.StartsWith("[Dashboard]", screen);
             Assert.Contains(AppResources.msgUserSessionExpired, screen);
             Assert.StartsWith("[Login]", phone.Run("answer OK"));
+        }
+
+        [Fact]
+        public void TheSearchOpenedWhenTheSessionHasExpiredClosesAndCountingReturnsToTheDashboard()
+        {
+            using var phone = new TestPhone();
+            phone.License(TestPhone.StartServer(), modules: "");
+            phone.Run("tap InventoryButton");
+            Expire(phone);
+            // As counting opens it, for a session that expired between the tap and the search's appearing.
+            phone.OnUiThread(async () =>
+            {
+                await phone.Phone.Page.Navigation.PushModalAsync(new Search(AuditMode.FixedLength));
+                return true;
+            });
+            var screen = phone.Run("show");
+            Assert.StartsWith("[Dashboard]", screen);
+            Assert.Contains(AppResources.msgUserSessionExpired, screen);
         }
 
         private static void Expire(TestPhone phone) => phone.Set(SettingKeys.UserSessionTimestamp, "0");

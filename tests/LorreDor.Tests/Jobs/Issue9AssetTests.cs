@@ -47,6 +47,32 @@ namespace LorreDor.Tests.Jobs
             Assert.DoesNotContain("OptionalField3", screen);
         }
 
+        /// <summary>An audit is shown in the offset of its own day, also across a daylight saving change.</summary>
+        [Fact]
+        public void DetailsShowTheAuditTimeInTheOffsetOfItsDay()
+        {
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using var phone = Counting("L002");
+                // An audit at 08:00 UTC in the half of the year that has not the offset of today.
+                var audited = new[] { new DateTime(2025, 1, 15, 8, 0, 0, DateTimeKind.Utc), new DateTime(2025, 7, 15, 8, 0, 0, DateTimeKind.Utc) }
+                    .First(t => TimeZoneInfo.Local.GetUtcOffset(t) != TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow));
+                var asset = phone.Asset("A0003");
+                asset.AuditTime = audited;
+                phone.OnUiThread(() => Task.FromResult(App.Database.SaveOrUpdate(asset)));
+                phone.Run("select AssetsListView 0");
+                Assert.Contains("AuditTimeValue Label \"" + audited.ToLocalTime() + "\"", phone.Run("answer View details"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         [Fact]
         public void AnEditedAssetIsSavedAfterTheUpArrowWasCancelled()
         {
@@ -76,12 +102,45 @@ namespace LorreDor.Tests.Jobs
             Assert.Null(phone.Asset("A0003").Description);
         }
 
+        /// <summary>A refused save leaves the edits unsaved, and the photos keep their organization.</summary>
+        [Fact]
+        public void RefusedSavesKeepTheEditsUnsavedAndThePhotosOrganization()
+        {
+            using var phone = Counting("L002");
+            Store(phone, 1);
+            Details(phone, "Edit");
+            phone.Run("type DescriptionValue 13 inch");
+            phone.Run("type NewOrganizationValue ORG9");
+            Assert.Contains("Unknown organization.", phone.Run("tap Save"));
+            phone.Run("answer OK");
+            Assert.Contains("You have unsaved changes.", phone.Run("back"));
+            phone.Run("answer Cancel");
+
+            phone.Run("type NewOrganizationValue ORG2");
+            phone.Run("type AssetCountValue many");
+            Assert.Contains("Some asset details are not valid.", phone.Run("tap Save"));
+            phone.Run("answer OK");
+            Assert.Null(Assert.Single(Images(phone, "A0003", null)).OrganizationCode);
+        }
+
         [Fact]
         public void DetailsLeftWithoutChangesAskNothing()
         {
             using var phone = Counting("L002");
             Details(phone, "Asset details");
             Assert.StartsWith("[Inventory]", phone.Run("up"));
+        }
+
+        [Fact]
+        public void AnAssetOfTheInventoryOffersNoOrganizationToEdit()
+        {
+            using var phone = Counting("L002");
+            var asset = phone.Asset("A0003");
+            asset.IsNew = false;
+            phone.OnUiThread(() => Task.FromResult(App.Database.SaveOrUpdate(asset)));
+            Details(phone, "Edit");
+            Assert.DoesNotContain("NewOrganizationValue", phone.Screen);
+            Assert.Contains("NewAssetOwnerValue", phone.Screen);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using ObleMex.Rfid.AsciiProtocol;
 using ObleMex.Rfid.AsciiProtocol.Commands;
 
@@ -26,18 +25,12 @@ namespace LorreDor.RFID.CYNENIA
 
 		public void Configure()
 		{
-			try
-			{
-				// The command object is reused, so each Configure call overwrites the previous
-				// values.
-				this.configuringCommand.IncludeTransponderRssi = configuration.IsRssiRequested ? TriState.Yes : TriState.No;
-				this.configuringCommand.OutputPower = configuration.OutputPower;
-				// Any exception from Execute is swallowed, so callers get no signal of failure.
-				this.commander.Execute(configuringCommand);
-			}
-			catch (Exception)
-			{
-			}
+			// The command object is reused, so each Configure call overwrites the previous
+			// values.
+			this.configuringCommand.IncludeTransponderRssi = configuration.IsRssiRequested ? TriState.Yes : TriState.No;
+			this.configuringCommand.OutputPower = configuration.OutputPower;
+			// An exception from Execute goes to the caller, which reports the failure.
+			this.commander.Execute(configuringCommand);
 		}
 	}
 }
