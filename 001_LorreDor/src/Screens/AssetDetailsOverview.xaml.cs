@@ -124,11 +124,11 @@ namespace LorreDor.Screens
         
                 if (currentAsset.AuditTime != null)
                 {
-                    // The offset between local time and UTC is taken from the device clock at
-                    // display time and added as whole hours, so AuditTime is assumed to be stored
+                    // The offset between local time and UTC is taken from the device's time zone
+                    // at the audit time and added in hours, so AuditTime is assumed to be stored
                     // in UTC. For example, on a device at UTC+2, an audit stored at 08:00 shows as
                     // 10:00.
-                    var timediff = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+                    var timediff = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(currentAsset.AuditTime.Value, DateTimeKind.Utc));
                     var temptime = currentAsset.AuditTime.Value.AddHours(timediff.TotalHours);
                     AuditTimeValue.Text = temptime.ToString();
                 }

@@ -107,11 +107,11 @@ namespace LorreDor.Screens
                 {
                     try
                     {
-                        // Convert nullable DateTime to DateTime with local timezone
-                        var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+                        // Convert nullable DateTime to DateTime with local timezone, at its own date
+                        var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(item.ChangedDate.Value, DateTimeKind.Utc));
 
-                        // A null ChangedDate throws here, and the item is replaced by a
-                        // placeholder row instead of ending the whole load.
+                        // A null ChangedDate throws on its first read above, and the item is
+                        // replaced by a placeholder row instead of ending the whole load.
                         var date = item.ChangedDate.Value.AddHours(localOffset.TotalHours);
 
                         if (type == ReportType.AllLocations || type == ReportType.RemainingLocations || type == ReportType.VisitedLocations)

@@ -255,9 +255,9 @@ namespace LorreDor.Model.Rules
                         // Uses ActualLocation, not ExpectedLocation; when no location matches, the
                         // message shows an empty name.
                         InventoryLocation invLoc = DataService.GetInventoryLocationForCode(p.CurrentAsset.ActualLocation);
-                        // Local offset from UTC, e.g. 2.0 hours at UTC+2 or 5.5 at UTC+5:30;
-                        // AuditTime 08:00 is then shown as 10:00 at UTC+2.
-                        var diffDates = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+                        // Local offset from UTC at the audit time, e.g. 2.0 hours at UTC+2 or 5.5 at
+                        // UTC+5:30; AuditTime 08:00 is then shown as 10:00 at UTC+2.
+                        var diffDates = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(p.CurrentAsset.AuditTime.Value, DateTimeKind.Utc));
                         var audit_dates = p.CurrentAsset.AuditTime.Value.AddHours(diffDates.TotalHours);
                         bool answer = await ctx.UI.DisplayAlert(AppResources.titleReaudit,
                                                          String.Format(AppResources.msgReaudit,
