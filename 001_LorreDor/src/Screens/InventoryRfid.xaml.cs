@@ -324,6 +324,10 @@ namespace LorreDor.Screens
 
         private async Task ParseScanResult(BarcodeMessage msg, AuditType auditType, BarcodeType manualType, string organizationCode)
         {
+            // This re-arms vibration for this scan. Vibrate sets SilenceVibrate back to true after
+            // the first buzz, so one scan vibrates at most once.
+            SilenceVibrate = false;
+
             // The fixed-length layout applies only to scanner reads. Manual entry already carries
             // its type from the button that opened it.
             bool fixedLengthOverride = CurrentMode == AuditMode.FixedLength && !(auditType == AuditType.Manual);
