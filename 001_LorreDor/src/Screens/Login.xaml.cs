@@ -125,10 +125,10 @@ namespace LorreDor.Screens
                     // Get user.data from server
                     CurrentUserResult currentUserResult = await App.DataService.SyncCurrentUser();
 
-                    // When a sync succeeds, its Description replaces loginMessage. Since that
+                    // When a sync fails, its Description replaces loginMessage. Since that
                     // message is only displayed if the login later fails, a sync result never
                     // stops the login by itself.
-                    if (currentUserResult.Status)
+                    if (!currentUserResult.Status)
                     {
                         loginMessage = currentUserResult.Description;
                     }
