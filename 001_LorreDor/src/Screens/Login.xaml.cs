@@ -145,7 +145,7 @@ namespace LorreDor.Screens
                     {
                         var languagesResult = await App.DataService.SyncLanguages();
 
-                        if (languagesResult.Status)
+                        if (!languagesResult.Status)
                         {
                             loginMessage = languagesResult.Description;
                         }
