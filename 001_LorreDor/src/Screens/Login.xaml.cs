@@ -246,7 +246,7 @@ namespace LorreDor.Screens
 
                     // This line is reached only with loginValid set, so loginResult is non-null
                     // here.
-                    await App.Analytics.TrackLoginFail(loginResult.Status.ToString());
+                    await App.Analytics.TrackLoginFail(loginResult.LoginStatus.ToString());
                     await DisplayAlert(AppResources.titleError, AppResources.msgErrorCreatingSession, AppResources.btnOk);
                 }
             }
