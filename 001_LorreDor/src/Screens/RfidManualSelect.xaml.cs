@@ -80,13 +80,14 @@ namespace LorreDor.Screens
 
                 // Reorder list by RSSI
                 TagCache = TagCache.OrderByDescending(x => x.Strength).ToList();
+                var rows = TagCache.ToList();
 
                 // The handler runs on the sender's thread, so the ListView is updated on the main
-                // thread. OrderByDescending(...).ToList() creates a new list instance each time,
-                // and assigning that new reference makes the ListView rebind.
+                // thread. It gets a copy of the cache, which the next batch changes on the
+                // sender's thread, and assigning that new reference makes the ListView rebind.
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    RfidListView.ItemsSource = TagCache;
+                    RfidListView.ItemsSource = rows;
                 });
             });
         }
