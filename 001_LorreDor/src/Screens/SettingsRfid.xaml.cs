@@ -272,7 +272,7 @@ namespace LorreDor.Screens
             {
                 await DisplayAlert(AppResources.titleError, AppResources.msgNoRFIDReaderSelected, 
                     AppResources.btnOk);
-                // Returning here leaves the progress spinner visible.
+                HideProgress();
                 return;
             }
 
