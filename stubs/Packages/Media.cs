@@ -51,12 +51,16 @@ namespace Plugin.Media.Abstractions
         public int CompressionQuality { get; set; } = 100;
     }
 
-    public class MediaFile
+    public class MediaFile : System.IDisposable
     {
         readonly byte[] photo;
 
         public MediaFile(byte[] photo) => this.photo = photo;
 
         public Stream GetStream() => new MemoryStream(photo);
+
+        public void Dispose()
+        {
+        }
     }
 }

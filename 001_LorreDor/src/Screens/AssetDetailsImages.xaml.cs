@@ -303,6 +303,8 @@ namespace LorreDor.Screens
                 var resizedStream = photo.GetStream();
                 byte[] resizedBytes = new byte[resizedStream.Length];
                 await resizedStream.ReadAsync(resizedBytes, 0, (int)resizedStream.Length);
+                resizedStream.Dispose();
+                photo.Dispose();
 
                 byte[] resizedImage = await App.Helper.ImageResizer.ResizeImage(resizedBytes, 1600, 1200);
                 // Both the full image and the thumbnail are resized from the original camera
