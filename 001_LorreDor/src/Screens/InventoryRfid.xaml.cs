@@ -138,6 +138,7 @@ namespace LorreDor.Screens
                 MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_LOCATION.ToString());
                 MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_COST_CENTER.ToString());
                 MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_ASSET.ToString());
+                MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.REFRESH_ASSET.ToString());
                 MessagingCenter.Subscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_LOCATION.ToString(), async (sender, msg) =>
                 {
                     await ParseScanResult(msg.Code, AuditType.Manual, BarcodeType.Location, msg.Organization);
