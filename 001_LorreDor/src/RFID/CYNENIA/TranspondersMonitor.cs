@@ -14,8 +14,7 @@ namespace LorreDor.RFID.CYNENIA
 		public TranspondersCommandBase transponderCommand;
 
 		/// <summary>
-		/// Nothing in this class adds to the cache, so each pass reports whatever the cache holds,
-		/// possibly empty.
+		/// Holds the transponders the command has reported since the last pass this monitor reported.
 		/// </summary>
 		private List<TransponderData> cache = new List<TransponderData>();
 
@@ -39,6 +38,7 @@ namespace LorreDor.RFID.CYNENIA
 			this.transponderCommand = transponderCommand;
 			// Subscribing here ties the monitor's lifetime to the command it watches.
 			this.transponderCommand.Response.CommandComplete += Transponders_CommandComplete;
+			this.transponderCommand.TransponderReceived += Transponder_Received;
 		}
 
 		public bool IsEnabled { get; set; }
@@ -73,6 +73,11 @@ namespace LorreDor.RFID.CYNENIA
 			var cachedValues = cache;
 			cache = new List<TransponderData>();
 			return cachedValues;
+		}
+
+		private void Transponder_Received(object sender, TransponderDataEventArgs e)
+		{
+			cache.Add(e.Transponder);
 		}
 
 		private void Transponders_CommandComplete(object sender, EventArgs e)
