@@ -179,7 +179,7 @@ namespace LorreDor.Screens
             });
         }
 
-        private async Task LoadOnlineImages(TimeSpan utcOffset)
+        private async Task LoadOnlineImages(TimeZoneInfo localZone)
         {
             // Only load if service supports it
             if (App.DataService.IsImageHistorySupported())
@@ -192,7 +192,7 @@ namespace LorreDor.Screens
                     foreach (InventoryAssetImage onlineImage in imagePage.Data.Data.OrEmptyIfNull())
                     {
                         // Convert date for display
-                        DateTime displayDate = (DateTime)onlineImage.CapturedDate.Value.AddHours(utcOffset.TotalHours);
+                        DateTime displayDate = (DateTime)onlineImage.CapturedDate.Value.AddHours(localZone.GetUtcOffset(DateTime.SpecifyKind(onlineImage.CapturedDate.Value, DateTimeKind.Utc)).TotalHours);
 
                         // translatedTypes is indexed by the integer value of the image type, so
                         // its order (Info, WriteOff, Other) must match the ImageType values.
@@ -204,14 +204,14 @@ namespace LorreDor.Screens
             }
         }
 
-        private async Task LoadLocalImages(TimeSpan utcOffset)
+        private async Task LoadLocalImages(TimeZoneInfo localZone)
         {
             var localImages = await App.DataService.GetImagesForAsset(CurrentAsset);
 
             foreach (InventoryAssetImage localImage in localImages)
             {
                 // Convert date for display
-                DateTime displayDate = (DateTime)localImage.CapturedDate.Value.AddHours(utcOffset.TotalHours);
+                DateTime displayDate = (DateTime)localImage.CapturedDate.Value.AddHours(localZone.GetUtcOffset(DateTime.SpecifyKind(localImage.CapturedDate.Value, DateTimeKind.Utc)).TotalHours);
 
                 Images.AddSorted(new AssetImageListItem(localImage.Id.Value, localImage.InventoryId, localImage.InventoryAssetId, localImage.Thumbnail, App.Helper.TrimStringSuperExtraLong(localImage.Description), displayDate, translatedTypes[(int)localImage.Type], false), new SortImageListItemByDateDESC());
             }
@@ -222,8 +222,8 @@ namespace LorreDor.Screens
             ShowLoading();
             Images.Clear();
 
-            // Get time shift from UTC for display
-            var ts = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            // Get the time zone whose shift from UTC at each capture time is displayed
+            var ts = TimeZoneInfo.Local;
 
             // Online images are awaited before local ones. Both are merged into the same sorted
             // collection.
