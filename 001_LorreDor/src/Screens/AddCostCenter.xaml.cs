@@ -154,7 +154,7 @@ namespace LorreDor.Screens
             currentCostCenter.Name = CostCenterNameValue.Text;
             currentCostCenter.Description = CostCenterDescriptionValue.Text;
 
-            if (currentCostCenter.Name == null)
+            if (String.IsNullOrEmpty(currentCostCenter.Name))
             {
                 await DisplayAlert(AppResources.titleNotification, AppResources.msgCostCenterNameMustBeInserted, AppResources.btnOk);
                 return;

@@ -236,11 +236,11 @@ namespace LorreDor.Screens
 
         private async Task Add()
         {
-            // Only a null name is rejected; an empty string passes this check and is saved.
+            // A null or empty name is rejected.
             currentLocation.Name = LocationNameValue.Text;
             currentLocation.Description = LocationDescriptionValue.Text;
 
-            if (currentLocation.Name == null)
+            if (String.IsNullOrEmpty(currentLocation.Name))
             {
                 await DisplayAlert(AppResources.titleNotification, AppResources.msgLocationNameMustBeInserted, AppResources.btnOk);
                 return;
