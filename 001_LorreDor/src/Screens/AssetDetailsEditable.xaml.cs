@@ -170,10 +170,11 @@ namespace LorreDor.Screens
 
             MessagingCenter.Unsubscribe<string>(this, TopicEnum.NAVIGATION_BACK.ToString());
 
-            // Don't unsubscribe if open for select asset owner dialog
+            // Don't unsubscribe if open for select asset owner or organization dialog
             if (IsInModal == false)
             {
                 MessagingCenter.Unsubscribe<string>(this, TopicEnum.SELECT_ASSET_OWNER.ToString());
+                MessagingCenter.Unsubscribe<string>(this, TopicEnum.SELECT_ORGANIZATION.ToString());
             }
         }
 
