@@ -138,6 +138,7 @@ namespace LorreDor.Screens
                 MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_LOCATION.ToString());
                 MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_COST_CENTER.ToString());
                 MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_ASSET.ToString());
+                MessagingCenter.Unsubscribe<App, ManualInputMessage>(this, TopicEnum.REFRESH_ASSET.ToString());
                 MessagingCenter.Subscribe<App, ManualInputMessage>(this, TopicEnum.MANUAL_LOCATION.ToString(), async (sender, msg) =>
                 {
                     await ParseScanResult(msg.Code, AuditType.Manual, BarcodeType.Location, msg.Organization);
@@ -324,6 +325,10 @@ namespace LorreDor.Screens
 
         private async Task ParseScanResult(BarcodeMessage msg, AuditType auditType, BarcodeType manualType, string organizationCode)
         {
+            // This re-arms vibration for this scan. Vibrate sets SilenceVibrate back to true after
+            // the first buzz, so one scan vibrates at most once.
+            SilenceVibrate = false;
+
             // The fixed-length layout applies only to scanner reads. Manual entry already carries
             // its type from the button that opened it.
             bool fixedLengthOverride = CurrentMode == AuditMode.FixedLength && !(auditType == AuditType.Manual);

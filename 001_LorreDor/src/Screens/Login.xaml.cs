@@ -125,10 +125,10 @@ namespace LorreDor.Screens
                     // Get user.data from server
                     CurrentUserResult currentUserResult = await App.DataService.SyncCurrentUser();
 
-                    // When a sync succeeds, its Description replaces loginMessage. Since that
+                    // When a sync fails, its Description replaces loginMessage. Since that
                     // message is only displayed if the login later fails, a sync result never
                     // stops the login by itself.
-                    if (currentUserResult.Status)
+                    if (!currentUserResult.Status)
                     {
                         loginMessage = currentUserResult.Description;
                     }
@@ -145,7 +145,7 @@ namespace LorreDor.Screens
                     {
                         var languagesResult = await App.DataService.SyncLanguages();
 
-                        if (languagesResult.Status)
+                        if (!languagesResult.Status)
                         {
                             loginMessage = languagesResult.Description;
                         }
@@ -246,7 +246,7 @@ namespace LorreDor.Screens
 
                     // This line is reached only with loginValid set, so loginResult is non-null
                     // here.
-                    await App.Analytics.TrackLoginFail(loginResult.Status.ToString());
+                    await App.Analytics.TrackLoginFail(loginResult.LoginStatus.ToString());
                     await DisplayAlert(AppResources.titleError, AppResources.msgErrorCreatingSession, AppResources.btnOk);
                 }
             }
