@@ -507,8 +507,9 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
 
                 // loop in case the receiveBytes space constraint
                 // wasn't triggered and we're waiting for usedBuffers
+                // (a pass that added bytes returns, so Received is raised while the reader keeps sending)
             }
-            while (this.usedBuffers.Count > 0);
+            while (bytesAdded == 0 && this.usedBuffers.Count > 0);
 
             return bytesAdded;
         }

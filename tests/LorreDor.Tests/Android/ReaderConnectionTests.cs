@@ -1,37 +1,64 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ObleMex.Rfid.AsciiProtocol;
 using ObleMex.Rfid.AsciiProtocol.Commands;
 using ObleMex.Rfid.AsciiProtocol.Extensions;
+using ObleMex.Rfid.AsciiProtocol.Platforms;
 using ObleMex.Rfid.AsciiProtocol.Transports;
+using Simulated;
 using Xunit;
 
 namespace LorreDor.Tests.Android
 {
     /// <summary>
-    /// The command exchange's error path, over the reader connection manager and the USB transport as CYNENIAReader
-    /// connects them: a reply that ends in an error throws, and the commander answers the next command.
+    /// The reader connection manager and the USB transport as CYNENIAReader connects them: the command exchange's error
+    /// path, and lines of a reader that keeps sending.
     /// </summary>
     [Collection("Simulated hardware")]
     public class ReaderConnectionTests : IDisposable
     {
         readonly IReaderConnectionManager rfid = new ReaderConnectionManager();
 
+        /// <summary>The pool has threads enough for the transports' blocking waits, as on the host's phone.</summary>
+        public ReaderConnectionTests() => ThreadPool.SetMinThreads(16, 16);
+
         public void Dispose() => rfid.Dispose();
 
         static InventoryCommand Configuring(int power) =>
             new InventoryCommand { TakeNoAction = true, ResetParameters = true, IncludeTransponderRssi = TriState.Yes, OutputPower = power };
 
+        async Task<AsciiTransport> Usb() =>
+            (AsciiTransport)(await rfid.ListAvailableReadersAsync()).Single(r => ((IAsciiTransport)r).Physical == PhysicalTransport.Usb);
+
         [Fact]
         public async Task AnErrorAnswerThrowsAndTheNextCommandIsAnswered()
         {
-            await rfid.ConnectAsync((await rfid.ListAvailableReadersAsync()).Single(r => ((IAsciiTransport)r).Physical == PhysicalTransport.Usb));
+            await rfid.ConnectAsync(await Usb());
             var commander = new AsciiCommander { Transport = rfid.ConnectionTransport };
             commander.AddSynchronousResponder();
 
             Assert.Contains("power", Assert.Throws<AsciiProtocolException>(() => commander.Execute(Configuring(40))).Message);
             Assert.Null(commander.Execute(Configuring(29)).Response.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task LinesArriveWhileTheReaderKeepsReading()
+        {
+            await rfid.ConnectAsync(await Usb());
+            var received = 0;
+            rfid.ConnectionTransport.Received += (sender, e) => Interlocked.Increment(ref received);
+
+            // The trigger is held for two seconds: the reader reports pass after pass.
+            var end = DateTime.UtcNow.AddSeconds(2);
+            while (DateTime.UtcNow < end)
+            {
+                RfidReader.Instance.Trigger();
+                await Task.Delay(5);
+            }
+            // The lines were handed on as they came (about every 100 ms), not once the reader stopped.
+            Assert.True(received >= 5, "received " + received + " times");
         }
     }
 }
