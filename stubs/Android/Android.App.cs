@@ -62,12 +62,23 @@ namespace Android.App
 
         internal Intent Intent { get; }
 
-        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent);
+        /// <summary>From Android 12 (S) on, an app that targets S or later must make the intent mutable or immutable.</summary>
+        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
+        {
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.S && PackageManager.TargetSdkVersion >= (int)BuildVersionCodes.S
+                && (flags & (PendingIntentFlags.Mutable | PendingIntentFlags.Immutable)) == 0)
+            {
+                throw new Java.Lang.IllegalArgumentException("Targeting S+ (version 31 and above) requires that one of FLAG_IMMUTABLE or FLAG_MUTABLE be specified when creating a PendingIntent.");
+            }
+            return new PendingIntent(context, intent);
+        }
     }
 
     [Flags]
     public enum PendingIntentFlags
     {
+        Mutable = 0x2000000,
+        Immutable = 0x4000000,
     }
 
     [AttributeUsage(AttributeTargets.Class)]

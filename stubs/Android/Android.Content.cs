@@ -289,6 +289,9 @@ namespace Android.Content.PM
 
         internal static string OwnPackage => (string)Manifest().Attribute("package");
 
+        /// <summary>The Android version the app's manifest targets.</summary>
+        internal static int TargetSdkVersion => (int?)Manifest().Element("uses-sdk")?.Attribute(AndroidNs + "targetSdkVersion") ?? 0;
+
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
             var manifest = Manifest();

@@ -36,6 +36,11 @@ namespace Java.Lang
         public SecurityException(string message) : base(message) { }
     }
 
+    public class IllegalArgumentException : Exception
+    {
+        public IllegalArgumentException(string message) : base(message) { }
+    }
+
     public class Thread : Object
     {
         public static void Sleep(long millis) => System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(millis));

@@ -1,5 +1,6 @@
 // Stand-in for the phone around the app: the settings the host and tests give it (data folder, UI thread,
-// permission answers, manifest path, log) and what a user does to it (launch the app, back, up).
+// permission answers, manifest path, log) and what a user does to it (launch the app, back, up, plug the USB reader in
+// again).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,7 +10,9 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Android.App;
+using Android.Content;
 using Android.Content.PM;
+using Android.Hardware.Usb;
 
 namespace Simulated
 {
@@ -73,6 +76,20 @@ namespace Simulated
 
         /// <summary>The back arrow of the toolbar.</summary>
         public static void PressUp() => Post(() => CurrentActivity?.OnOptionsItemSelected(new HomeItem()));
+
+        /// <summary>Unplugs the USB reader and plugs it in again: Android names the device anew, and the app has no
+        /// permission for it until it asks and the user allows.</summary>
+        public static void ReplugUsbReader()
+        {
+            var devices = UsbManager.Instance.DeviceList;
+            var old = devices.Values.Single();
+            devices.Remove(old.DeviceName);
+            Application.Context.SendBroadcast(new Intent(UsbManager.ActionUsbDeviceDetached).PutExtra(UsbManager.ExtraDevice, old));
+            var number = int.Parse(old.DeviceName.Substring(old.DeviceName.LastIndexOf('/') + 1)) + 1;
+            var device = new UsbDevice(old.DeviceName.Remove(old.DeviceName.LastIndexOf('/') + 1) + number.ToString("000"), old.VendorId, old.ProductId, old.Serial) { PermissionGranted = false };
+            devices.Add(device.DeviceName, device);
+            Application.Context.SendBroadcast(new Intent(UsbManager.ActionUsbDeviceAttached).PutExtra(UsbManager.ExtraDevice, device));
+        }
 
         internal static void Post(Action action) => MainThread.Post(_ => action(), null);
 

@@ -395,7 +395,8 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                             devicePermissionMap.Add(usbDevice.DeviceName, string.Empty);
 
                             Log.d(TAG, string.Format("No permission to use device - Requesting..."));
-                            PendingIntent mPermissionIntent = PendingIntent.GetBroadcast(activityContext, 0, new Intent(ACTION_USB_PERMISSION), (PendingIntentFlags)0);
+                            // Mutable, as the system adds the device and the answer to the intent.
+                            PendingIntent mPermissionIntent = PendingIntent.GetBroadcast(activityContext, 0, new Intent(ACTION_USB_PERMISSION), PendingIntentFlags.Mutable);
                             UsbManager.RequestPermission(usbDevice, mPermissionIntent);
                         }
                     }

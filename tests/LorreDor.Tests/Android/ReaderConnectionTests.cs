@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Android.OS;
 using ObleMex.Rfid.AsciiProtocol;
 using ObleMex.Rfid.AsciiProtocol.Commands;
 using ObleMex.Rfid.AsciiProtocol.Extensions;
@@ -14,7 +15,7 @@ namespace LorreDor.Tests.Android
 {
     /// <summary>
     /// The reader connection manager and the USB transport as CYNENIAReader connects them: the command exchange's error
-    /// path, and lines of a reader that keeps sending.
+    /// path, lines of a reader that keeps sending, and a reader plugged in again.
     /// </summary>
     [Collection("Simulated hardware")]
     public class ReaderConnectionTests : IDisposable
@@ -59,6 +60,28 @@ namespace LorreDor.Tests.Android
             }
             // The lines were handed on as they came (about every 100 ms), not once the reader stopped.
             Assert.True(received >= 5, "received " + received + " times");
+        }
+
+        [Fact]
+        public async Task AReaderPluggedInAgainOnAndroid12IsAddedOnceTheUserAllowsIt()
+        {
+            var reader = await Usb();
+            // It was available: it is again once unplugged and added anew.
+            var added = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            reader.StateChanged += (sender, e) => { if (reader.State == ConnectionState.Available) { added.TrySetResult(true); } };
+            Build.VERSION.SdkInt = BuildVersionCodes.S;
+            try
+            {
+                Phone.ReplugUsbReader();
+                // The app asks for the permission 200 ms after the attach; the user allows.
+                await added.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                await rfid.ConnectAsync(reader);
+                Assert.True(rfid.IsConnected);
+            }
+            finally
+            {
+                Build.VERSION.SdkInt = BuildVersionCodes.R;
+            }
         }
     }
 }
