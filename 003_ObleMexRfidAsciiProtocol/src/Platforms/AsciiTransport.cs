@@ -98,7 +98,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
         {
             // Removal while connected reports Lost, which makes ReaderConnectionManagerAdapter
             // disconnect; otherwise NotAvailable. The connection is closed in both cases, after
-            // the state change is raised.
+            // the state change is raised (while suspended, it is raised on Resume).
             if (State == ConnectionState.Connected)
             { ChangeStatus(ConnectionState.Lost); }
             else
@@ -127,7 +127,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
         {
             suspended = true;
             // With maintainConnection true, the connection and state are left untouched; otherwise
-            // the connection is closed and a connected transport reports Lost.
+            // the connection is closed and a connected transport reports Lost on Resume.
             if (!maintainConnection)
             {
                 if (State == ConnectionState.Connected)
@@ -195,8 +195,9 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
         {
             pendingState = pendingStatus;
             // Records the request as pending, then applies it through the State setter, which
-            // raises the change events.
-            State = pendingState;
+            // raises the change events; while suspended it stays pending until Resume applies it.
+            if (!suspended)
+            { State = pendingState; }
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace LorreDor.Tests.Android
 {
     /// <summary>
     /// The reader connection manager and the USB transport as CYNENIAReader connects them: the command exchange's error
-    /// path, lines of a reader that keeps sending, and a reader plugged in again.
+    /// path, lines of a reader that keeps sending, a link lost while suspended, and a reader plugged in again.
     /// </summary>
     [Collection("Simulated hardware")]
     public class ReaderConnectionTests : IDisposable
@@ -60,6 +60,26 @@ namespace LorreDor.Tests.Android
             }
             // The lines were handed on as they came (about every 100 ms), not once the reader stopped.
             Assert.True(received >= 5, "received " + received + " times");
+        }
+
+        [Fact]
+        public async Task ALinkLostWhileSuspendedIsReportedOnResume()
+        {
+            var reader = await Usb();
+            await rfid.ConnectAsync(reader);
+            reader.Suspend(true);
+            // Another phone takes the reader, which serves one link at a time: the app's link ends.
+            RfidReader.Instance.Connect().Dispose();
+            for (var i = 0; i < 100 && reader.Connection != null; i++)
+            {
+                await Task.Delay(20);
+            }
+
+            // The loss waits, while suspended, for Resume to report it.
+            Assert.Null(reader.Connection);
+            Assert.Equal((ConnectionState.Connected, true), (reader.State, rfid.IsConnected));
+            reader.Resume();
+            Assert.Equal((ConnectionState.Lost, false), (reader.State, rfid.IsConnected));
         }
 
         [Fact]
