@@ -138,7 +138,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                         Removed(id);
                         if (State == EnumerationState.Aborted)
                         {
-                            break;
+                            return;
                         }
                     }
 

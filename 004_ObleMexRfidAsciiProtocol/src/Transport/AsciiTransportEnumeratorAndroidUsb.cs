@@ -180,7 +180,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                     Removed(id);
                     if (State == EnumerationState.Aborted)
                     {
-                        break;
+                        return;
                     }
                 }
 
