@@ -16,8 +16,8 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
     public class BinarySerialTransportAndroidUsb : Transports.IAsciiConnection, IAsciiSerialTransport, Platforms.ISerialPort, Platforms.ISerialStream, Platforms.ISerialControlLines
     {
         /// <summary>
-        /// Set only after the managed teardown finishes; the background loops test it on each pass,
-        /// so they can run one more pass after the device has been closed.
+        /// Set before the managed teardown starts; the background loops test it on each pass, and
+        /// what fails in them as the device closes is not reported as a lost connection.
         /// </summary>
         bool disposed;
 
@@ -382,6 +382,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         {
             if (!disposed)
             {
+                disposed = true;
                 if (disposing)
                 {
                     try
@@ -403,7 +404,6 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
 
                     this.disposedSignal.Dispose(); 
                 }
-                disposed = true;
             }
         }
 
