@@ -198,6 +198,8 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         {
             if (!this.disposed)
             {
+                // Set first, so the loops, failing on the closing socket, report no lost connection.
+                this.disposed = true;
                 if (disposing)
                 {
                     // disposedSignal is disposed straight after being set, so ReceiveLoop could
@@ -215,7 +217,6 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                         this.connection.Dispose();
                     }
                 }
-                this.disposed = true;
             }
         }
 
