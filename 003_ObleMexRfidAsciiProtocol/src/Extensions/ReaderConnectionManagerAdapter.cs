@@ -90,6 +90,16 @@ namespace ObleMex.Rfid.AsciiProtocol.Extensions
         }
 
         /// <summary>
+        /// Stop following the transports' changes, as their manager may outlive this adapter
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            { notify.TransportChanged -= Notify_TransportChanged; }
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
         /// Display the default settings dialog for this manager - not supported in this implementation
         /// </summary>
         public override void ShowSettings()
