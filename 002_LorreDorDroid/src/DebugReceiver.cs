@@ -4,7 +4,7 @@ using LorreDor.Data.Enums;
 
 namespace LorreDor.Droid
 {
-    [BroadcastReceiver(Enabled = true, Exported = true)]
+    [BroadcastReceiver(Enabled = true, Exported = true, Permission = "android.permission.DUMP")]
     [IntentFilter(new[] { "com.albelix.LorreDor.DEBUG" })]
     public class DebugReceiver : BroadcastReceiver
     {

@@ -56,7 +56,11 @@ namespace Android.Content
 
         /// <summary>Delivers the intent on the UI thread to the registered receivers whose filter matches, by priority, then to
         /// the receivers the manifest attributes declare.</summary>
-        public void SendBroadcast(Intent intent)
+        public void SendBroadcast(Intent intent) => Broadcast(intent, true);
+
+        /// <summary>As <see cref="SendBroadcast"/>; a broadcast from another app, which holds no permission, reaches only the
+        /// manifest receivers that are exported and require no permission.</summary>
+        internal void Broadcast(Intent intent, bool ownApp)
         {
             Phone.Post(() =>
             {
@@ -66,7 +70,8 @@ namespace Android.Content
                 {
                     target.Receiver.OnReceive(target.Context, intent);
                 }
-                foreach (var type in PackageManager.ManifestReceivers(intent))
+                foreach (var type in PackageManager.ManifestReceivers(intent).Where(t =>
+                    ownApp || t.GetCustomAttribute<BroadcastReceiverAttribute>() is var declared && declared.Exported && declared.Permission == null))
                 {
                     ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(ApplicationContext, intent);
                 }
@@ -95,6 +100,7 @@ namespace Android.Content
     {
         public bool Enabled { get; set; } = true;
         public bool Exported { get; set; }
+        public string Permission { get; set; }
     }
 
     [Flags]

@@ -1,5 +1,6 @@
 // Stand-in for the phone around the app: the settings the host and tests give it (data folder, UI thread,
-// permission answers, manifest path, log) and what a user does to it (launch the app, back, up).
+// permission answers, manifest path, log) and what a user does to it (launch the app, back, up) or another app does
+// (a broadcast).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -73,6 +74,9 @@ namespace Simulated
 
         /// <summary>The back arrow of the toolbar.</summary>
         public static void PressUp() => Post(() => CurrentActivity?.OnOptionsItemSelected(new HomeItem()));
+
+        /// <summary>Another app, holding no permission, broadcasts the intent.</summary>
+        public static void Broadcast(Android.Content.Intent intent) => Android.App.Application.Context.Broadcast(intent, false);
 
         internal static void Post(Action action) => MainThread.Post(_ => action(), null);
 

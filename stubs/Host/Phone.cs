@@ -483,7 +483,7 @@ namespace Host
                     Android.App.Application.Context.SendBroadcast(intent);
                     break;
                 case "broadcast":
-                    Android.App.Application.Context.SendBroadcast(new Intent(rest));
+                    Simulated.Phone.Broadcast(new Intent(rest));
                     break;
                 case "tags":
                     Simulated.TagField.Set(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries));

@@ -58,17 +58,18 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("LblErrorMsg Label \"" + AppResources.msgInvalidLicense + "\"", phone.Run("tap SyncButton"));
         }
 
+        /// <summary>The debug receiver asks for a permission that only the system and the developer's adb shell hold.</summary>
         [Fact]
-        public void TheDebugBroadcastRunsTheDemoSyncWhichStopsAtTheLicence()
+        public void AnotherAppsDebugBroadcastLeavesTheAppWhereItWas()
         {
             using var phone = new TestPhone();
             var server = TestPhone.StartServer();
             phone.License(server);
             Constants.DemoServerUrl = server;
             var screen = phone.Run("broadcast com.albelix.LorreDor.DEBUG");
-            Assert.Contains("SyncMethod Picker \"Demo\"", screen);
-            Assert.Contains("LblErrorMsg Label \"" + AppResources.msgInvalidLicense + "\"", screen);
-            Assert.StartsWith("[Help", phone.Restart());
+            Assert.StartsWith("[Dashboard]", screen);
+            Assert.DoesNotContain("Test command", phone.Logcat());
+            Assert.StartsWith("[Dashboard]", phone.Restart());
         }
 
         [Fact]
