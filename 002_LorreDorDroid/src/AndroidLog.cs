@@ -12,7 +12,7 @@ namespace LorreDor.Droid
             switch (level)
             {
                 case LogLevel.Error:
-                    Log.Error(tag, line, e);
+                    Log.Error(tag, line + " " + e);
                     break;
 
                 case LogLevel.Info:
@@ -30,7 +30,7 @@ namespace LorreDor.Droid
             switch (level)
             {
                 case LogLevel.Error:
-                    Log.Error(tag, line, errorDescription);
+                    Log.Error(tag, line + " " + errorDescription);
                     break;
 
                 case LogLevel.Info:

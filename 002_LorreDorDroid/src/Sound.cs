@@ -62,10 +62,10 @@ namespace LorreDor.Droid {
                 }
             }
             catch (Xamarin.Essentials.FeatureNotSupportedException fnse) {
-                Log.Error(TAG + ".Vibrate", "Vibration is not supported.", fnse);
+                Log.Error(TAG + ".Vibrate", "Vibration is not supported. " + fnse);
             }
             catch (Java.Lang.Exception jle) {
-                Log.Error(TAG + ".Vibrate", "Unhandled exception for Vibration.", jle);
+                Log.Error(TAG + ".Vibrate", "Unhandled exception for Vibration. " + jle);
             }
         }
     }

@@ -48,6 +48,17 @@ namespace LorreDor.Tests.Jobs
         }
 
         [Fact]
+        public void TheDeviceLogTellsWhyTheServerWasNotReached()
+        {
+            using var phone = new TestPhone();
+            foreach (var command in new[] { "tap SKIP", "pick SyncMethod Web", "type ServerUrlValue " + TestPhone.Nowhere(), "type UsernameValue admin", "type PasswordValue demo", "tap SyncButton" })
+            {
+                phone.Run(command);
+            }
+            Assert.Contains("E/RestService.CheckLogin: Application was unable to connect to the internet System.Net.Http.HttpRequestException: ", phone.Logcat());
+        }
+
+        [Fact]
         public void DemoModeSignsInWithTheDemoCredentials()
         {
             Constants.DemoServerUrl = TestPhone.StartServer();
