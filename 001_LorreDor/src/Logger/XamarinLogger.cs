@@ -39,8 +39,7 @@ namespace LorreDor.Logger
 
         public virtual async Task<bool> Error(string tag, string line, string errorDescription)
         {
-            // errorDescription is not passed on; the console gets an empty description.
-            await Task.Run(() => DeviceLog.LogToDeviceConsole(LogLevel.Error, tag, line, string.Empty));
+            await Task.Run(() => DeviceLog.LogToDeviceConsole(LogLevel.Error, tag, line, errorDescription));
             return true;
         }
 

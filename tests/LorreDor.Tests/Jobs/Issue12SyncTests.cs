@@ -37,6 +37,16 @@ namespace LorreDor.Tests.Jobs
         }
 
         [Fact]
+        public void TheDeviceLogTellsWhyTheSyncFailed()
+        {
+            using var phone = new TestPhone();
+            Assert.StartsWith("[Dashboard]", phone.License(TestPhone.StartServer()));
+            phone.Run("tap Sync data");
+            phone.Run("tap SyncButton");
+            Assert.Contains("E/SyncV2ViewModel: StatusResultFailed Unexpected error: Description = " + AppResources.msgInvalidLicense + ";", phone.Logcat());
+        }
+
+        [Fact]
         public void ASyncFromTheDashboardEndsWithTheLicenceMessage()
         {
             using var phone = new TestPhone();
