@@ -45,8 +45,10 @@ namespace LorreDor.Droid {
         public void PlayUrl(string url) {
             MediaPlayer mPlayer = new MediaPlayer();
             mPlayer.SetDataSource(url);
+            // Playback starts once the asynchronous preparation is done; the player is released when it ends.
+            mPlayer.Prepared += (sender, e) => { mPlayer.Start(); };
+            mPlayer.Completion += (sender, e) => { mPlayer.Release(); };
             mPlayer.PrepareAsync();
-            mPlayer.Start();
         }
 
         public void Vibrate(int duration, int pulses) {

@@ -40,12 +40,39 @@ namespace Android.Media
     public class MediaPlayer : Java.Lang.Object
     {
         private string source;
+        private bool prepared;
+
+        public event System.EventHandler Prepared;
+
+        public event System.EventHandler Completion;
 
         public void SetDataSource(string path) => source = path;
 
-        public void PrepareAsync() => Phone.WriteLog('I', "MediaPlayer", "prepare " + source);
+        /// <summary>The player is prepared on a later turn of the UI thread, which then hears Prepared.</summary>
+        public void PrepareAsync()
+        {
+            Phone.WriteLog('I', "MediaPlayer", "prepare " + source);
+            Phone.Post(() =>
+            {
+                prepared = true;
+                Prepared?.Invoke(this, System.EventArgs.Empty);
+            });
+        }
 
-        public void Start() => Phone.WriteLog('I', "MediaPlayer", "play " + source);
+        /// <summary>Before it is prepared the player refuses to start, as Android's does, and nothing plays; the sound ends
+        /// (Completion) on the next turn.</summary>
+        public void Start()
+        {
+            if (!prepared)
+            {
+                Phone.WriteLog('E', "MediaPlayer", "start called before the player was prepared: error (-38, 0)");
+                return;
+            }
+            Phone.WriteLog('I', "MediaPlayer", "play " + source);
+            Phone.Post(() => Completion?.Invoke(this, System.EventArgs.Empty));
+        }
+
+        public void Release() => Phone.WriteLog('I', "MediaPlayer", "release " + source);
     }
 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using LorreDor.Data.Enums;
 using LorreDor.Tests.Host;
 using SkiaSharp;
@@ -83,6 +84,20 @@ namespace LorreDor.Tests.Jobs
             screen = Run("back");
             Assert.Contains("AuditedAssetsValue Label \"1\"", screen);
             Assert.Contains("VisitedLocationsValue Label \"1\"", screen);
+        }
+
+        /// <summary>ISound.PlayUrl, which no page calls yet: the sound plays once its player is prepared, which is released after.</summary>
+        [Fact]
+        public void ASoundFromAnAddressPlaysOnceItsPlayerIsPreparedAndThenReleasesIt()
+        {
+            phone.OnUiThread(() =>
+            {
+                App.Helper.Sound.PlayUrl("file:///sdcard/Notifications/chime.ogg");
+                return Task.FromResult(true);
+            });
+            phone.Run("show");
+            Assert.Contains("I/MediaPlayer: play file:///sdcard/Notifications/chime.ogg", phone.Logcat());
+            Assert.Contains("I/MediaPlayer: release file:///sdcard/Notifications/chime.ogg", phone.Logcat());
         }
 
         /// <summary>The rule engine's branches as the counting page shows them, at L001 with no cost center. Rows: the
