@@ -19,6 +19,7 @@ namespace LorreDor.Droid {
                 if (toneGenerator == null || volume != previousVolume) {
                     previousVolume = volume;
                     // Volume uses ToneGenerator's 0 to 100 scale.
+                    toneGenerator?.Release();
                     toneGenerator = new ToneGenerator(Stream.Notification, volume);
                 }
 

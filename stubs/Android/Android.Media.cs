@@ -30,6 +30,10 @@ namespace Android.Media
             this.volume = volume;
         }
 
+        public void Release()
+        {
+        }
+
         public bool StartTone(Tone toneType)
         {
             Phone.WriteLog('I', "ToneGenerator", $"tone {toneType} on {streamType} at volume {volume}");
