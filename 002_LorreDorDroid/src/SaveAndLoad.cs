@@ -82,7 +82,7 @@ namespace LorreDor.Droid {
         }
 
         public void CreateFile(string fileName, bool external) {
-            File.Open(CreatePathToFile(fileName, external), FileMode.OpenOrCreate);
+            File.Open(CreatePathToFile(fileName, external), FileMode.OpenOrCreate).Dispose();
         }
 
         /// <summary>

@@ -3,9 +3,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Azure.Storage.Blobs;
+using LorreDor.Communication.Interfaces;
 using LorreDor.Data.Enums;
 using LorreDor.RFID;
 using LorreDor.Tests.Host;
+using Xamarin.Forms;
 using Xunit;
 
 namespace LorreDor.Tests.Jobs
@@ -141,6 +143,21 @@ namespace LorreDor.Tests.Jobs
             using var phone = Settings();
             Backup(phone, null);
             Assert.Equal("alert \"Notice\": The data could not be sent. [OK]", phone.Phone.Dialogs.Single());
+        }
+
+        /// <summary>ISaveAndLoad.CreateFile, which no page calls yet: the file it creates is closed, so the app can write it.</summary>
+        [Fact]
+        public void AFileTheAppCreatesCanBeWrittenAtOnce()
+        {
+            using var phone = new TestPhone();
+            var files = DependencyService.Get<ISaveAndLoad>();
+            files.CreateFile("notes.txt", false);
+            phone.OnUiThread(async () =>
+            {
+                await files.SaveTextAsync("notes.txt", "backup", false, true);
+                return true;
+            });
+            Assert.Equal("backup", File.ReadAllText(Path.Combine(phone.Phone.DataDir, "Documents", "notes.txt")));
         }
 
         /// <summary>Taps the backup button with the connection string set, until its answer shows; the local zip is gone by then.</summary>
