@@ -168,14 +168,14 @@ namespace LorreDor.Droid {
             try {
                 p = CreatePathToFile(path, isExternal);
                 if (Directory.Exists(p)) {
-                    var files = Directory.GetFiles(p);
+                    var files = Directory.GetFileSystemEntries(p);
                     foreach (var file in files) {
                         // Each entry is already a full path, which CreatePathToFile passes through
                         // unchanged.
                         DeletePathRecursively(file, isExternal);
                     }
                     // Non-recursive Delete only removes an empty directory, which is why the files
-                    // go first.
+                    // and subfolders go first.
                     Directory.Delete(p);
                 } else if (File.Exists(p)) {
                     File.Delete(p);

@@ -160,6 +160,18 @@ namespace LorreDor.Tests.Jobs
             Assert.Equal("backup", File.ReadAllText(Path.Combine(phone.Phone.DataDir, "Documents", "notes.txt")));
         }
 
+        /// <summary>ISaveAndLoad.DeletePathRecursively, which no page calls yet.</summary>
+        [Fact]
+        public void AFolderIsDeletedWithItsSubfolders()
+        {
+            using var phone = new TestPhone();
+            var folder = Path.Combine(phone.Phone.DataDir, "Documents", "export");
+            Directory.CreateDirectory(Path.Combine(folder, "images"));
+            File.WriteAllText(Path.Combine(folder, "images", "A0001.jpg"), "jpeg");
+            Assert.True(DependencyService.Get<ISaveAndLoad>().DeletePathRecursively("export", false));
+            Assert.False(Directory.Exists(folder));
+        }
+
         /// <summary>Taps the backup button with the connection string set, until its answer shows; the local zip is gone by then.</summary>
         private static void Backup(TestPhone phone, string connection)
         {
