@@ -22,6 +22,7 @@ namespace LorreDor.Droid
             // Only resize if it is bigger than required size
             if (scaleFactor >= 1)
             {
+                originalImage.Dispose();
                 return Task.FromResult(imageData);
             }
 
@@ -30,10 +31,12 @@ namespace LorreDor.Droid
 
             // Create the resized image
             Android.Graphics.Bitmap resizedImage = Android.Graphics.Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
+            originalImage.Dispose();
 
             using (var stream = new MemoryStream())
             {
                 resizedImage.Compress(CompressFormat.Jpeg, 100, stream);
+                resizedImage.Dispose();
                 return Task.FromResult(stream.ToArray());
             }
         }
