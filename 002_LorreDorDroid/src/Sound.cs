@@ -19,6 +19,7 @@ namespace LorreDor.Droid {
                 if (toneGenerator == null || volume != previousVolume) {
                     previousVolume = volume;
                     // Volume uses ToneGenerator's 0 to 100 scale.
+                    toneGenerator?.Release();
                     toneGenerator = new ToneGenerator(Stream.Notification, volume);
                 }
 
@@ -45,8 +46,10 @@ namespace LorreDor.Droid {
         public void PlayUrl(string url) {
             MediaPlayer mPlayer = new MediaPlayer();
             mPlayer.SetDataSource(url);
+            // Playback starts once the asynchronous preparation is done; the player is released when it ends.
+            mPlayer.Prepared += (sender, e) => { mPlayer.Start(); };
+            mPlayer.Completion += (sender, e) => { mPlayer.Release(); };
             mPlayer.PrepareAsync();
-            mPlayer.Start();
         }
 
         public void Vibrate(int duration, int pulses) {
@@ -62,10 +65,10 @@ namespace LorreDor.Droid {
                 }
             }
             catch (Xamarin.Essentials.FeatureNotSupportedException fnse) {
-                Log.Error(TAG + ".Vibrate", "Vibration is not supported.", fnse);
+                Log.Error(TAG + ".Vibrate", "Vibration is not supported. " + fnse);
             }
             catch (Java.Lang.Exception jle) {
-                Log.Error(TAG + ".Vibrate", "Unhandled exception for Vibration.", jle);
+                Log.Error(TAG + ".Vibrate", "Unhandled exception for Vibration. " + jle);
             }
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for the phone around the app: the settings the host and tests give it (data folder, UI thread,
 // permission answers, manifest path, log) and what a user does to it (launch the app, back, up, plug the USB reader in
-// again).
+// again) or another app does (a broadcast).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -90,6 +90,9 @@ namespace Simulated
             devices.Add(device.DeviceName, device);
             Application.Context.SendBroadcast(new Intent(UsbManager.ActionUsbDeviceAttached).PutExtra(UsbManager.ExtraDevice, device));
         }
+
+        /// <summary>Another app, holding no permission, broadcasts the intent.</summary>
+        public static void Broadcast(Android.Content.Intent intent) => Android.App.Application.Context.Broadcast(intent, false);
 
         internal static void Post(Action action) => MainThread.Post(_ => action(), null);
 

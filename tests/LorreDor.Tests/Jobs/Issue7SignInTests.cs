@@ -49,6 +49,17 @@ namespace LorreDor.Tests.Jobs
         }
 
         [Fact]
+        public void TheDeviceLogTellsWhyTheServerWasNotReached()
+        {
+            using var phone = new TestPhone();
+            foreach (var command in new[] { "tap SKIP", "pick SyncMethod Web", "type ServerUrlValue " + TestPhone.Nowhere(), "type UsernameValue admin", "type PasswordValue demo", "tap SyncButton" })
+            {
+                phone.Run(command);
+            }
+            Assert.Contains("E/RestService.CheckLogin: Application was unable to connect to the internet System.Net.Http.HttpRequestException: ", phone.Logcat());
+        }
+
+        [Fact]
         public void DemoModeSignsInWithTheDemoCredentials()
         {
             Constants.DemoServerUrl = TestPhone.StartServer();
@@ -59,17 +70,18 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("LblErrorMsg Label \"" + AppResources.msgInvalidLicense + "\"", phone.Run("tap SyncButton"));
         }
 
+        /// <summary>The debug receiver asks for a permission that only the system and the developer's adb shell hold.</summary>
         [Fact]
-        public void TheDebugBroadcastRunsTheDemoSyncWhichStopsAtTheLicence()
+        public void AnotherAppsDebugBroadcastLeavesTheAppWhereItWas()
         {
             using var phone = new TestPhone();
             var server = TestPhone.StartServer();
             phone.License(server);
             Constants.DemoServerUrl = server;
             var screen = phone.Run("broadcast com.albelix.LorreDor.DEBUG");
-            Assert.Contains("SyncMethod Picker \"Demo\"", screen);
-            Assert.Contains("LblErrorMsg Label \"" + AppResources.msgInvalidLicense + "\"", screen);
-            Assert.StartsWith("[Help", phone.Restart());
+            Assert.StartsWith("[Dashboard]", screen);
+            Assert.DoesNotContain("Test command", phone.Logcat());
+            Assert.StartsWith("[Dashboard]", phone.Restart());
         }
 
         [Fact]
