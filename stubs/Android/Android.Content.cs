@@ -58,9 +58,9 @@ namespace Android.Content
         /// the receivers the manifest attributes declare.</summary>
         public void SendBroadcast(Intent intent) => Broadcast(intent, true);
 
-        /// <summary>As <see cref="SendBroadcast"/>; a broadcast from another app, which holds no permission, reaches only the
-        /// manifest receivers that are exported and require no permission.</summary>
-        internal void Broadcast(Intent intent, bool ownApp)
+        /// <summary>As <see cref="SendBroadcast"/>; a broadcast from another sender reaches only the manifest receivers that
+        /// are exported and require no permission or one that the sender holds.</summary>
+        internal void Broadcast(Intent intent, bool ownApp, params string[] senderPermissions)
         {
             Phone.Post(() =>
             {
@@ -71,7 +71,8 @@ namespace Android.Content
                     target.Receiver.OnReceive(target.Context, intent);
                 }
                 foreach (var type in PackageManager.ManifestReceivers(intent).Where(t =>
-                    ownApp || t.GetCustomAttribute<BroadcastReceiverAttribute>() is var declared && declared.Exported && declared.Permission == null))
+                    ownApp || t.GetCustomAttribute<BroadcastReceiverAttribute>() is var declared && declared.Exported &&
+                    (declared.Permission == null || senderPermissions.Contains(declared.Permission))))
                 {
                     ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(ApplicationContext, intent);
                 }

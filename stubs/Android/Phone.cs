@@ -91,8 +91,9 @@ namespace Simulated
             Application.Context.SendBroadcast(new Intent(UsbManager.ActionUsbDeviceAttached).PutExtra(UsbManager.ExtraDevice, device));
         }
 
-        /// <summary>Another app, holding no permission, broadcasts the intent.</summary>
-        public static void Broadcast(Android.Content.Intent intent) => Android.App.Application.Context.Broadcast(intent, false);
+        /// <summary>Another app or the adb shell, holding these permissions, broadcasts the intent.</summary>
+        public static void Broadcast(Android.Content.Intent intent, params string[] senderPermissions) =>
+            Android.App.Application.Context.Broadcast(intent, false, senderPermissions);
 
         internal static void Post(Action action) => MainThread.Post(_ => action(), null);
 

@@ -483,7 +483,8 @@ namespace Host
                     Android.App.Application.Context.SendBroadcast(intent);
                     break;
                 case "broadcast":
-                    Simulated.Phone.Broadcast(new Intent(rest));
+                    // As the developer's adb shell, which holds DUMP.
+                    Simulated.Phone.Broadcast(new Intent(rest), "android.permission.DUMP");
                     break;
                 case "tags":
                     Simulated.TagField.Set(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries));

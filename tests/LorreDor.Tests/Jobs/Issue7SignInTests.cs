@@ -1,3 +1,4 @@
+using Android.Content;
 using System.IO;
 using System.Threading.Tasks;
 using LorreDor.Data.Enums;
@@ -70,18 +71,21 @@ namespace LorreDor.Tests.Jobs
             Assert.Contains("LblErrorMsg Label \"" + AppResources.msgInvalidLicense + "\"", phone.Run("tap SyncButton"));
         }
 
-        /// <summary>The debug receiver asks for a permission that only the system and the developer's adb shell hold.</summary>
+        /// <summary>The debug receiver asks for a permission that the developer's adb shell holds and other apps don't.</summary>
         [Fact]
-        public void AnotherAppsDebugBroadcastLeavesTheAppWhereItWas()
+        public void TheDebugBroadcastRunsTheDemoSyncWhichStopsAtTheLicenceAndAnotherAppsIsRefused()
         {
             using var phone = new TestPhone();
             var server = TestPhone.StartServer();
             phone.License(server);
             Constants.DemoServerUrl = server;
-            var screen = phone.Run("broadcast com.albelix.LorreDor.DEBUG");
-            Assert.StartsWith("[Dashboard]", screen);
+            Simulated.Phone.Broadcast(new Intent("com.albelix.LorreDor.DEBUG"));
+            Assert.StartsWith("[Dashboard]", phone.Run("show"));
             Assert.DoesNotContain("Test command", phone.Logcat());
-            Assert.StartsWith("[Dashboard]", phone.Restart());
+            var screen = phone.Run("broadcast com.albelix.LorreDor.DEBUG");
+            Assert.Contains("SyncMethod Picker \"Demo\"", screen);
+            Assert.Contains("LblErrorMsg Label \"" + AppResources.msgInvalidLicense + "\"", screen);
+            Assert.StartsWith("[Help", phone.Restart());
         }
 
         [Fact]
