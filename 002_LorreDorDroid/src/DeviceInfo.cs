@@ -23,10 +23,10 @@ namespace LorreDor.Droid
             var result = new AppVersion();
             var context = Android.App.Application.Context;
             var pm = context.PackageManager;
-            var v = (int)PackageInfoCompat.GetLongVersionCode(context.PackageManager.GetPackageInfo(context.PackageName, 0));
+            var versionCode = (int)PackageInfoCompat.GetLongVersionCode(context.PackageManager.GetPackageInfo(context.PackageName, 0));
 
             result.VersionName = pm.GetPackageInfo(context.PackageName, 0).VersionName;
-            result.VersionCode = v;
+            result.VersionCode = versionCode;
             return result;
         }
 

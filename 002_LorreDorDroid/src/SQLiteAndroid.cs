@@ -8,17 +8,17 @@ namespace LorreDor.Droid {
     class SQLiteAndroid : ISQLite {
         public SQLiteConnection GetConnection() {
             string dbFileName = Constants.DefaultPath + "finddb.sqlite";
-            string documentsPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), dbFileName);
+            string databasePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), dbFileName);
             try {
                 // If the file cannot be opened or created, null is returned instead of a
                 // connection, so callers must handle null.
-                File.Open(documentsPath, FileMode.OpenOrCreate).Dispose();
+                File.Open(databasePath, FileMode.OpenOrCreate).Dispose();
             } catch (Exception e) {
                 return null;
             }
 
             // True stores DateTime values as ticks.
-            return new SQLiteConnection(documentsPath, true);
+            return new SQLiteConnection(databasePath, true);
         }
     }
 }

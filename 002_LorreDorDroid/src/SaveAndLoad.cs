@@ -89,8 +89,8 @@ namespace LorreDor.Droid {
         /// Returns full paths for the files in the subdir.
         /// </summary>
         public string[] ListFiles(string path, bool external) {
-            var p = CreatePathToFile(path, external);
-            var files = Directory.GetFiles(p);
+            var fullPath = CreatePathToFile(path, external);
+            var files = Directory.GetFiles(fullPath);
             return files;
         }
 
@@ -164,11 +164,11 @@ namespace LorreDor.Droid {
         /// Deletes a file or folder.
         /// </summary>
         public bool DeletePathRecursively(string path, bool isExternal) {
-            var p = "";
+            var fullPath = "";
             try {
-                p = CreatePathToFile(path, isExternal);
-                if (Directory.Exists(p)) {
-                    var files = Directory.GetFileSystemEntries(p);
+                fullPath = CreatePathToFile(path, isExternal);
+                if (Directory.Exists(fullPath)) {
+                    var files = Directory.GetFileSystemEntries(fullPath);
                     foreach (var file in files) {
                         // Each entry is already a full path, which CreatePathToFile passes through
                         // unchanged.
@@ -176,9 +176,9 @@ namespace LorreDor.Droid {
                     }
                     // Non-recursive Delete only removes an empty directory, which is why the files
                     // and subfolders go first.
-                    Directory.Delete(p);
-                } else if (File.Exists(p)) {
-                    File.Delete(p);
+                    Directory.Delete(fullPath);
+                } else if (File.Exists(fullPath)) {
+                    File.Delete(fullPath);
                 }
             } catch (Exception e) {
                 // Any failure returns false; entries deleted before it stay deleted.
