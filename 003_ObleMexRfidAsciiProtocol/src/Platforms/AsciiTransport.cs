@@ -48,9 +48,9 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
         {
             get
             {
-                Action<IAsciiTransport> transporter = null;
-                announceChanged.TryGetTarget(out transporter);
-                return transporter;
+                Action<IAsciiTransport> announcer = null;
+                announceChanged.TryGetTarget(out announcer);
+                return announcer;
             }
             set { announceChanged.SetTarget(value); }
         }
