@@ -44,7 +44,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
             {
                 if (usbManager == null)
                 {
-                    usbManager = usbChangeReceiver.Context?.ApplicationContext.GetSystemService("usb") as Android.Hardware.Usb.UsbManager;
+                    usbManager = usbChangeReceiver.Context?.ApplicationContext.GetSystemService(Context.UsbService) as Android.Hardware.Usb.UsbManager;
                 }
 
                 return usbManager;
