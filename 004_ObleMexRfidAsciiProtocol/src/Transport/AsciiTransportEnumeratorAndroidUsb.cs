@@ -374,30 +374,27 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
             {
                 lock (synchronizedThis)
                 {
-                    var usbDevice = device;
-                    var activityContext = context;
-
-                    if (UsbManager.HasPermission(usbDevice))
+                    if (UsbManager.HasPermission(device))
                     {
                         Log.d(TAG, string.Format("Permission now granted - NO request needed"));
-                        if (IsCyneniaFtdiDevice(usbDevice))
+                        if (IsCyneniaFtdiDevice(device))
                         {
-                            Log.d(TAG, "Device: " + usbDevice.DeviceName);
-                            AddDevice(usbDevice, GetSerialNumber(device));
+                            Log.d(TAG, "Device: " + device.DeviceName);
+                            AddDevice(device, GetSerialNumber(device));
                         }
                     }
                     else
                     {
                         // At most one request per device name; the empty marker stops repeat
                         // prompts while a request is outstanding.
-                        if (!devicePermissionMap.ContainsKey(usbDevice.DeviceName))
+                        if (!devicePermissionMap.ContainsKey(device.DeviceName))
                         {
-                            devicePermissionMap.Add(usbDevice.DeviceName, string.Empty);
+                            devicePermissionMap.Add(device.DeviceName, string.Empty);
 
                             Log.d(TAG, string.Format("No permission to use device - Requesting..."));
                             // Mutable, as the system adds the device and the answer to the intent.
-                            PendingIntent mPermissionIntent = PendingIntent.GetBroadcast(activityContext, 0, new Intent(ACTION_USB_PERMISSION), PendingIntentFlags.Mutable);
-                            UsbManager.RequestPermission(usbDevice, mPermissionIntent);
+                            PendingIntent mPermissionIntent = PendingIntent.GetBroadcast(context, 0, new Intent(ACTION_USB_PERMISSION), PendingIntentFlags.Mutable);
+                            UsbManager.RequestPermission(device, mPermissionIntent);
                         }
                     }
                 }

@@ -219,11 +219,9 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         /// <returns>The number of bytes delivered.</returns>
         public int Read(byte[] buffer, int offset, int count)
         {
-            int read;
             // Returns whatever bytes are buffered right now, up to count, and does not wait for
             // more. A result of 0 means nothing was waiting.
-            read = this.receivedBytes.Dequeue(buffer, offset, count);
-            return read;
+            return this.receivedBytes.Dequeue(buffer, offset, count);
         }
 
         /// <summary>
