@@ -543,8 +543,8 @@ namespace LorreDor.Model.ViewModels
 
                 await ChangeDefaultProgress(AppResources.syncStepVeryfingUser);
 
-                var username = await CheckLoggedinAccount();
-                await StatusResultFailed(username);
+                var loggedinAccountResp = await CheckLoggedinAccount();
+                await StatusResultFailed(loggedinAccountResp);
 
                 var deviceInventory = App.DataService.GetCurrentInventory();
                 var activeInventoryResp = await App.DataService.GetServersActiveInventory();
