@@ -1315,7 +1315,7 @@ namespace LorreDor.Model.ViewModels
             var lastAppSync = App.DataService.GetSyncById(lastSyncResp.Synchronization.SynchronizationId);
 
             // If app does not have last successfull sync saved on device, we have to treat this as initial sync
-            return lastAppSync == null ? (DateTime?)null : lastSyncResp.Synchronization.CreatedDate;
+            return lastAppSync == null ? null : lastSyncResp.Synchronization.CreatedDate;
         }
 
         private async Task SyncFinished(bool status, string msg, DateTime started)
