@@ -113,13 +113,13 @@ namespace LorreDor.Data
                     Type type = typeof(T);
                     database.Execute("DELETE FROM " + type.Name);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     // The log call runs on a separate task so this catch does not wait on it. The
                     // exception is then thrown again, which lets ClearDatabase roll back its
                     // transaction.
-                    Task.Factory.StartNew(async () => await App.Logger.Error(TAG, "An error occurred while deleting from table " + typeof(T).Name, ex2));
-                    throw ex2;
+                    Task.Factory.StartNew(async () => await App.Logger.Error(TAG, "An error occurred while deleting from table " + typeof(T).Name, ex));
+                    throw ex;
                 }
             }
         }
