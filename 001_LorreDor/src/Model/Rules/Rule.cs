@@ -250,8 +250,7 @@ namespace LorreDor.Model.Rules
                         if (DataService.IsDiplayReauditNotification() == Permission.No) { return new RuleResult(true); }
 
                         ctx.NotifyOnce(false, st);
-                        String ReauditMessage = "";
-                        ReauditMessage = App.DataService.GetAccountUserName(p.CurrentAsset.AuditUser.Value);
+                        String auditUserName = App.DataService.GetAccountUserName(p.CurrentAsset.AuditUser.Value);
                         // Uses ActualLocation, not ExpectedLocation; when no location matches, the
                         // message shows an empty name.
                         InventoryLocation invLoc = DataService.GetInventoryLocationForCode(p.CurrentAsset.ActualLocation);
@@ -262,7 +261,7 @@ namespace LorreDor.Model.Rules
                         bool answer = await ctx.UI.DisplayAlert(AppResources.titleReaudit,
                                                          String.Format(AppResources.msgReaudit,
                                                                       audit_dates,
-                                                                      invLoc != null ? App.Helper.TrimString(DataService.GetNameValueForEntity(invLoc)) : "", ReauditMessage),
+                                                                      invLoc != null ? App.Helper.TrimString(DataService.GetNameValueForEntity(invLoc)) : "", auditUserName),
                                                          AppResources.btnYes, AppResources.btnNo);
                         if (answer)
                         {
