@@ -28,9 +28,9 @@ namespace LorreDor.AnalyticsTracking
         public static readonly EventEnum AssetImageTaken = new EventEnum("AssetImageTaken");
 
         private readonly string _eventName;
-        private EventEnum(string topic)
+        private EventEnum(string eventName)
         {
-            _eventName = topic;
+            _eventName = eventName;
         }
 
         public override string ToString()
