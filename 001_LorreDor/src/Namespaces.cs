@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import but that hold no type of their own.
+// Namespaces that files import but that hold no type of their own.
 namespace LorreDor.Authentication { }
 namespace LorreDor.Data.Exceptions { }
 namespace LorreDor.Data.ListView { }
