@@ -1436,10 +1436,10 @@ namespace LorreDor.Communication
 
                 StreamContent content = new StreamContent(memoryStream);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                Uri loginUri = new Uri(url);
+                Uri refreshUri = new Uri(url);
                 // This post goes out while the default Authorization header still holds the old
                 // bearer.
-                var response = await _client.PostAsync(loginUri, content);
+                var response = await _client.PostAsync(refreshUri, content);
 
                 if (response.IsSuccessStatusCode)
                 {
