@@ -930,7 +930,7 @@ namespace LorreDor.Screens
         /// </summary>
         private async Task<bool> AuditAsset(InventoryAsset asset, AuditType auditType)
         {
-            bool auditOnExpectedLoc_oldFIND = false;
+            bool auditOnExpectedLocation = false;
 
             currentAsset = asset;
 
@@ -951,11 +951,11 @@ namespace LorreDor.Screens
                     var breaking = result.Results.Where(x => x.BreakExecution);
                     if (breaking.Count() == 1 && breaking.FirstOrDefault().RuleName == Rule.AssetRuleLocationMove.Name)
                     {
-                        auditOnExpectedLoc_oldFIND = true;
+                        auditOnExpectedLocation = true;
                     }
                 }
 
-                if (!auditOnExpectedLoc_oldFIND)
+                if (!auditOnExpectedLocation)
                 {
                     ClearAsset(null, null);
 
@@ -966,7 +966,7 @@ namespace LorreDor.Screens
             // When the location move rule was tolerated, the expected location is looked up by its
             // code and passed in. That way the asset is not moved to the currently selected
             // location.
-            AuditStatus status = App.DataService.AuditAsset(currentUser, auditOnExpectedLoc_oldFIND && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(currentAsset.ExpectedLocation) : currentLocation, currentCostCenter, currentAsset, auditType);
+            AuditStatus status = App.DataService.AuditAsset(currentUser, auditOnExpectedLocation && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(currentAsset.ExpectedLocation) : currentLocation, currentCostCenter, currentAsset, auditType);
 
             // AlreadyAudited counts as success, so rescanning an audited asset still confirms and
             // shows it instead of clearing it.

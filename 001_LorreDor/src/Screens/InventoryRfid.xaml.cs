@@ -675,7 +675,7 @@ namespace LorreDor.Screens
         /// </summary>
         private async Task<bool> AuditAsset(InventoryAsset asset, AuditType auditType, bool silent)
         {
-            bool auditOnExpectedLoc_oldFIND = false;
+            bool auditOnExpectedLocation = false;
 
             AuditRuleEngine.UpdateParams(new RuleParams(asset, CurrentLocation, CurrentCostCenter, auditType, silent));
             RuleEngineResult ruleResult = await AuditRuleEngine.Run();
@@ -689,11 +689,11 @@ namespace LorreDor.Screens
                     var breaking = ruleResult.Results.Where(x => x.BreakExecution);
                     if (breaking.Count() == 1 && breaking.FirstOrDefault().RuleName == Rule.AssetRuleLocationMove.Name)
                     {
-                        auditOnExpectedLoc_oldFIND = true;
+                        auditOnExpectedLocation = true;
                     }
                 }
 
-                if (!auditOnExpectedLoc_oldFIND)
+                if (!auditOnExpectedLocation)
                 {
                     ClearAsset(null, null);
                     return false;
@@ -702,7 +702,7 @@ namespace LorreDor.Screens
 
             // Audits against the expected location in that exception case, and against the scanned
             // location otherwise.
-            var auditResult = App.DataService.AuditAsset(CurrentUser, auditOnExpectedLoc_oldFIND && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(asset.ExpectedLocation) : CurrentLocation, CurrentCostCenter, asset, auditType);
+            var auditResult = App.DataService.AuditAsset(CurrentUser, auditOnExpectedLocation && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(asset.ExpectedLocation) : CurrentLocation, CurrentCostCenter, asset, auditType);
             // AlreadyAudited counts as success, so scanning the same asset again still selects it
             // and notifies the user.
             if (auditResult == AuditStatus.Ok || auditResult == AuditStatus.AlreadyAudited)
