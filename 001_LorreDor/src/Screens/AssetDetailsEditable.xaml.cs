@@ -138,11 +138,11 @@ namespace LorreDor.Screens
         /// </summary>
         private void UpdateAssetOwnerName()
         {
-            AssetOwner costCenter = App.DataService.GetAssetOwner(NewAssetOwnerValue.Text);
-            if (costCenter != null)
+            AssetOwner assetOwner = App.DataService.GetAssetOwner(NewAssetOwnerValue.Text);
+            if (assetOwner != null)
             {
                 NewAssetOwnerParsed.IsVisible = true;
-                NewAssetOwnerParsed.Text = costCenter.Name;
+                NewAssetOwnerParsed.Text = assetOwner.Name;
             }
             else
             {
@@ -423,16 +423,16 @@ namespace LorreDor.Screens
 
             if (NewAssetOwnerValue != null && NewAssetOwnerValue.Text != null)
             {
-                int costCenterCodeLength = App.DataService.GetAssetOwnerCodeLength();
+                int assetOwnerCodeLength = App.DataService.GetAssetOwnerCodeLength();
 
                 // If the value has been cleared
                 if (NewAssetOwnerValue.Text.Length == 0)
                 {
                     CurrentAsset.NewAssetOwner = null;
                 }
-                else if (Mode != AuditMode.DynamicLength && NewAssetOwnerValue.Text.Length != costCenterCodeLength)
+                else if (Mode != AuditMode.DynamicLength && NewAssetOwnerValue.Text.Length != assetOwnerCodeLength)
                 {
-                    notification = string.Format(AppResources.msgInvalidAssetOwnerCodeLength, costCenterCodeLength.ToString());
+                    notification = string.Format(AppResources.msgInvalidAssetOwnerCodeLength, assetOwnerCodeLength.ToString());
                     valid = false;
                 }
                 else
