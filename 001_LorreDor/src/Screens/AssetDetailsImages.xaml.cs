@@ -223,13 +223,13 @@ namespace LorreDor.Screens
             Images.Clear();
 
             // Get the time zone whose shift from UTC at each capture time is displayed
-            var ts = TimeZoneInfo.Local;
+            var localZone = TimeZoneInfo.Local;
 
             // Online images are awaited before local ones. Both are merged into the same sorted
             // collection.
-            await LoadOnlineImages(ts);
+            await LoadOnlineImages(localZone);
 
-            await LoadLocalImages(ts);
+            await LoadLocalImages(localZone);
 
             HideLoading();
         }
@@ -300,16 +300,16 @@ namespace LorreDor.Screens
                 await App.Analytics.TrackAssetImageTaken();
 
                 // Resize image and thumbnail
-                var resizedStream = photo.GetStream();
-                byte[] resizedBytes = new byte[resizedStream.Length];
-                await resizedStream.ReadAsync(resizedBytes, 0, (int)resizedStream.Length);
-                resizedStream.Dispose();
+                var photoStream = photo.GetStream();
+                byte[] photoBytes = new byte[photoStream.Length];
+                await photoStream.ReadAsync(photoBytes, 0, (int)photoStream.Length);
+                photoStream.Dispose();
                 photo.Dispose();
 
-                byte[] resizedImage = await App.Helper.ImageResizer.ResizeImage(resizedBytes, 1600, 1200);
+                byte[] resizedImage = await App.Helper.ImageResizer.ResizeImage(photoBytes, 1600, 1200);
                 // Both the full image and the thumbnail are resized from the original camera
                 // bytes.
-                byte[] resizedThumbnail = await App.Helper.ImageResizer.ResizeImage(resizedBytes, 128, 128);
+                byte[] resizedThumbnail = await App.Helper.ImageResizer.ResizeImage(photoBytes, 128, 128);
                 // Images are stored as base64 strings, which ConverterBase64ImageSource decodes
                 // for display. CapturedDate is stored in UTC and shifted to local time only when
                 // listed.
@@ -363,14 +363,14 @@ namespace LorreDor.Screens
         public async void OnImageItemTapped(object sender, SelectedItemChangedEventArgs e)
         {
             // Open image edit page on tap
-            AssetImageListItem selectedAsset = (AssetImageListItem)e.SelectedItem;
+            AssetImageListItem selectedImage = (AssetImageListItem)e.SelectedItem;
             // A cleared selection opens nothing.
-            if (selectedAsset == null)
+            if (selectedImage == null)
             {
                 return;
             }
             ReloadRequired = true;
-            await Navigation.PushAsync(new AssetDetailsImageEdit(selectedAsset));
+            await Navigation.PushAsync(new AssetDetailsImageEdit(selectedImage));
         }
     }
 
