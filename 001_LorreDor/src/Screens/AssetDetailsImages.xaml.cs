@@ -192,7 +192,7 @@ namespace LorreDor.Screens
                     foreach (InventoryAssetImage onlineImage in imagePage.Data.Data.OrEmptyIfNull())
                     {
                         // Convert date for display
-                        DateTime displayDate = (DateTime)onlineImage.CapturedDate.Value.AddHours(localZone.GetUtcOffset(DateTime.SpecifyKind(onlineImage.CapturedDate.Value, DateTimeKind.Utc)).TotalHours);
+                        DateTime displayDate = onlineImage.CapturedDate.Value.AddHours(localZone.GetUtcOffset(DateTime.SpecifyKind(onlineImage.CapturedDate.Value, DateTimeKind.Utc)).TotalHours);
 
                         // translatedTypes is indexed by the integer value of the image type, so
                         // its order (Info, WriteOff, Other) must match the ImageType values.
@@ -211,7 +211,7 @@ namespace LorreDor.Screens
             foreach (InventoryAssetImage localImage in localImages)
             {
                 // Convert date for display
-                DateTime displayDate = (DateTime)localImage.CapturedDate.Value.AddHours(localZone.GetUtcOffset(DateTime.SpecifyKind(localImage.CapturedDate.Value, DateTimeKind.Utc)).TotalHours);
+                DateTime displayDate = localImage.CapturedDate.Value.AddHours(localZone.GetUtcOffset(DateTime.SpecifyKind(localImage.CapturedDate.Value, DateTimeKind.Utc)).TotalHours);
 
                 Images.AddSorted(new AssetImageListItem(localImage.Id.Value, localImage.InventoryId, localImage.InventoryAssetId, localImage.Thumbnail, App.Helper.TrimStringSuperExtraLong(localImage.Description), displayDate, translatedTypes[(int)localImage.Type], false), new SortImageListItemByDateDESC());
             }

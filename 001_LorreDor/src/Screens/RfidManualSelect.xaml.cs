@@ -330,7 +330,7 @@ namespace LorreDor.Screens
             if (SelectType == ManualSelectType.Location)
             {
                 // Send message
-                MessagingCenter.Send<App, ManualInputMessage>(App.Instance as App, TopicEnum.MANUAL_LOCATION.ToString(), new ManualInputMessage(item.AssetCode, null));
+                MessagingCenter.Send<App, ManualInputMessage>(App.Instance, TopicEnum.MANUAL_LOCATION.ToString(), new ManualInputMessage(item.AssetCode, null));
             }
             else if (SelectType == ManualSelectType.Pair)
             {
@@ -348,7 +348,7 @@ namespace LorreDor.Screens
                 }
 
                 // Send message
-                MessagingCenter.Send<App, FindRfidTag>(App.Instance as App, TopicEnum.RFID_PAIRED.ToString(), new FindRfidTag { Id = item.RfidTag });
+                MessagingCenter.Send<App, FindRfidTag>(App.Instance, TopicEnum.RFID_PAIRED.ToString(), new FindRfidTag { Id = item.RfidTag });
             }
 
             // Close a modal screen

@@ -120,7 +120,7 @@ namespace LorreDor.Screens
                         // because this block runs on a worker task.
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            SliderAntennaPower.Value = (double)powerValue;
+                            SliderAntennaPower.Value = powerValue;
                         });
                     }
                 }
@@ -138,7 +138,7 @@ namespace LorreDor.Screens
         /// </summary>
         public void OnReaderSelected(object o, EventArgs e)
         {
-            if ((ReaderViewModel)ReaderList.SelectedItem != null)
+            if (ReaderList.SelectedItem != null)
             {
                 UpdateToolbarIcons(true);
             }
@@ -318,9 +318,8 @@ namespace LorreDor.Screens
                     await Navigation.PopAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var reason = ex.Message;
                 await DisplayAlert(AppResources.titleError, AppResources.msgRFIDReaderConnectionError, 
                     AppResources.btnOk);
             }
