@@ -45,21 +45,21 @@ namespace LorreDor.Screens
             // can only be viewed.
             if (!imageItem.IsOnline)
             {
-                var AddAssetButton = new ToolbarItem
+                var saveButton = new ToolbarItem
                 {
                     IconImageSource = "checkIcon"
                 };
 
-                AddAssetButton.Clicked += OnSaveDetails;
-                ToolbarItems.Add(AddAssetButton);
+                saveButton.Clicked += OnSaveDetails;
+                ToolbarItems.Add(saveButton);
 
-                var DeleteAssetButton = new ToolbarItem
+                var deleteButton = new ToolbarItem
                 {
                     IconImageSource = "deleteIcon"
                 };
 
-                DeleteAssetButton.Clicked += OnDeleteImage;
-                ToolbarItems.Add(DeleteAssetButton);
+                deleteButton.Clicked += OnDeleteImage;
+                ToolbarItems.Add(deleteButton);
             }
             else
             {
