@@ -848,14 +848,14 @@ namespace LorreDor.Screens
 
         private async Task ProcessCostCenter(string code)
         {
-            InventoryCostCenter codeFromCostCenter = App.DataService.GetInventoryCostCenterForCode(code);
+            InventoryCostCenter costCenterFromCode = App.DataService.GetInventoryCostCenterForCode(code);
 
-            if (codeFromCostCenter != null)
+            if (costCenterFromCode != null)
             {
                 Vibrate(true);
                 PlaySound(SoundType.Beep);
 
-                currentCostCenter = codeFromCostCenter;
+                currentCostCenter = costCenterFromCode;
 
                 UpdateCostCenterText();
             }
