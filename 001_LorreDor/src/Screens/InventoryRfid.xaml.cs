@@ -471,8 +471,8 @@ namespace LorreDor.Screens
             }
             else if (action == AppResources.btnViewDetails)
             {
-                var tmp = GetOrganizationFromCache(CurrentAsset.Organization);
-                AssetDetailsTabbed assetDetails = new AssetDetailsTabbed(CurrentAsset, tmp, AssetDetailsMode.Full, CurrentMode);
+                var org = GetOrganizationFromCache(CurrentAsset.Organization);
+                AssetDetailsTabbed assetDetails = new AssetDetailsTabbed(CurrentAsset, org, AssetDetailsMode.Full, CurrentMode);
                 await Navigation.PushAsync(assetDetails);
             }
         }
@@ -1016,12 +1016,12 @@ namespace LorreDor.Screens
 
         public void AddMenuIcon()
         {
-            var readerButton = new ToolbarItem
+            var menuButton = new ToolbarItem
             {
                 IconImageSource = "menuIcon.png"
             };
-            readerButton.Clicked += OnMenu;
-            ToolbarItems.Add(readerButton);
+            menuButton.Clicked += OnMenu;
+            ToolbarItems.Add(menuButton);
         }
 
         private async void OnSearch(object sender, EventArgs e)
@@ -1194,9 +1194,9 @@ namespace LorreDor.Screens
         /// </summary>
         private async Task OpenPairingWindow(InventoryAsset asset)
         {
-            RfidManualSelect c = new RfidManualSelect(asset);
+            RfidManualSelect selector = new RfidManualSelect(asset);
             InPairingMode = true;
-            await Navigation.PushModalAsync(c);
+            await Navigation.PushModalAsync(selector);
             MessagingCenter.Unsubscribe<App, FindRfidTag>(this, TopicEnum.RFID_PAIRED.ToString());
             MessagingCenter.Subscribe<App, FindRfidTag>(this, TopicEnum.RFID_PAIRED.ToString(), async (sender, tag) =>
             {
