@@ -339,9 +339,9 @@ namespace LorreDor.Screens
                 CurrentAsset.NewRfidTag = item.RfidTag;
 
                 // Save to database
-                var result2 = App.DataService.SaveAssetDetails(CurrentAsset);
+                var saved = App.DataService.SaveAssetDetails(CurrentAsset);
                 // If the save fails, the page stays open and no RFID_PAIRED message is sent.
-                if (!result2)
+                if (!saved)
                 {
                     await DisplayAlert(AppResources.titleError, AppResources.msgErrorSavingAssetDetails, AppResources.btnCancel);
                     return;
