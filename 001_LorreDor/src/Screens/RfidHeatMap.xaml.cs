@@ -39,7 +39,7 @@ namespace LorreDor.Screens
             this.CalculatedMultiplier = (0 - this.MaxGraphHeight) / (this.MinRssi - this.MaxRssi);
             // With a multiplier of 7 this is 300 - 7 * -30 = 510, so -30 dBm maps to 300 and -70
             // dBm maps to 20.
-            this.CalculatedSupplement = 300 - (this.CalculatedMultiplier * this.MaxRssi);
+            this.CalculatedSupplement = this.MaxGraphHeight - (this.CalculatedMultiplier * this.MaxRssi);
         }
 
         protected override async void OnAppearing()
