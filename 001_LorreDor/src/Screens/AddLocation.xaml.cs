@@ -76,8 +76,8 @@ namespace LorreDor.Screens
 
                 // Hiding the new-code field leaves its entry empty, which later counts as "no new
                 // code" in Edit, so a user without rename rights can never set one.
-                Permission value = App.DataService.IsAllowRenameLocation();
-                switch (value)
+                Permission newCodePermission = App.DataService.IsAllowRenameLocation();
+                switch (newCodePermission)
                 {
                     case Data.Enums.Permission.Missing:
                     case Data.Enums.Permission.No:
@@ -90,8 +90,8 @@ namespace LorreDor.Screens
 
                 // The same permission gates the new-name entry; Missing and No disable it but keep
                 // it visible so an existing new name still shows.
-                Permission content = App.DataService.IsAllowRenameLocation();
-                switch (content)
+                Permission newNamePermission = App.DataService.IsAllowRenameLocation();
+                switch (newNamePermission)
                 {
                     case Data.Enums.Permission.Missing:
                     case Data.Enums.Permission.No:
@@ -134,7 +134,7 @@ namespace LorreDor.Screens
 
         private async Task Edit()
         {
-            bool newLocationCodeMonitor = false;
+            bool renameRequested = false;
 
             if (currentLocation.IsNew.GetValueOrDefault())
             {
@@ -147,7 +147,7 @@ namespace LorreDor.Screens
                 LocationNewNameValue.Text != null && 
                 LocationNewNameValue.Text.Length > 0)
             {
-                newLocationCodeMonitor = true;
+                renameRequested = true;
             }
 
             currentLocation.Description = LocationDescriptionValue.Text;
@@ -187,9 +187,9 @@ namespace LorreDor.Screens
                 return;
             }
 
-            bool newLocationCodeAllowed = false;
+            bool renameAllowed = false;
 
-            if (newLocationCodeMonitor)
+            if (renameRequested)
             {
                 Permission value = App.DataService.IsAllowRenameLocation();
                 // Ask shows a confirm dialog and only OK allows the rename; Missing and No leave
@@ -197,19 +197,19 @@ namespace LorreDor.Screens
                 switch (value)
                 {
                     case Data.Enums.Permission.Ask:
-                        newLocationCodeAllowed = await DisplayAlert(AppResources.titleNotification, string.Format(AppResources.msgRenameLocation, currentLocation.Name,  App.Helper.SafeString(LocationNewNameValue.Text)), AppResources.btnOk, AppResources.btnCancel);
+                        renameAllowed = await DisplayAlert(AppResources.titleNotification, string.Format(AppResources.msgRenameLocation, currentLocation.Name,  App.Helper.SafeString(LocationNewNameValue.Text)), AppResources.btnOk, AppResources.btnCancel);
                         break;
                     case Data.Enums.Permission.Yes:
-                        newLocationCodeAllowed = true;
+                        renameAllowed = true;
                         break;
                 }
             }
             else
             {
-                newLocationCodeAllowed = true;
+                renameAllowed = true;
             }
            
-            if (!newLocationCodeAllowed)
+            if (!renameAllowed)
             {
                 return;
             }
