@@ -11,7 +11,7 @@ namespace LorreDor.Screens
 	public partial class Help : CarouselPage
 	{
 		int TotalPages;
-		bool FirstLunch = true;
+		bool FirstLaunch = true;
 
 		bool IsFirstStart = true;
 		bool IsFirstSkip = true;
@@ -92,9 +92,9 @@ namespace LorreDor.Screens
 
 			// Pages are added only on the first appearance, so returning to the guide does not
 			// duplicate them. The handler is subscribed before this either way.
-			if (FirstLunch)
+			if (FirstLaunch)
 			{
-				FirstLunch = false;
+				FirstLaunch = false;
 
 				GenerateUI();
 			}			

@@ -15,7 +15,7 @@ namespace LorreDor.Screens
     public partial class SettingsRfid : ContentPage
     {
         private bool IsFirstStart = true;
-        private bool IsSaveNedded = false;
+        private bool IsSaveNeeded = false;
 
         public SettingsRfid()
         {
@@ -34,7 +34,7 @@ namespace LorreDor.Screens
             // reader is selected.
             SliderAntennaPower.ValueChanged += (s, e) =>
             {
-                IsSaveNedded = true;
+                IsSaveNeeded = true;
                 UpdateToolbarIcons(ReaderList.SelectedItem != null);
             };
         }
@@ -197,7 +197,7 @@ namespace LorreDor.Screens
                 addToolbar.AutomationId = "xAdd";
             }
 
-            if (IsSaveNedded)
+            if (IsSaveNeeded)
             {
                 var checkToolbar = new ToolbarItem();
                 checkToolbar.IconImageSource = "checkIcon.png";

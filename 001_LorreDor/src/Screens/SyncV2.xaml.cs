@@ -11,15 +11,15 @@ namespace LorreDor.Screens
     {
         private SyncV2ViewModel ViewModel;
 
-        public SyncV2(Model.DB.Inventory Inventory, bool autoStart = false, bool initialSnyc = false, bool demoMode = false)
+        public SyncV2(Model.DB.Inventory Inventory, bool autoStart = false, bool initialSync = false, bool demoMode = false)
         {
             // The view model must exist and be the BindingContext before InitializeComponent, so
             // the XAML bindings resolve against it on first load.
-            ViewModel = new SyncV2ViewModel(Inventory, autoStart, initialSnyc, demoMode);
+            ViewModel = new SyncV2ViewModel(Inventory, autoStart, initialSync, demoMode);
             BindingContext = ViewModel;
             InitializeComponent();
             
-            if (initialSnyc)
+            if (initialSync)
             {
                 // An initial sync hides the back button so the user cannot leave before the first
                 // sync completes.
