@@ -31,8 +31,7 @@ namespace LorreDor.Screens
             // image loads, not when the cell is built. A fresh stream is made on each call.
             ImageSource image = ImageSource.FromStream(() =>
             {
-                var stream = new System.IO.MemoryStream(Convert.FromBase64String(data));
-                return stream;
+                return new System.IO.MemoryStream(Convert.FromBase64String(data));
             });
 
             Image img = new Image
