@@ -127,9 +127,9 @@ namespace LorreDor.Screens
                     // The offset between local time and UTC at the audit time is added, so
                     // AuditTime is assumed to be stored in UTC. For example, on a device at UTC+2,
                     // an audit stored at 08:00 shows as 10:00.
-                    var timediff = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(currentAsset.AuditTime.Value, DateTimeKind.Utc));
-                    var temptime = currentAsset.AuditTime.Value.AddHours(timediff.TotalHours);
-                    AuditTimeValue.Text = temptime.ToString();
+                    var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(currentAsset.AuditTime.Value, DateTimeKind.Utc));
+                    var localAuditTime = currentAsset.AuditTime.Value.AddHours(localOffset.TotalHours);
+                    AuditTimeValue.Text = localAuditTime.ToString();
                 }
                 else
                 {
