@@ -471,8 +471,8 @@ namespace LorreDor.Screens
             }
             else if (action == AppResources.btnViewDetails)
             {
-                var tmp = GetOrganizationFromCache(CurrentAsset.Organization);
-                AssetDetailsTabbed assetDetails = new AssetDetailsTabbed(CurrentAsset, tmp, AssetDetailsMode.Full, CurrentMode);
+                var org = GetOrganizationFromCache(CurrentAsset.Organization);
+                AssetDetailsTabbed assetDetails = new AssetDetailsTabbed(CurrentAsset, org, AssetDetailsMode.Full, CurrentMode);
                 await Navigation.PushAsync(assetDetails);
             }
         }
@@ -675,7 +675,7 @@ namespace LorreDor.Screens
         /// </summary>
         private async Task<bool> AuditAsset(InventoryAsset asset, AuditType auditType, bool silent)
         {
-            bool auditOnExpectedLoc_oldFIND = false;
+            bool auditOnExpectedLocation = false;
 
             AuditRuleEngine.UpdateParams(new RuleParams(asset, CurrentLocation, CurrentCostCenter, auditType, silent));
             RuleEngineResult ruleResult = await AuditRuleEngine.Run();
@@ -689,11 +689,11 @@ namespace LorreDor.Screens
                     var breaking = ruleResult.Results.Where(x => x.BreakExecution);
                     if (breaking.Count() == 1 && breaking.FirstOrDefault().RuleName == Rule.AssetRuleLocationMove.Name)
                     {
-                        auditOnExpectedLoc_oldFIND = true;
+                        auditOnExpectedLocation = true;
                     }
                 }
 
-                if (!auditOnExpectedLoc_oldFIND)
+                if (!auditOnExpectedLocation)
                 {
                     ClearAsset(null, null);
                     return false;
@@ -702,7 +702,7 @@ namespace LorreDor.Screens
 
             // Audits against the expected location in that exception case, and against the scanned
             // location otherwise.
-            var auditResult = App.DataService.AuditAsset(CurrentUser, auditOnExpectedLoc_oldFIND && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(asset.ExpectedLocation) : CurrentLocation, CurrentCostCenter, asset, auditType);
+            var auditResult = App.DataService.AuditAsset(CurrentUser, auditOnExpectedLocation && AuditAssetWithoutLocChange ? App.DataService.GetInventoryLocationForCode(asset.ExpectedLocation) : CurrentLocation, CurrentCostCenter, asset, auditType);
             // AlreadyAudited counts as success, so scanning the same asset again still selects it
             // and notifies the user.
             if (auditResult == AuditStatus.Ok || auditResult == AuditStatus.AlreadyAudited)
@@ -1016,12 +1016,12 @@ namespace LorreDor.Screens
 
         public void AddMenuIcon()
         {
-            var readerButton = new ToolbarItem
+            var menuButton = new ToolbarItem
             {
                 IconImageSource = "menuIcon.png"
             };
-            readerButton.Clicked += OnMenu;
-            ToolbarItems.Add(readerButton);
+            menuButton.Clicked += OnMenu;
+            ToolbarItems.Add(menuButton);
         }
 
         private async void OnSearch(object sender, EventArgs e)
@@ -1194,9 +1194,9 @@ namespace LorreDor.Screens
         /// </summary>
         private async Task OpenPairingWindow(InventoryAsset asset)
         {
-            RfidManualSelect c = new RfidManualSelect(asset);
+            RfidManualSelect selector = new RfidManualSelect(asset);
             InPairingMode = true;
-            await Navigation.PushModalAsync(c);
+            await Navigation.PushModalAsync(selector);
             MessagingCenter.Unsubscribe<App, FindRfidTag>(this, TopicEnum.RFID_PAIRED.ToString());
             MessagingCenter.Subscribe<App, FindRfidTag>(this, TopicEnum.RFID_PAIRED.ToString(), async (sender, tag) =>
             {

@@ -330,7 +330,7 @@ namespace LorreDor.Screens
             if (SelectType == ManualSelectType.Location)
             {
                 // Send message
-                MessagingCenter.Send<App, ManualInputMessage>(App.Instance as App, TopicEnum.MANUAL_LOCATION.ToString(), new ManualInputMessage(item.AssetCode, null));
+                MessagingCenter.Send<App, ManualInputMessage>(App.Instance, TopicEnum.MANUAL_LOCATION.ToString(), new ManualInputMessage(item.AssetCode, null));
             }
             else if (SelectType == ManualSelectType.Pair)
             {
@@ -339,16 +339,16 @@ namespace LorreDor.Screens
                 CurrentAsset.NewRfidTag = item.RfidTag;
 
                 // Save to database
-                var result2 = App.DataService.SaveAssetDetails(CurrentAsset);
+                var saved = App.DataService.SaveAssetDetails(CurrentAsset);
                 // If the save fails, the page stays open and no RFID_PAIRED message is sent.
-                if (!result2)
+                if (!saved)
                 {
                     await DisplayAlert(AppResources.titleError, AppResources.msgErrorSavingAssetDetails, AppResources.btnCancel);
                     return;
                 }
 
                 // Send message
-                MessagingCenter.Send<App, FindRfidTag>(App.Instance as App, TopicEnum.RFID_PAIRED.ToString(), new FindRfidTag { Id = item.RfidTag });
+                MessagingCenter.Send<App, FindRfidTag>(App.Instance, TopicEnum.RFID_PAIRED.ToString(), new FindRfidTag { Id = item.RfidTag });
             }
 
             // Close a modal screen

@@ -15,7 +15,7 @@ namespace LorreDor.Screens
     public partial class SettingsRfid : ContentPage
     {
         private bool IsFirstStart = true;
-        private bool IsSaveNedded = false;
+        private bool IsSaveNeeded = false;
 
         public SettingsRfid()
         {
@@ -34,7 +34,7 @@ namespace LorreDor.Screens
             // reader is selected.
             SliderAntennaPower.ValueChanged += (s, e) =>
             {
-                IsSaveNedded = true;
+                IsSaveNeeded = true;
                 UpdateToolbarIcons(ReaderList.SelectedItem != null);
             };
         }
@@ -120,7 +120,7 @@ namespace LorreDor.Screens
                         // because this block runs on a worker task.
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            SliderAntennaPower.Value = (double)powerValue;
+                            SliderAntennaPower.Value = powerValue;
                         });
                     }
                 }
@@ -138,7 +138,7 @@ namespace LorreDor.Screens
         /// </summary>
         public void OnReaderSelected(object o, EventArgs e)
         {
-            if ((ReaderViewModel)ReaderList.SelectedItem != null)
+            if (ReaderList.SelectedItem != null)
             {
                 UpdateToolbarIcons(true);
             }
@@ -197,7 +197,7 @@ namespace LorreDor.Screens
                 addToolbar.AutomationId = "xAdd";
             }
 
-            if (IsSaveNedded)
+            if (IsSaveNeeded)
             {
                 var checkToolbar = new ToolbarItem();
                 checkToolbar.IconImageSource = "checkIcon.png";
@@ -318,9 +318,8 @@ namespace LorreDor.Screens
                     await Navigation.PopAsync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var reason = ex.Message;
                 await DisplayAlert(AppResources.titleError, AppResources.msgRFIDReaderConnectionError, 
                     AppResources.btnOk);
             }
